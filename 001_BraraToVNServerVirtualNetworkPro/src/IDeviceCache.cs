@@ -1,0 +1,9 @@
+namespace BraraTo.VNServer.VirtualNetworkProcessor
+{
+	public interface IDeviceCache
+	{
+		void Reset();
+
+		void Update();
+	}
+}

@@ -1,0 +1,9 @@
+namespace BraraTo.VNServer.VirtualNetworkProcessor
+{
+	public interface IImportDataPostprocessor
+	{
+		void PostprocessGatewayUpstreamMessages();
+
+		void ProcessGatewayUpstreamMessagesHistory();
+	}
+}

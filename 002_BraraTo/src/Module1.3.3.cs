@@ -1,0 +1,14 @@
+partial class Module1
+{
+    internal unsafe static string cqa(ushort* arr,byte count)
+{
+    string str = null;
+    str = null;
+    for(int i = 0; i < count; i++)
+    {
+        str = (str + (arr[i] +  "  "));
+    }
+        string ret_val = str;
+        return ret_val;
+}
+}

@@ -1,0 +1,10 @@
+using svdidata;
+partial class Module1
+{
+    internal unsafe static uint crg(SAccessItem.SAIFlags* A_, uint that)
+    {
+        *((int*)A_) = ((int)that);
+        uint num = that;
+        return num;
+    }
+}

@@ -1,0 +1,9 @@
+using svdidata;
+partial class Module1
+{
+    internal unsafe static SAccessItem* crh(SAccessItems* A_)
+    {
+        SAccessItem* itemList = ((SAccessItem*)(((int*)((byte*)A_ + ((ulong)12)))[0]));
+        return itemList;
+    }
+}

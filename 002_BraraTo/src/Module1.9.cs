@@ -1,0 +1,9 @@
+using svdidata;
+partial class Module1
+{
+    internal unsafe static uint cri(SAccessItems* A_)
+    {
+        uint len = ((uint)(((int*)((byte*)A_ + ((ulong)4)))[0]));
+        return len;
+    }
+}

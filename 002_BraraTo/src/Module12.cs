@@ -1,0 +1,9 @@
+using DrvBaseLib;
+partial class Module1
+{
+    internal unsafe static tOLHeaderData* csl(tOLHeaderData* A_)
+    {
+        bjd((am*)A_);
+        return A_;
+    }
+}

@@ -1,0 +1,12 @@
+namespace BraraTo.VNServer.Utilities.Logging
+{
+    public interface ILogger
+    {
+        #region Properties
+        IContextLogger DefaultContextLogger { get; }
+        #endregion
+        
+        IContextLogger GetLogger();
+        IContextLogger GetLogger(string contextDescription);
+    }
+}
