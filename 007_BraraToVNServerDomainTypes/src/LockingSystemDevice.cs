@@ -24,7 +24,10 @@ namespace BraraTo.VNServer.DomainTypes
         Transponder = 2,
         Card = 3,
         BFieldSlave = 4,
-        CardLock = 5
+        CardLock = 5,
+        Gateway = 6,
+        GatewayWithCharger = 7,
+        LockingSystem = 8
     }
 
     public enum DeviceState
