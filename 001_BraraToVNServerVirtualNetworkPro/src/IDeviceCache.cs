@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using BraraTo.VNServer.DomainTypes;
+
 namespace BraraTo.VNServer.VirtualNetworkProcessor
 {
 	public interface IDeviceCache
@@ -5,5 +8,7 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor
 		void Reset();
 
 		void Update();
+
+		IEnumerable<LockingSystemDevice> GetAllGateways();
 	}
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using BraraTo.VNServer.DomainTypes;
 
 namespace BraraTo.VNServer.VirtualNetworkProcessor
 {
@@ -9,5 +10,7 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor
 		void SendCredentialMessages(IEnumerable<int> gatewayPhis);
 
 		IDictionary<int, int> EstimateDataAmountForCredentialMessages(IEnumerable<int> gatewayPhis);
+
+		void SendCredentialDeactivationNotifications(IEnumerable<int> specifiedGatewayPhis, IEnumerable<LockingSystemDevice> existingGateways);
 	}
 }

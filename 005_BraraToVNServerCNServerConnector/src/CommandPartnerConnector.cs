@@ -8,7 +8,6 @@
  */
 using System;
 using System.Text;
-using BraraTo.VNServer.CNServerConnector.Interfaces;
 using BraraTo.VNServer.Utilities.Infrastructure;
 using BraraTo.VNServer.Utilities.Logging;
 

@@ -24,10 +24,10 @@ namespace BraraTo.VNServer.CNServerConnector
 			string requestType;
 			switch (command.CommandType)
 			{
-				case Connector.CommandType.Device:
+				case Connector.CommandType.SendToDevice:
 					requestType = "SENDDV";
 					break;
-				case Connector.CommandType.CommunicationServer:
+				case Connector.CommandType.SendToLSM:
 					requestType = "SENDLS";
 					break;
 				default:
@@ -36,10 +36,10 @@ namespace BraraTo.VNServer.CNServerConnector
 			string subtype;
 			switch (command.CommandSubtype)
 			{
-				case Connector.CommandSubtype.Send:
+				case Connector.CommandSubtype.SendPacket:
 					subtype = "SENDPACKET";
 					break;
-				case Connector.CommandSubtype.Read:
+				case Connector.CommandSubtype.ReadPacket:
 					subtype = "READPACKET";
 					break;
 				case Connector.CommandSubtype.ReadPublic:

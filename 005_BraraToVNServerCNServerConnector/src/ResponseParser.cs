@@ -35,10 +35,10 @@ namespace BraraTo.VNServer.CNServerConnector
 			switch(type)
 			{
 				case "RESPLS":
-					response.CommandType = Connector.CommandType.CommunicationServer;
+					response.CommandType = Connector.CommandType.SendToLSM;
 					break;
 				case "RESPDV":
-					response.CommandType = Connector.CommandType.Device;
+					response.CommandType = Connector.CommandType.SendToDevice;
 					break;
 				default:
 					throw new ApplicationException(string.Format("Unknown response type \"{0}\" received.", type));

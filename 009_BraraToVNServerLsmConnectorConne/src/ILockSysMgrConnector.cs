@@ -38,8 +38,10 @@ namespace BraraTo.VNServer.LsmConnector.Connector
         Reset = 100,
         Export = 101,
         Synchronize = 102,
+        ProcessImportMessagesHistory = 103,
         Quit = 104,
-        GetVersion = 105
+        GetVersion = 105,
+        ExportPending = 106
     }
 
     public enum VNServerCommandResult

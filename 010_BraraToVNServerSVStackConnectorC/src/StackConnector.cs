@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using BraraTo.DeviceStack;
 using BraraTo.VNServer.DomainTypes;
-using BraraTo.VNServer.SVStackConnector.Interfaces;
 using BraraTo.VNServer.Utilities.Application;
 using BraraTo.VNServer.Utilities.Infrastructure;
 using BraraTo.VNServer.Utilities.Logging;
@@ -20,7 +19,7 @@ namespace BraraTo.VNServer.SVStackConnector.Connector
             bool gatewayHasEapSizeBug
         )
         {
-            if ( Infrastructure.Configuration.LoggerSettings.TraceLevel >= MessageType.TraceSpecific )
+            if ( Infrastructure.Configuration.LoggerSettings.TraceLevel >= TraceLevel.Detailed )
             {
                 var grants = new StringBuilder();
                 grants.Append("{ ");
@@ -47,7 +46,7 @@ namespace BraraTo.VNServer.SVStackConnector.Connector
                 timezoneGroupG2, validFrom, validTo, expirationDeltaHours, tidG1, timezoneGroupG1, gatewayHasEapSizeBug
             );
 
-            if ( Infrastructure.Configuration.LoggerSettings.TraceLevel >= MessageType.TraceSpecific )
+            if ( Infrastructure.Configuration.LoggerSettings.TraceLevel >= TraceLevel.Detailed )
             {
                 var messageBytes = new StringBuilder();
                 foreach ( string bytes in result )
@@ -96,7 +95,7 @@ namespace BraraTo.VNServer.SVStackConnector.Connector
                                      RawData      = nativeMessage.RawData
                                  } ).ToList();
 
-                if ( Infrastructure.Configuration.LoggerSettings.TraceLevel >= MessageType.TraceSpecific )
+                if ( Infrastructure.Configuration.LoggerSettings.TraceLevel >= TraceLevel.Detailed )
                 {
                     var sb = new StringBuilder();
                     foreach ( GatewayUpstreamMessage message in messages )
@@ -113,7 +112,7 @@ namespace BraraTo.VNServer.SVStackConnector.Connector
             }
             catch ( BraraTo.DeviceStack.AccessingGatewayFailedException x )
             {
-                throw new VNServer.SVStackConnector.Interfaces.AccessingGatewayFailedException("Reading upstream messages has failed.", x, x.PendingData, null);
+                throw new VNServer.SVStackConnector.Connector.AccessingGatewayFailedException("Reading upstream messages has failed.", x, x.PendingData, null);
             }
         }
 
@@ -137,7 +136,7 @@ namespace BraraTo.VNServer.SVStackConnector.Connector
                 Infrastructure.Logger.GetLogger().Write(MessageType.TraceDetailed,
                     "(SVStack.GetUpdateGatewayDataBlock) Sending raw update data to gateway PHI {0} failed, buffering raw update data: \"{1}\".",
                     gatewayPhi, x.PendingData);
-                throw new VNServer.SVStackConnector.Interfaces.AccessingGatewayFailedException("Sending update data has failed.", x, x.PendingData, null);
+                throw new VNServer.SVStackConnector.Connector.AccessingGatewayFailedException("Sending update data has failed.", x, x.PendingData, null);
             }
         }
 
@@ -163,7 +162,7 @@ namespace BraraTo.VNServer.SVStackConnector.Connector
                 logger.Write(MessageType.TraceDetailed,
                     "(SVStack.GetUpdateGatewayDataBlock) Sending credential messages to gateway PHI {0} failed, buffering raw update data: \"{1}\".",
                     gatewayPhi, x.PendingData);
-                throw new VNServer.SVStackConnector.Interfaces.AccessingGatewayFailedException("Sending credential messages has failed.", x, x.PendingData, result);
+                throw new VNServer.SVStackConnector.Connector.AccessingGatewayFailedException("Sending credential messages has failed.", x, x.PendingData, result);
             }
         }
 
@@ -241,7 +240,7 @@ namespace BraraTo.VNServer.SVStackConnector.Connector
 
         private static void LogCredentialMessagesToBePreparedForSending(int gatewayPhi, ICollection<KeyValuePair<int, CredentialMessagesEnvelope>> credentialMessages, IEnumerable<CredentialDataListItemMemoryAllocation> allocationList )
         {
-            if ( Infrastructure.Configuration.LoggerSettings.TraceLevel < MessageType.TraceSpecific ) return;
+            if ( Infrastructure.Configuration.LoggerSettings.TraceLevel < TraceLevel.Detailed ) return;
 
             var detailedMessages = new StringBuilder();
             foreach ( KeyValuePair<int, CredentialMessagesEnvelope> credentialMessage in credentialMessages )
@@ -260,7 +259,7 @@ namespace BraraTo.VNServer.SVStackConnector.Connector
 
         private static void LogCredentialMessagesSuccessfullyPreparedForSending ( int gatewayPhi, ICollection <KeyValuePair <int, CredentialMessagesEnvelope>> acceptedCredentialMessages )
         {
-            if ( Infrastructure.Configuration.LoggerSettings.TraceLevel < MessageType.TraceSpecific ) return;
+            if ( Infrastructure.Configuration.LoggerSettings.TraceLevel < TraceLevel.Detailed ) return;
 
             var detailedAccepted = new StringBuilder();
             foreach ( KeyValuePair <int, CredentialMessagesEnvelope> credentialMessage in acceptedCredentialMessages )
@@ -302,7 +301,7 @@ namespace BraraTo.VNServer.SVStackConnector.Connector
             }
             catch ( BraraTo.DeviceStack.AccessingGatewayFailedException x )
             {
-                throw new VNServer.SVStackConnector.Interfaces.AccessingGatewayFailedException("Sending credential deactivation notifications has failed.", x, x.PendingData, null);
+                throw new VNServer.SVStackConnector.Connector.AccessingGatewayFailedException("Sending credential deactivation notifications has failed.", x, x.PendingData, null);
             }
         }
 

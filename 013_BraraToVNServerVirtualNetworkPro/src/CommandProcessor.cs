@@ -2,9 +2,7 @@ using System;
 using System.Linq;
 using BraraTo.DeviceStack;
 using BraraTo.VNServer.DomainTypes;
-using BraraTo.VNServer.DomainTypes.Commands;
 using BraraTo.VNServer.LsmConnector.Connector;
-using BraraTo.VNServer.LsmConnector.DomainTypes;
 using BraraTo.VNServer.Utilities;
 using BraraTo.VNServer.Utilities.Application;
 using BraraTo.VNServer.Utilities.Infrastructure;
@@ -160,18 +158,18 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor
                     case VNServerCommandCode.ProcessImportMessagesHistory:
                         // Not used. Import postprocessing is combined with the commands above.
                         break;
-                    case VNServerCommandCode.LogVersion:
+                    case VNServerCommandCode.GetVersion:
                         LogVersion();
                         break;
                     case VNServerCommandCode.ExportPending:
                         return;
                 }
-                _lockSysMgrConnector.SetVNServerCommandResult(VNServerCommandResult.Success);
+                _lockSysMgrConnector.SetVNServerCommandResult(VNServerCommandResult.OK);
                 DefaultLogger.Write(MessageType.TraceImportant, "VN server command {0} processed.", command);
             }
             catch (UserAbortException exception)
             {
-                _lockSysMgrConnector.SetVNServerCommandResult(VNServerCommandResult.UserCancelled);
+                _lockSysMgrConnector.SetVNServerCommandResult(VNServerCommandResult.AbortedByUser);
                 DefaultLogger.Write(KnownMessageType.Error, "{0}", exception.Message);
             }
             catch (Exception exception)

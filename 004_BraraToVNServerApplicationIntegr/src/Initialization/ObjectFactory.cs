@@ -94,8 +94,8 @@ namespace BraraTo.VNServer.ApplicationIntegration.Initialization
             var sinks = new System.Collections.Generic.Dictionary<SinkType, ILogSink>
                 {
                     { SinkType.Console, new ConsoleLogSink(traceLevelThreshold) },
-                    { SinkType.File,    new FileLogSink(logfilePath, traceLevelThreshold, logfileSizeThreshold) },
-                    { SinkType.Lsm,     lsmLogSink }
+                    { SinkType.Persistent, new FileLogSink(logfilePath, traceLevelThreshold, logfileSizeThreshold) },
+                    { SinkType.User,    lsmLogSink }
                 };
 
             return new Logger(sinks);

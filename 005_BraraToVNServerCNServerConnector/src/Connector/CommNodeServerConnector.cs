@@ -9,7 +9,6 @@
  * transport.
  */
 using System;
-using BraraTo.VNServer.CNServerConnector.Interfaces;
 using BraraTo.VNServer.Utilities.Helpers;
 using BraraTo.VNServer.Utilities.Infrastructure;
 using BraraTo.VNServer.Utilities.Logging;
@@ -344,7 +343,7 @@ namespace BraraTo.VNServer.CNServerConnector.Connector
             // "PHI=7;PAGE=2;RESPLEN=128".
             var command = new Command
 						{
-							CommandType = CommandType.Device,
+							CommandType = CommandType.SendToDevice,
 							CommandSubtype = CommandSubtype.ReadPublic,
 							Contents = string.Format("PHI={0};PAGE={1};RESPLEN={2}", phi, page, responseLength)
 						};
@@ -360,8 +359,8 @@ namespace BraraTo.VNServer.CNServerConnector.Connector
             payload = string.Format("{0:X2}00{1}{2}", writeSlowTimeoutMs, header, payload); // Slow write timeout, k zero
             var command = new Command
             {
-                CommandType = CommandType.Device,
-                CommandSubtype = CommandSubtype.Send,
+                CommandType = CommandType.SendToDevice,
+                CommandSubtype = CommandSubtype.SendPacket,
                 Contents = string.Format("PHI={0};DATALEN={1};DATA={2}", phi, payload.Length / 2, payload)
             };
             // The reply is discarded, but an error reply still throws from the response parser.
@@ -372,8 +371,8 @@ namespace BraraTo.VNServer.CNServerConnector.Connector
 		{
 			var command = new Command
 			              	{
-			              		CommandType = CommandType.Device,
-			              		CommandSubtype = CommandSubtype.Read,
+			              		CommandType = CommandType.SendToDevice,
+			              		CommandSubtype = CommandSubtype.ReadPacket,
 			              		Contents = string.Format("PHI={0};INDEX={1};RESPLEN={2}", phi, index, responseLength)
 			              	};
 			// Send blocks until a reply has been parsed, and error replies surface as

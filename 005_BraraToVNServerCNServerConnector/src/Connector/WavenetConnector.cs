@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using BraraTo.VNServer.CNServerConnector.Interfaces;
 using BraraTo.VNServer.Utilities.Helpers;
 using BraraTo.VNServer.Utilities.Infrastructure;
 using BraraTo.VNServer.Utilities.Logging;

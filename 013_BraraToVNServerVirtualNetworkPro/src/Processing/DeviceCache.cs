@@ -4,7 +4,6 @@ using System.Linq;
 using BraraTo.DeviceStack;
 using BraraTo.VNServer.DomainTypes;
 using BraraTo.VNServer.LsmConnector.Connector;
-using BraraTo.VNServer.LsmConnector.DomainTypes;
 using BraraTo.VNServer.Utilities;
 using BraraTo.VNServer.Utilities.Application;
 using BraraTo.VNServer.Utilities.Infrastructure;
@@ -71,13 +70,13 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
             {
                 foreach (var device in _lockSysMgrConnector.GetDevices(lockingSystem, changedOnly))
                 {
-                    if (device.State == DeviceState.Valid)
+                    if (device.State == DeviceState.Programmed)
                     {
                         if (changedOnly)
                         {
                             _cacheConnector.DeleteLockingSystemDevice(device.Phi, device.PhiExtension, device.Dataset);
                         }
-                        var isWriteToAx = (device.Type == DeviceType.Device || device.Type == DeviceType.CompoundDevice);
+                        var isWriteToAx = (device.Type == DeviceType.Lock || device.Type == DeviceType.CardLock);
                         try
                         {
                             _cacheConnector.SaveLockingSystemDevice(device, isWriteToAx);
@@ -98,9 +97,9 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
                                     _cacheConnector.DeleteLockingSystemDevice(device.LockingSystem, device.Id, DeviceType.Gateway, DeviceType.GatewayWithCharger);
                                     break;
 
-                                case DeviceType.Device:
-                                case DeviceType.CompoundDevice:
-                                    _cacheConnector.DeleteLockingSystemDevice(device.LockingSystem, device.Id, DeviceType.Device, DeviceType.CompoundDevice);
+                                case DeviceType.Lock:
+                                case DeviceType.CardLock:
+                                    _cacheConnector.DeleteLockingSystemDevice(device.LockingSystem, device.Id, DeviceType.Lock, DeviceType.CardLock);
                                     break;
                             }
                         }

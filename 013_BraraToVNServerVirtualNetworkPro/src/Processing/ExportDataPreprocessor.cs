@@ -2,15 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using BraraTo.Controller.Services;
 using BraraTo.DeviceStack;
 using BraraTo.VNServer.DomainTypes;
-using BraraTo.VNServer.DomainTypes.InstallationDatabase;
 using BraraTo.VNServer.LsmConnector.Connector;
 using BraraTo.VNServer.SVStackConnector.Connector;
 using BraraTo.VNServer.Utilities.Application;
 using BraraTo.VNServer.Utilities.Infrastructure;
-using BraraTo.VNServer.Utilities.EventLog;
 using BraraTo.VNServer.Utilities.Logging;
 using BraraTo.VNServer.VNCacheConnector.Connector;
 
@@ -243,7 +240,7 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
 
 
                 var credential = _cacheConnector.GetCredentialDevice(lockingSystem, credentialId);
-                if (Infrastructure.Configuration.LoggerSettings.TraceLevel >= TraceLevel.TraceDetail)
+                if (Infrastructure.Configuration.LoggerSettings.TraceLevel >= TraceLevel.Detailed)
                 {
                     logger.Write(MessageType.TraceDetailed, "LockingSystemDevice: SID={0}, ExtSID={1}, ID={2}, Type={3}, State={4}, Phi={5}, PhiExtension={6}, Dataset={7}, IsGateway={8}, ProfileRelease={9}, IsCredential={10}",
                         credential.LockingSystem.Id, credential.LockingSystem.Extension, credential.Id, credential.Type, credential.State, credential.Phi, credential.PhiExtension, credential.Dataset, credential.IsGateway, credential.ProfileRelease, credential.IsCredential);
@@ -282,7 +279,7 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
                 {
                     logger.Write(MessageType.TraceDetailed, "Getting gateway Infos for gateways without EAP-Size bug ...");
                     var gatewayPhis = gatewayInfos.Where(x => x.HasEapSizeBug == false).Select(x => x.Phi);
-                    if (Infrastructure.Configuration.LoggerSettings.TraceLevel >= TraceLevel.TraceDetail)
+                    if (Infrastructure.Configuration.LoggerSettings.TraceLevel >= TraceLevel.Detailed)
                     {
                         foreach (int gatewayPhi in gatewayPhis)
                         {
@@ -295,7 +292,7 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
                     if (gatewayPhis.Any())
                     {
                         logger.Write(MessageType.TraceWarning, "*** WARNING: Credental message will NOT be send for gateways with EAP-Size bug ***");
-                        if (Infrastructure.Configuration.LoggerSettings.TraceLevel >= TraceLevel.TraceDetail)
+                        if (Infrastructure.Configuration.LoggerSettings.TraceLevel >= TraceLevel.Detailed)
                         {
                             foreach (int gatewayPhi in gatewayPhis)
                             {
@@ -414,7 +411,7 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
                 var jobs = _lockSysMgrConnector.GetExportJobs(lockingSystem);
 
                 // first copy new jobs
-                var newJobs = jobs.Where(job => job.State == ExportJobState.New).ToList();
+                var newJobs = jobs.Where(job => job.State == ExportJobState.Exported).ToList();
 
                 // in case these ids are already in the PreProcessingInstance delete them.
                 foreach (var job in newJobs)
@@ -430,7 +427,7 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
                 {
                     var jobItems = _lockSysMgrConnector.GetExportJobItems(job);
 
-                    jobItems = jobItems.Where(item => item.State == ExportJobItemState.New || item.State == ExportJobItemState.InProcess);
+                    jobItems = jobItems.Where(item => item.State == ExportJobItemState.Exported || item.State == ExportJobItemState.Accepted);
                     jobItems = jobItems.Where(jobItem =>
                         jobItem.Action != ExportJobItemAction.Set ||
                         !_assignedLockIDsPerGatewayPhi.ContainsKey(jobItem.ExportJob.GatewayPhi) ||
@@ -438,7 +435,7 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
 
                     _cacheConnector.AddExportJobItems(jobItems.ToArray());
 
-                    _lockSysMgrConnector.SetExportJobState(job.Id, ExportJobState.InProcess);
+                    _lockSysMgrConnector.SetExportJobState(job.Id, ExportJobState.Fetched);
 
                     // remember gateway phi of export job for later build of direct change request messages
                     gatewayPhisWithNewExportJobs.Add(job.GatewayPhi);
@@ -453,8 +450,8 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
             {
                 var lockingDeviceIds = new HashSet<int>(_lockSysMgrConnector
                     .GetDevices(lockingSystem, false)
-                    .Where(d => d.Type == DeviceType.MediaTransponder ||
-                                d.Type == DeviceType.PinTransponder)
+                    .Where(d => d.Type == DeviceType.Transponder ||
+                                d.Type == DeviceType.Card)
                     .Select(d => d.Id));
                 var timeConfigurationSets = _lockSysMgrConnector.GetCredentialTimeConfigurationSets(lockingSystem);
 

@@ -10,7 +10,7 @@ using BraraTo.VNServer.SVStackConnector.Connector;
 using BraraTo.VNServer.Utilities.Application;
 using BraraTo.VNServer.Utilities.Infrastructure;
 using BraraTo.VNServer.Utilities.Logging;
-using BraraTo.VNServer.Utilities.Types;
+using LogLevel = BraraTo.VNServer.Utilities.Logging.TraceLevel;
 using BraraTo.VNServer.VNCacheConnector.Connector;
 
 namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing

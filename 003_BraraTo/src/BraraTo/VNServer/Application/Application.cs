@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.OleDb;
+using System.Data.SQLite;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -9,7 +9,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using Microsoft.Office.Interop.Access.Dao;
 using BraraTo.DeviceStack;
 using BraraTo.VNServer.ApplicationIntegration.Initialization;
 using BraraTo.VNServer.CNServerConnector.Connector;
@@ -18,8 +17,6 @@ using BraraTo.VNServer.Utilities.Configuration;
 using BraraTo.VNServer.Utilities.Infrastructure;
 using BraraTo.VNServer.Utilities.Logging;
 using BraraTo.VNServer.VNCacheConnector.Connector;
-using BraraTo.VNServer.VNCacheConnector.Exception;
-using BraraTo.VNServer.VirtualNetworkProcessor.Interfaces;
 
 namespace BraraTo.VNServer.Application
 {
@@ -464,12 +461,12 @@ namespace BraraTo.VNServer.Application
             // Check cache database version.
             DefaultLogger.Write(MessageType.TraceImportant, "Check cache database for conversion...");
             string cacheDatabaseVersion;
-            var connectionFormatString = "Provider=Microsoft.ACE.OLEDB.12.0;Data Source={0};";
+            var connectionFormatString = "Data Source={0};FailIfMissing=True;";
             var connectionString = string.Format(connectionFormatString, cacheDatabasePath);
-            using (var connection = new OleDbConnection(connectionString))
+            using (var connection = new SQLiteConnection(connectionString))
             {
                 connection.Open();
-                using (var command = new OleDbCommand("SELECT PVal FROM Admin WHERE PName='DBVersion';")
+                using (var command = new SQLiteCommand("SELECT PVal FROM Admin WHERE PName='DBVersion';")
                 {
                     Connection = connection
                 })
@@ -497,12 +494,17 @@ namespace BraraTo.VNServer.Application
 
                 // Fix the issue of "[DBEngine] Could not lock file compact.tmp. Error: 2102 (0x836)"
                 DefaultLogger.Write(MessageType.TraceImportant, "Compacting cache database...");
-                OleDbConnection.ReleaseObjectPool();
+                SQLiteConnection.ClearAllPools();
 
-                // Invoke DBEngine instead of using reference to avoid missing DLL issues.
-                var engine = (DBEngine)Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(new Guid("CD7791B9-43FD-42C5-AE42-8DD2811F0419")));
-                engine.CompactDatabase(tempPath, compactedPath, Missing.Value, Missing.Value, Missing.Value);
+                // Compact into a new file, as the database engine's compaction did.
+                using (var connection = new SQLiteConnection(string.Format(connectionFormatString, tempPath)))
+                using (var command = new SQLiteCommand("VACUUM INTO @compactedPath;", connection))
+                {
+                    connection.Open();
+                    command.Parameters.AddWithValue("@compactedPath", compactedPath);
+                    command.ExecuteNonQuery();
+                }
+                SQLiteConnection.ClearAllPools();
 
                 DefaultLogger.Write(MessageType.TraceImportant, "Replacing cache database. Source=\"{0}\", Destination=\"{1}\", Backup=\"{2}\"",
                     compactedPath, cacheDatabasePath, backupPath);
@@ -512,10 +514,10 @@ namespace BraraTo.VNServer.Application
 
         private static void CopyCacheDatabaseTables(string connectionFormatString, string sourceDbFile, string targetDbFile)
         {
-            using (var sourceConnection = new OleDbConnection(string.Format(connectionFormatString, sourceDbFile)))
+            using (var sourceConnection = new SQLiteConnection(string.Format(connectionFormatString, sourceDbFile)))
             {
                 sourceConnection.Open();
-                using (var targeConnection = new OleDbConnection(string.Format(connectionFormatString, targetDbFile)))
+                using (var targeConnection = new SQLiteConnection(string.Format(connectionFormatString, targetDbFile)))
                 {
                     targeConnection.Open();
                     // Copy buffer log.
@@ -533,14 +535,14 @@ namespace BraraTo.VNServer.Application
             }
         }
 
-        private static void CopyCacheDatabaseTable(OleDbConnection sourceConnection, OleDbConnection targetConnection, string tableName)
+        private static void CopyCacheDatabaseTable(SQLiteConnection sourceConnection, SQLiteConnection targetConnection, string tableName)
         {
             // Read source table.
             DataTable table = null;
-            using (var sourceCommand = new OleDbCommand(string.Format("SELECT * FROM {0};", tableName)) { Connection = sourceConnection })
+            using (var sourceCommand = new SQLiteCommand(string.Format("SELECT * FROM {0};", tableName)) { Connection = sourceConnection })
             {
                 var sourceSet = new DataSet();
-                var sourceAdapter = new OleDbDataAdapter { SelectCommand = sourceCommand };
+                var sourceAdapter = new SQLiteDataAdapter { SelectCommand = sourceCommand };
 
                 sourceAdapter.Fill(sourceSet);
 
@@ -559,7 +561,7 @@ namespace BraraTo.VNServer.Application
                     columns.Append(",");
                 }
             }
-            using (var targetCommand = new OleDbCommand())
+            using (var targetCommand = new SQLiteCommand())
             {
                 targetCommand.Connection = targetConnection;
                 foreach (DataRow row in table.Rows)
@@ -612,7 +614,6 @@ namespace BraraTo.VNServer.Application
                 switch (args[i])
                 {
                     case "-iam":
-                        i++;
                         argumentValues.IsRunningStandalone = true;
                         break;
                     case "-fo":

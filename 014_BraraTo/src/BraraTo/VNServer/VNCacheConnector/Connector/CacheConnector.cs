@@ -1,6 +1,6 @@
 namespace BraraTo.VNServer.VNCacheConnector.Connector
 {
-    public class CacheConnector : OleDbCacheConnector
+    public class CacheConnector : SQLiteCacheConnector
     {
         public CacheConnector(string cacheDatabasePath) : base(cacheDatabasePath)
         {
