@@ -277,30 +277,5 @@ namespace BraraTo.VNServer.LsmConnector.Connector
         }
 
         #endregion
-
-        #region Helpers
-
-        private static Action<IDbCommand> WithParameters(params object[] namesAndValues)
-        {
-            return command =>
-                {
-                    for (var i = 0; i < namesAndValues.Length; i += 2)
-                    {
-                        ((SQLiteCommand)command).Parameters.AddWithValue((string)namesAndValues[i], namesAndValues[i + 1]);
-                    }
-                };
-        }
-
-        private static int ToInt(DataRow row, string column)
-        {
-            return Convert.ToInt32(row[column], CultureInfo.InvariantCulture);
-        }
-
-        private static DateTime ToDateTime(DataRow row, string column)
-        {
-            return Convert.ToDateTime(row[column], CultureInfo.InvariantCulture);
-        }
-
-        #endregion
     }
 }

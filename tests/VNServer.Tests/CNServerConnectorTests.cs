@@ -13,35 +13,12 @@ namespace VNServer.Tests
 {
     public class CNServerConnectorTests
     {
-        private static int _nextPort = 20000 + Environment.ProcessId % 10000;
-
-        /// <summary>
-        /// The connector takes its port as a short, so look for a free one below 32768.
-        /// </summary>
-        private static short FreePort()
-        {
-            while (true)
-            {
-                var port = Interlocked.Increment(ref _nextPort);
-                var probe = new TcpListener(IPAddress.Loopback, port);
-                try
-                {
-                    probe.Start();
-                    probe.Stop();
-                    return (short)port;
-                }
-                catch (SocketException)
-                {
-                }
-            }
-        }
-
         /// <summary>
         /// Starts the connector, which listens for its partner, and connects to it as the partner.
         /// </summary>
         private static CommandCommNodeServerConnector StartWithPartner(out NetworkStream partner)
         {
-            var port = FreePort();
+            var port = TestFiles.FreePort();
             var connector = new CommandCommNodeServerConnector(port);
             var start = Task.Run(connector.Start);
             var client = new TcpClient();
@@ -126,14 +103,11 @@ namespace VNServer.Tests
         [Fact]
         public void CommandConnector_AgainstTheCnServerStandIn_WritesAndReadsAnUpstreamRecord()
         {
-            var root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "svvnsrv.sln")))
-                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-            var records = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+            var records = TestFiles.TempPath(".txt");
             File.WriteAllText(records, "# phi index hex\n5 2 112233\n");
-            var port = FreePort();
+            var port = TestFiles.FreePort();
             var info = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
-            info.ArgumentList.Add(Path.Combine(root, "stubs", "cnserver", "cnserver.py"));
+            info.ArgumentList.Add(TestFiles.InRoot("stubs", "cnserver", "cnserver.py"));
             info.ArgumentList.Add(port.ToString());
             info.ArgumentList.Add(records);
             using (var cnServer = Process.Start(info))

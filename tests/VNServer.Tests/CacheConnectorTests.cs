@@ -23,18 +23,7 @@ namespace VNServer.Tests
         /// </summary>
         public CacheConnectorTests()
         {
-            var schemaPath = Path.Combine(AppContext.BaseDirectory, "VNSrv.sql");
-            if (!File.Exists(schemaPath))
-            {
-                var directory = new DirectoryInfo(AppContext.BaseDirectory);
-                while (!File.Exists(Path.Combine(directory.FullName, "svvnsrv.sln")))
-                {
-                    directory = directory.Parent;
-                }
-                schemaPath = Path.Combine(directory.FullName, "014_BraraTo", "VNSrv.sql");
-            }
-            _path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".svd");
-            Execute(File.ReadAllText(schemaPath));
+            _path = TestFiles.CreateDatabase(TestFiles.TempPath(".svd"), "014_BraraTo/VNSrv.sql");
             _connector = new CacheConnector(_path);
 
             _connector.SaveLockingSystemDevice(Device(System1, 50, DeviceType.Gateway, GatewayPhi, true), false);
@@ -51,14 +40,7 @@ namespace VNServer.Tests
 
         private object Execute(string sql)
         {
-            using (var connection = new SQLiteConnection("Data Source=" + _path))
-            {
-                connection.Open();
-                using (var command = new SQLiteCommand(sql, connection))
-                {
-                    return command.ExecuteScalar();
-                }
-            }
+            return TestFiles.Execute(_path, sql);
         }
 
         /// <summary>

@@ -18,26 +18,12 @@ namespace VNServer.Tests
         /// </summary>
         private static string CreateLsmDatabase(string rows)
         {
-            var directory = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(directory.FullName, "svvnsrv.sln")))
-            {
-                directory = directory.Parent;
-            }
-            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".lsm.db");
-            Execute(path, File.ReadAllText(Path.Combine(directory.FullName, "stubs", "lsm", "lsm.sql")) + rows);
-            return path;
+            return TestFiles.CreateDatabase(TestFiles.TempPath(".lsm.db"), "stubs/lsm/lsm.sql", rows);
         }
 
         private static object Execute(string path, string sql)
         {
-            using (var connection = new SQLiteConnection("Data Source=" + path))
-            {
-                connection.Open();
-                using (var command = new SQLiteCommand(sql, connection))
-                {
-                    return command.ExecuteScalar();
-                }
-            }
+            return TestFiles.Execute(path, sql);
         }
 
         [Fact]

@@ -41,6 +41,8 @@ namespace BraraTo.VNServer.ApplicationIntegration.Initialization
         public static void Initialize(string logfilePath, string vnServerCacheDatabasePath, string lsmDatabasePath, bool lsmDatabaseIsLocal, short port)
         {
             _configuration = new FileConfiguration();
+            // The processors read the gateway lock filters from the infrastructure when they are created.
+            Infrastructure.Configuration = _configuration;
 
             _lockSysMgrConnector = new LockSysMgrConnector(lsmDatabasePath, lsmDatabaseIsLocal, _configuration.LsmCommandTimeout)
                                    .WithProxy<ILockSysMgrConnector>();

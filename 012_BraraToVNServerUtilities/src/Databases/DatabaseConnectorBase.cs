@@ -236,6 +236,36 @@ namespace BraraTo.VNServer.Utilities.Databases
             }
         }
 
+        #region Parameters and values
+
+        /// <summary>
+        /// Command modifier adding the parameters given as name, value, name, value...
+        /// </summary>
+        protected static Action<IDbCommand> WithParameters(params object[] namesAndValues)
+        {
+            return command =>
+                {
+                    for (var i = 0; i < namesAndValues.Length; i += 2)
+                    {
+                        var parameter = command.CreateParameter();
+                        parameter.ParameterName = (string)namesAndValues[i];
+                        parameter.Value = namesAndValues[i + 1] ?? DBNull.Value;
+                        command.Parameters.Add(parameter);
+                    }
+                };
+        }
+
+        protected static int ToInt(DataRow row, string column)
+        {
+            return Convert.ToInt32(row[column], System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        protected static DateTime ToDateTime(DataRow row, string column)
+        {
+            return Convert.ToDateTime(row[column], System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        #endregion
         #endregion
         #endregion
 

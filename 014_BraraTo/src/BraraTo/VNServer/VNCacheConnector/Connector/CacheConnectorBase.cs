@@ -712,38 +712,14 @@ namespace BraraTo.VNServer.VNCacheConnector.Connector
                 .ToList();
         }
 
-        private static Action<IDbCommand> WithParameters(params object[] namesAndValues)
-        {
-            return command =>
-                {
-                    for (var i = 0; i < namesAndValues.Length; i += 2)
-                    {
-                        var parameter = command.CreateParameter();
-                        parameter.ParameterName = (string)namesAndValues[i];
-                        parameter.Value = namesAndValues[i + 1] ?? DBNull.Value;
-                        command.Parameters.Add(parameter);
-                    }
-                };
-        }
-
         private static LockingSystem ToLockingSystem(DataRow row)
         {
             return new LockingSystem { Id = ToInt(row, "LockingSystemId"), Extension = ToInt(row, "LockingSystemExtension") };
         }
 
-        private static int ToInt(DataRow row, string column)
-        {
-            return Convert.ToInt32(row[column], CultureInfo.InvariantCulture);
-        }
-
         private static int? ToNullableInt(DataRow row, string column)
         {
             return row[column] == DBNull.Value ? (int?)null : ToInt(row, column);
-        }
-
-        private static DateTime ToDateTime(DataRow row, string column)
-        {
-            return Convert.ToDateTime(row[column], CultureInfo.InvariantCulture);
         }
 
         #endregion
