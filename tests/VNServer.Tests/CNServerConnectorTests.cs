@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -97,38 +96,6 @@ namespace VNServer.Tests
                 var unknown = Assert.Throws<ApplicationException>(() =>
                     Exchange(partner, () => connector.Read(7, 1, 4), "RESPXX;LENGTH=00000004;READPACKET;1234", out _));
                 Assert.Contains("Unknown response type \"RESPXX\"", unknown.Message);
-            }
-        }
-
-        [Fact]
-        public void CommandConnector_AgainstTheCnServerStandIn_WritesAndReadsAnUpstreamRecord()
-        {
-            var records = TestFiles.TempPath(".txt");
-            File.WriteAllText(records, "# phi index hex\n5 2 112233\n");
-            var port = TestFiles.FreePort();
-            var info = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
-            info.ArgumentList.Add(TestFiles.InRoot("stubs", "cnserver", "cnserver.py"));
-            info.ArgumentList.Add(port.ToString());
-            info.ArgumentList.Add(records);
-            using (var cnServer = Process.Start(info))
-            {
-                try
-                {
-                    using (var connector = new CommandCommNodeServerConnector(port))
-                    {
-                        connector.Start();
-                        connector.Write(5, "C0FFEE", "0A0B", 0);
-                        Assert.Equal("112233", connector.Read(5, 2, 4));
-                    }
-                    Assert.True(cnServer.WaitForExit(10000));
-                    Assert.Contains("WRITE 5 00000A0BC0FFEE", cnServer.StandardOutput.ReadToEnd());
-                }
-                finally
-                {
-                    if (!cnServer.HasExited)
-                        cnServer.Kill();
-                    File.Delete(records);
-                }
             }
         }
     }

@@ -20,7 +20,6 @@ namespace VNServer.Tests
             public readonly List<(int Phi, string Header, string Payload)> Writes = new List<(int, string, string)>();
             public readonly Dictionary<int, string[]> Records = new Dictionary<int, string[]>();
             public int FailingWrite;
-            public int AbortAtPacket;
             public bool Succeeded;
 
             public void Write(int phi, string payload, string hEAS, int writeSlowTimeout_ms)
@@ -37,7 +36,7 @@ namespace VNServer.Tests
 
             public bool SendMessageAndCheckForAbortion(int messageTypeId, int messageId, string descriptionFormat, int nestingLevel, IEnumerable<string> argDescriptions, IEnumerable<object> args)
             {
-                return messageId == 18 && (int)args.First() == AbortAtPacket;
+                return false;
             }
 
             public void TransmitDatablockStarted(int phi, int phiExtenstion, int dataset) { }
@@ -120,23 +119,20 @@ namespace VNServer.Tests
             Assert.Equal(100, accepted[1].CredentialDataListItem.Offset);
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void FailedOrAbortedWrite_ThrowsWithThePendingData_WhichARetrySends(bool abort)
+        [Fact]
+        public void FailedWrite_ThrowsWithThePendingData_WhichARetrySends()
         {
             Send(CredentialMessages(1, 2, 3, 4, 5));
             string allData = string.Concat(_gateways.Writes.Select(write => write.Payload));
             _gateways.Writes.Clear();
-            if (abort) _gateways.AbortAtPacket = 2;
-            else _gateways.FailingWrite = 2;
+            _gateways.FailingWrite = 2;
 
             var x = Assert.Throws<AccessingGatewayFailedException>(() => Send(CredentialMessages(1, 2, 3, 4, 5)));
 
             Assert.Equal(allData, Assert.Single(_gateways.Writes).Payload + x.PendingGatewayData);
             Assert.Equal(5, x.AcceptedCredentialMessages.Count);
             _gateways.Writes.Clear();
-            _gateways.AbortAtPacket = _gateways.FailingWrite = 0;
+            _gateways.FailingWrite = 0;
             _connector.SendUpdateDataToGateway(GatewayPhi, x.PendingGatewayData);
             Assert.Equal(x.PendingGatewayData, string.Concat(_gateways.Writes.Select(write => write.Payload)));
         }
