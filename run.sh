@@ -23,4 +23,6 @@ while True:
     try: s.bind(("127.0.0.1",p)); print(p); break
     except OSError: pass')
 python3 "$here/stubs/cnserver/cnserver.py" "$port" ${UPSTREAM:+"$UPSTREAM"} &
+# The stand-in retries until the program connects; end it whenever the program exits.
+cnserver=$!; trap 'kill $cnserver 2>/dev/null || true' EXIT
 dotnet "$bin/svvnsrv.dll" "${args[@]}" -cnp "$port" -dbifn "$work/lsm.db"

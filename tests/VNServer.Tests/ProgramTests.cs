@@ -228,8 +228,22 @@ namespace VNServer.Tests
         }
 
         [Fact]
-        public void ParallelTransmissions_RunGatewaysAtOnce_ButNeverTwoOfOneCollisionGroup()
+        public void ParallelTransmissions_RunGatewaysAtOnceOverWavenet_ButNeverTwoOfOneCollisionGroup()
         {
+            // Over the text protocol calls to the CN server must not overlap, so the gateways go one after the other.
+            Configure("maxNumberOfParallelTransmissions=\"0\"", "maxNumberOfParallelTransmissions=\"4\"",
+                "<!-- <add phiList=\"1001,1002\" /> -->", "<add phiList=\"1001,1003\" /><add phiList=\"1002,1004\" />");
+            RunService(Rows + "INSERT INTO Devices (LockingSystemId, Id, Type, Phi) VALUES (1, 2, 6, 1002);" +
+                "INSERT INTO ExportJobs (Id, LockingSystemId, GatewayPhi) VALUES (2, 1, 1002);" +
+                "INSERT INTO ExportJobItems (Id, ExportJobId, LockId, CredentialId) VALUES (2, 2, 1, 1);" +
+                "INSERT INTO VNServerCommands (Code) VALUES (100), (101);");
+            var textLog = File.ReadAllText(W("VNSrv.log"));
+            Assert.Contains("Using synchronous transmissions.", textLog);
+            Assert.DoesNotContain("asynchronous task", textLog);
+            Assert.Equal("10,10", Lsm("SELECT group_concat(Result) FROM VNServerCommands"));
+            File.Delete(W("lsm.db"));
+            File.Delete(W("VNSrv.log"));
+
             Configure("useWavenetForCommNodeServer=\"false\"", "useWavenetForCommNodeServer=\"true\"",
                 "maxNumberOfParallelTransmissions=\"0\"", "maxNumberOfParallelTransmissions=\"2\"",
                 "<!-- <add phiList=\"1001,1002\" /> -->", "<add phiList=\"1001,1002\" /><add phiList=\"1003,1004\" />");

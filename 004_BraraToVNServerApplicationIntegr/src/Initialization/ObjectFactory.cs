@@ -71,7 +71,7 @@ namespace BraraTo.VNServer.ApplicationIntegration.Initialization
             _vnCommandProcessor = new CommandProcessor(_lockSysMgrConnector, new GatewayProcessor(   _lockSysMgrConnector,
                                                                                                      _cacheConnector, 
                                                                                                      _stackConnector,
-                                                                                                     _configuration.MaxNumberOfParallelTransmissions,
+                                                                                                     _configuration.UseWavenetForCommNodeServer ? _configuration.MaxNumberOfParallelTransmissions : 0,
                                                                                                      _configuration.CollisionGroups).WithProxy<IGatewayProcessor>(),
                                                        new DeviceCache(      _lockSysMgrConnector, _cacheConnector).WithProxy<IDeviceCache>(),
                                                        new ExportDataPreprocessor(_lockSysMgrConnector, _cacheConnector, _stackConnector).WithProxy<IExportDataPreprocessor>(),
