@@ -613,11 +613,11 @@ internal partial class Module1
         *(int*)((byte*)ea + EaWrLeadInCount) = 0;
         *(sbyte*)((byte*)ea + EaManWritten) = 0;
         *(sbyte*)((byte*)ea + EaHaveManW) = 0;
-        *(int*)((byte*)ea + EaBytesLeft) = *(int*)((byte*)ea + EaBlockSize);
         if (*(int*)((byte*)ea + EaWrType) == 2)
         {
             *(int*)((byte*)ea + EaBlockSize) = cec((float)((float)*(int*)((byte*)ea + EaBlockSize) / 8d)) * 8;
         }
+        *(int*)((byte*)ea + EaBytesLeft) = *(int*)((byte*)ea + EaBlockSize);
         if (*(int*)((byte*)ea + EaTransMode) == 0)
         {
             dbv(ea);

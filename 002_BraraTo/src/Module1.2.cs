@@ -211,7 +211,7 @@ internal partial class Module1
         var rightByte = ((ushort*)(item));
         if ((*bits != 0u) && (*rightByte >= pos / 32u))
         {
-            var offset = pos % 32u;
+            var offset = (*rightByte == pos / 32u) ? pos % 32u : 0u;
             var check = 1u << ((int)(offset));
             for (var i = ((int)(offset)); ((uint)(i)) < 32u; i++)
             {

@@ -409,7 +409,7 @@ internal partial class Module1
 	internal static unsafe ushort bpl(ldbmisc.Block* block, int i)
 	{
 		ushort result;
-		if (i >= 0 && i < bkq(block))
+		if (i >= 0 && i + 1 < bkq(block))
 		{
 			result = (ushort)bpl(*blo(block, i), *blo(block, i + 1));
 		}

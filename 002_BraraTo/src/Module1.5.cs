@@ -363,7 +363,7 @@ internal partial class Module1 {
 		
 		ulong num;
 
-		num = (ulong)cec((float)((TimeSpan)(time - cct())).TotalSeconds);
+		num = (ulong)Math.Round(((TimeSpan)(time - cct())).TotalSeconds);
 		return (uint)num;
 		}
 
@@ -375,7 +375,7 @@ internal partial class Module1 {
 	internal static double ccz(double rawDate, double now, uint wraparoundPeriodSec) {
 	double num = (double)wraparoundPeriodSec;
 	num = num / 86400;
-	while (rawDate - now < num / 2) {
+	while (num > 0 && rawDate - now < -num / 2) {
 		rawDate = rawDate + num;
 	}
 	return rawDate;
@@ -592,9 +592,9 @@ internal partial class Module1 {
 			return 0;
 		}
 		if (cdu(str, 1, 2).ToLower() != "0x") {
-			num1 = Convert.ToInt32(str);
+			num1 = Convert.ToInt32(Convert.ToDouble(str));
 			str = str.Replace(".", ",");
-			num = Convert.ToInt32(str);
+			num = Convert.ToInt32(Convert.ToDouble(str));
 			if (abs(num1) >= abs(num)) {
 				return num;
 			}

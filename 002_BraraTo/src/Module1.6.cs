@@ -259,7 +259,7 @@ unsafe partial class Module1
         bool result;
         System.Data.DataRowCollection recs = null;
         recs = ((ti_int_pvoid_dtsGet((fz*)b).Tables["KlassX"]) as System.Data.DataTable).Rows;
-        if (*(int*)((byte*)b + 12) >= recs.Count)
+        if (*(int*)((byte*)b + 12) < 0)
         {
             result = true;
         }

@@ -453,7 +453,7 @@ internal partial class Module1
         }
         else {
             ind0 = ind0 + (token.Length + 1);
-            var ind1 = s.IndexOf(' ', ind0 + 1);
+            var ind1 = s.IndexOf(' ', ind0);
             if (ind1 < 0)
             {
                 ind1 = s.Length;
@@ -571,7 +571,7 @@ internal partial class Module1
         string r;
         double temp1 = P2;
         double temp = P1;
-        r = ccb(baseStrLen, temp.ToString("1"), 36) + " " + unit + "  (" + temp1.ToString("N0") + ") " + unit;
+        r = ccb(baseStrLen, temp.ToString("N" + decimals), 36) + " " + unit + "  (" + temp1.ToString("N0") + ") " + unit;
         return r;
     }
 

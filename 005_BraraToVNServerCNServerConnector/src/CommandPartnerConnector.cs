@@ -69,7 +69,7 @@ namespace BraraTo.VNServer.CNServerConnector.Connector
 		/// <param name="port">Port to connect on.</param>
 		public void Start(bool asServer, short port)
 		{
-            _provider.Start(true, port);
+            _provider.Start(asServer, port);
 		}
 
 		/// <summary>

@@ -195,8 +195,6 @@ namespace BraraTo.VNServer.SVStackConnector.Connector
 
                 foreach ( CredentialMessage part in credentialMessage.Value.Messages )
                 {
-                    if ( message.Length > 0 ) break;
-
                     message.Append(part.Contents);
                     messages.Add(part);
                 }

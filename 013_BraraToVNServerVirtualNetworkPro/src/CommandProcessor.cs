@@ -135,7 +135,7 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor
             gateways = _deviceCache.GetAllGateways();
             var competitionDataset = _exportDataPreprocessor.PreprocessNewExportJobs();
             _gatewayProcessor.SendCredentialMessages(gateways.Select(gateway => gateway.Phi));
-            _gatewayProcessor.SendCredentialDeactivationNotifications(gateways.Select(gateway => gateway.Phi), gateways);
+            _gatewayProcessor.SendCredentialDeactivationNotifications(competitionDataset, gateways);
         }
 
         static void ProcessCommand(VNServerCommand command)

@@ -85,6 +85,26 @@ namespace VNServer.Tests
         }
 
         [Fact]
+        public void PartnerConnector_StartedAsClient_ConnectsToItsListeningPartner()
+        {
+            var port = TestFiles.FreePort();
+            var partner = new TcpListener(IPAddress.Loopback, port);
+            partner.Start();
+            try
+            {
+                using (var connector = new CommandPartnerConnector())
+                {
+                    connector.Start(false, port);
+                    Assert.True(connector.ConnectionEstablished);
+                }
+            }
+            finally
+            {
+                partner.Stop();
+            }
+        }
+
+        [Fact]
         public void CommandConnector_ErrorReplyAndUnknownReplyType_Throw()
         {
             using (var connector = StartWithPartner(out var partner))

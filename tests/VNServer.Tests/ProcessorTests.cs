@@ -99,6 +99,17 @@ namespace VNServer.Tests
         }
 
         [Fact]
+        public void DeactivationNotifications_ReachTheGatewayWithTheirExportJob_NotAgainOnSynchronize()
+        {
+            Lsm("UPDATE ExportJobItems SET Action = 2; INSERT INTO VNServerCommands (Code) VALUES (100), (101), (102)");
+
+            _processor.ProcessNewCommands();
+
+            Assert.Equal(3L, Lsm("SELECT COUNT(*) FROM VNServerCommands WHERE Result = 10"));
+            Assert.Single(_gateways.Writes, write => write.StartsWith("1001 130006"));
+        }
+
+        [Fact]
         public void AnErrorEndsACommandAsFailedAndIsLogged_AnAbortSetInLsmEndsItAsAborted()
         {
             Lsm("INSERT INTO VNServerCommands (Id, Code) VALUES (1, 101), (2, 100), (3, 101); UPDATE VNServerCommands SET Aborted = 1 WHERE Id = 3");

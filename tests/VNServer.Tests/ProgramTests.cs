@@ -134,6 +134,11 @@ namespace VNServer.Tests
         [Fact]
         public void Standalone_DeploysTheBlankCache_ThenOnACacheFilledByAServiceRun_ResetsAndExportsThroughTheDummyConnector()
         {
+            // Where the program's folder takes no assembly load log, it is written in the working directory.
+            File.Delete(Path.Combine(_app, "svvnlog_resolve.txt"));
+            Directory.CreateDirectory(Path.Combine(_app, "svvnlog_resolve.txt"));
+            var resolveLog = Path.GetFullPath("svvnlog_resolve.txt");
+            File.Delete(resolveLog);
             using (var program = Start(0, "q\n"))
             {
                 program.ExitWith(0);
@@ -156,6 +161,8 @@ namespace VNServer.Tests
                 var transmission = Regex.Match(output, @"\*\*\* Transmission for gateway phi=1001, payload=\w*00000BB9");
                 Assert.True(transmission.Success && transmission.Index > prompts[1] && transmission.Index < prompts[2], output);
             }
+            Assert.Contains("Loading Virtual Network Server", File.ReadAllText(resolveLog));
+            File.Delete(resolveLog);
         }
 
         [Fact]
@@ -250,11 +257,12 @@ namespace VNServer.Tests
             BuildWNStack();
 
             RunService("INSERT INTO VNServerCommands (Code) VALUES (100), (102); INSERT INTO LockingSystems (Id) VALUES (1);" +
-                "INSERT INTO Devices (LockingSystemId, Id, Type, Phi) VALUES (1, 1, 6, 1001), (1, 2, 6, 1002), (1, 3, 6, 1003), (1, 4, 6, 1004);", false);
+                "INSERT INTO Devices (LockingSystemId, Id, Type, Phi) VALUES (1, 1, 6, 1001), (1, 2, 6, 1002), (1, 3, 6, 1003), (1, 4, 6, 1004), (1, 5, 6, 1005), (1, 6, 6, 1006);", false);
 
             var running = new List<int>();
             var started = new HashSet<int>();
             var mostAtOnce = 0;
+            var outsideGroupsAtOnce = false;
             foreach (Match match in Regex.Matches(File.ReadAllText(W("VNSrv.log")), @"(Starting a|A)synchronous task for gateway (\d+)"))
             {
                 var phi = int.Parse(match.Groups[2].Value);
@@ -263,13 +271,15 @@ namespace VNServer.Tests
                     running.Remove(phi);
                     continue;
                 }
-                Assert.DoesNotContain(running, other => (other - 1001) / 2 == (phi - 1001) / 2);
+                Assert.DoesNotContain(running, other => phi < 1005 && (other - 1001) / 2 == (phi - 1001) / 2);
+                outsideGroupsAtOnce |= phi > 1004 && running.Any(other => other > 1004);
                 running.Add(phi);
                 started.Add(phi);
                 mostAtOnce = Math.Max(mostAtOnce, running.Count);
             }
-            Assert.Equal(new[] { 1001, 1002, 1003, 1004 }, started.OrderBy(phi => phi));
+            Assert.Equal(new[] { 1001, 1002, 1003, 1004, 1005, 1006 }, started.OrderBy(phi => phi));
             Assert.Equal(2, mostAtOnce);
+            Assert.True(outsideGroupsAtOnce);
         }
 
         [Fact]

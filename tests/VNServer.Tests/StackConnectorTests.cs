@@ -98,8 +98,10 @@ namespace VNServer.Tests
             foreach (int id in messages.Keys)
             {
                 var item = accepted[id].CredentialDataListItem;
-                string contents = messages[id].Messages.First().Contents;
-                Assert.Equal(new[] { contents }, accepted[id].Messages.Select(message => message.Contents));
+                var parts = messages[id].Messages.Select(message => message.Contents).ToList();
+                string contents = string.Concat(parts);
+                Assert.True(parts.Count > 1);
+                Assert.Equal(parts, accepted[id].Messages.Select(message => message.Contents));
                 Assert.Equal((listObjectId, id, id + 100, offset, contents.Length / 2),
                     (item.ListObjectId, item.CredentialId, item.MessageId, item.Offset, item.Bytes));
                 Assert.Contains(contents, written);

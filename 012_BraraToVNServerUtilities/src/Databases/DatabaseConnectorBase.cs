@@ -133,7 +133,16 @@ namespace BraraTo.VNServer.Utilities.Databases
         protected IDataReader ExecuteAndGetReader(string commandText, Action<IDbCommand> commandModifier)
         {
             DbCommand command = BuildNewCommand(commandText, commandModifier);
-            return command.ExecuteReader(CommandBehavior.CloseConnection);
+            try
+            {
+                return command.ExecuteReader(CommandBehavior.CloseConnection);
+            }
+            catch
+            {
+                command.Connection.Dispose();
+                command.Dispose();
+                throw;
+            }
         }
 
         /// <summary>
@@ -201,6 +210,7 @@ namespace BraraTo.VNServer.Utilities.Databases
         protected void UpdateTable(DataTable table, string selectCommandText)
         {
             using (DbCommand selectCommand = BuildNewCommand(selectCommandText, null))
+            using (selectCommand.Connection)
             {
                 TDataAdapter dataAdapter = new TDataAdapter { SelectCommand = selectCommand };
                 TCommandBuilder commandBuilder = new TCommandBuilder { DataAdapter = dataAdapter };

@@ -83,7 +83,7 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
                         }
                         catch (Exception e)
                         {
-                            throw new ApplicationException(string.Format("Could not save device Phi {0}, Id {1}, error was: {2}.", device.Phi, device.Id, e.Message), e.InnerException);
+                            throw new ApplicationException(string.Format("Could not save device Phi {0}, Id {1}, error was: {2}.", device.Phi, device.Id, e.Message), e);
                         }
                     }
                     else

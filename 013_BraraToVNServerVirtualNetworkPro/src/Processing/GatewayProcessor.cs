@@ -420,10 +420,10 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
                         break;
                     }
 
-                    // when gateway is in list without colliding gateways and there are colliding gateways left or tasks pending, skip gateway this time
+                    // when gateway is in list without colliding gateways and there are colliding gateways left or their tasks pending, skip gateway this time
                     if (gatewayPhisWithoutCollidingGatewayPhis.Contains(gatewayPhi) &&
                         (unqueuedGatewayPhis.Count > gatewayPhisWithoutCollidingGatewayPhis.Count ||
-                         pendingGatewayTaskDataSets.Any()))
+                         pendingGatewayTaskDataSets.Any(ds => !gatewayPhisWithoutCollidingGatewayPhis.Contains(ds.GatewayPhi))))
                     {
                         continue;
                     }
@@ -514,6 +514,7 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
             int finishedTaskIndex = WaitHandle.WaitAny(waitHandles);
             AsyncGatewayTaskDataSet<TResult> gatewayTaskDataSet =
                 gatewayTaskDataSets.First(ds => ds.WaitHandle == waitHandles[finishedTaskIndex]);
+            gatewayTaskDataSet.WaitHandle.Dispose();
             gatewayTaskDataSet.WaitHandle = null;
             return gatewayTaskDataSet;
         }

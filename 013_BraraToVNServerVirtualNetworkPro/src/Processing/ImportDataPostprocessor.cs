@@ -236,7 +236,7 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
                         }
                         catch (Exception ex)
                         {
-                            logger.Write(KnownMessageType.Error, "Can´t set lock battery warning for lock {0}",
+                            logger.Write(KnownMessageType.Error, "Can´t set lock battery warning for lock {0}: {1}",
                                 lockDevice.Id, ex);
                         }
                     }

@@ -87,6 +87,7 @@ namespace BraraTo.VNServer.Application
             {
                 var executingAssembly = Assembly.GetExecutingAssembly();
                 _assemblyLoadLogFilePath = Path.Combine(Path.GetDirectoryName(executingAssembly.Location), AssemblyLoadLogFileName);
+                File.WriteAllText(_assemblyLoadLogFilePath, string.Empty);
             }
             catch
             {
