@@ -4,15 +4,15 @@
 #   ./run.sh service [folder]      service mode against the CN server stand-in; UPSTREAM=<file> serves upstream records
 set -euo pipefail
 mode=${1:-service}; here=$(cd "$(dirname "$0")" && pwd); work=$(mkdir -p "${2:-$here/run}" && cd "${2:-$here/run}" && pwd)
-bin=$here/003_BraraTo/bin/Debug/net10.0
-dotnet build "$here/003_BraraTo/svvnsrv.csproj" -nologo -v q >/dev/null
+bin=$here/src/BraraTo.VNServer.Application/bin/Debug/net10.0
+dotnet build "$here/src/BraraTo.VNServer.Application/svvnsrv.csproj" -nologo -v q >/dev/null
 gcc -shared -fPIC -o "$bin/WNStack.dll" "$here/stubs/WNStack/WNStack.c"
 sql() { python3 -c 'import sqlite3,sys; c=sqlite3.connect(sys.argv[1]); [c.executescript(open(f).read()) for f in sys.argv[2:]]; c.commit()' "$@"; }
 # The device database, with the device stack beside it (Application.ResolveAssembly loads it from there).
 [ -f "$work/Devices.svd" ] || sql "$work/Devices.svd" "$here/stubs/Devices.sql"
-cp "$here/002_BraraTo/bin/Debug/net10.0/AXWDrv.dll" "$work/"
+cp "$here/src/BraraTo.DeviceStack/bin/Debug/net10.0/AXWDrv.dll" "$work/"
 # The blank cache database, which the program copies to VNSrv.svd on its first start.
-[ -f "$work/VNSrv.001" ] || sql "$work/VNSrv.001" "$here/014_BraraTo/VNSrv.sql"
+[ -f "$work/VNSrv.001" ] || sql "$work/VNSrv.001" "$here/src/BraraTo.VNServer.VNCacheConnector/VNSrv.sql"
 args=(-fo "$work/VNSrv.log" -dbn "$work/Devices.svd" -dbnvn "$work/VNSrv.svd")
 if [ "$mode" = standalone ]; then exec dotnet "$bin/svvnsrv.dll" -iam "${args[@]}"; fi
 # The LSM database stand-in with an example locking system and a pending command.

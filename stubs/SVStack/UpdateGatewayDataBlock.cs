@@ -1,5 +1,5 @@
 /*
- * Stand-in for the gateway data block of the device stack's native core (002_BraraTo/src/Module1*.cs,
+ * Stand-in for the gateway data block of the device stack's native core (src/BraraTo.DeviceStack/Module1*.cs,
  * decompiled C++, not rebuilt). The block collects commands for a gateway's credential data list as
  * hex data and Execute writes them to the gateway in packets through CallbackRegistry.VNServerCallbacks.
  * Each gateway has one credential data list of CredentialDataListMemorySize bytes; its id comes from

@@ -23,7 +23,7 @@ namespace VNServer.Tests
         /// </summary>
         public CacheConnectorTests()
         {
-            _path = TestFiles.CreateDatabase(TestFiles.TempPath(".svd"), "014_BraraTo/VNSrv.sql");
+            _path = TestFiles.CreateDatabase(TestFiles.TempPath(".svd"), "src/BraraTo.VNServer.VNCacheConnector/VNSrv.sql");
             _connector = new CacheConnector(_path);
 
             _connector.SaveLockingSystemDevice(Device(System1, 50, DeviceType.Gateway, GatewayPhi, true), false);

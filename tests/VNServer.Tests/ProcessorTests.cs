@@ -56,7 +56,7 @@ namespace VNServer.Tests
             SVStack.Initialize(TestFiles.TempPath("_2.log"), false);
             Assert.Equal(0, SVStack.Initialize(devices, null));
             _lsmPath = TestFiles.CreateDatabase(TestFiles.TempPath(".lsm.db"), "stubs/lsm/lsm.sql", LockingSystemRows);
-            _cache = new CacheConnector(TestFiles.CreateDatabase(TestFiles.TempPath(".svd"), "014_BraraTo/VNSrv.sql"));
+            _cache = new CacheConnector(TestFiles.CreateDatabase(TestFiles.TempPath(".svd"), "src/BraraTo.VNServer.VNCacheConnector/VNSrv.sql"));
             var lsm = new LockSysMgrConnector(_lsmPath, false, -1);
             var stack = new StackConnector();
             Infrastructure.Logger = new Logger(new Dictionary<SinkType, ILogSink> { { SinkType.User, new LsmFeedbackLogSink(lsm) } });

@@ -31,14 +31,14 @@ namespace VNServer.Tests
 
         public ProgramTests()
         {
-            var bin = TestFiles.InRoot("003_BraraTo", "bin", BuildConfiguration, "net10.0");
+            var bin = TestFiles.InRoot("src", "BraraTo.VNServer.Application", "bin", BuildConfiguration, "net10.0");
             foreach (var file in Directory.GetFiles(bin))
                 File.Copy(file, Path.Combine(_app, Path.GetFileName(file)));
             Directory.CreateSymbolicLink(Path.Combine(_app, "runtimes"), Path.Combine(bin, "runtimes"));
             Configure();
             TestFiles.CreateDatabase(W("Devices.svd"), "stubs/Devices.sql");
-            File.Copy(TestFiles.InRoot("002_BraraTo", "bin", BuildConfiguration, "net10.0", "AXWDrv.dll"), W("AXWDrv.dll"));
-            TestFiles.CreateDatabase(W("VNSrv.001"), "014_BraraTo/VNSrv.sql");
+            File.Copy(TestFiles.InRoot("src", "BraraTo.DeviceStack", "bin", BuildConfiguration, "net10.0", "AXWDrv.dll"), W("AXWDrv.dll"));
+            TestFiles.CreateDatabase(W("VNSrv.001"), "src/BraraTo.VNServer.VNCacheConnector/VNSrv.sql");
         }
 
         public void Dispose()
@@ -57,7 +57,7 @@ namespace VNServer.Tests
         /// </summary>
         private void Configure(params string[] replacements)
         {
-            var text = File.ReadAllText(TestFiles.InRoot("003_BraraTo", "App.config"));
+            var text = File.ReadAllText(TestFiles.InRoot("src", "BraraTo.VNServer.Application", "App.config"));
             for (var i = 0; i < replacements.Length; i += 2)
             {
                 Assert.Contains(replacements[i], text);
@@ -212,7 +212,7 @@ namespace VNServer.Tests
         [Fact]
         public void CacheOfAnotherVersion_IsConvertedAtStart_KeepingItsLogRowsAndABackup()
         {
-            TestFiles.CreateDatabase(W("VNSrv.svd"), "014_BraraTo/VNSrv.sql", "UPDATE Admin SET PVal = '4.05' WHERE PName = 'DBVersion';" +
+            TestFiles.CreateDatabase(W("VNSrv.svd"), "src/BraraTo.VNServer.VNCacheConnector/VNSrv.sql", "UPDATE Admin SET PVal = '4.05' WHERE PName = 'DBVersion';" +
                 "INSERT INTO x_VN_TD_Messages_Log (GatewayPhi, RawData) VALUES (1001, '1A3412');");
             using (var program = Start(0, "q\n"))
                 program.ExitWith(0);
@@ -310,7 +310,7 @@ namespace VNServer.Tests
         public void CompactCacheDatabaseVersion_CompactsTheCacheAtExit()
         {
             Configure("compactCacheDatabaseVersion=\"0\"", "compactCacheDatabaseVersion=\"1\"");
-            TestFiles.CreateDatabase(W("VNSrv.svd"), "014_BraraTo/VNSrv.sql",
+            TestFiles.CreateDatabase(W("VNSrv.svd"), "src/BraraTo.VNServer.VNCacheConnector/VNSrv.sql",
                 "WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 5000)" +
                 " INSERT INTO x_VN_Buffer_Log (GatewayPhi, UpdateData) SELECT i, hex(randomblob(200)) FROM n;",
                 "DELETE FROM x_VN_Buffer_Log;");
