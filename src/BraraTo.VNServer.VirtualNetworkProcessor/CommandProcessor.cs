@@ -115,9 +115,9 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor
             {
                 _deviceCache.Update();
                 gateways = _deviceCache.GetAllGateways();
-                var competitionDataset = _exportDataPreprocessor.PreprocessNewExportJobs();
+                var gatewayPhisWithNewExportJobs = _exportDataPreprocessor.PreprocessNewExportJobs();
                 _gatewayProcessor.SendCredentialMessages(gateways.Select(gateway => gateway.Phi));
-                _gatewayProcessor.SendCredentialDeactivationNotifications(competitionDataset, gateways);
+                _gatewayProcessor.SendCredentialDeactivationNotifications(gatewayPhisWithNewExportJobs, gateways);
             }
             else
             {
@@ -133,9 +133,9 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor
             _importDataPostprocessor.PostprocessGatewayUpstreamMessages();
             _deviceCache.Update();
             gateways = _deviceCache.GetAllGateways();
-            var competitionDataset = _exportDataPreprocessor.PreprocessNewExportJobs();
+            var gatewayPhisWithNewExportJobs = _exportDataPreprocessor.PreprocessNewExportJobs();
             _gatewayProcessor.SendCredentialMessages(gateways.Select(gateway => gateway.Phi));
-            _gatewayProcessor.SendCredentialDeactivationNotifications(competitionDataset, gateways);
+            _gatewayProcessor.SendCredentialDeactivationNotifications(gatewayPhisWithNewExportJobs, gateways);
         }
 
         static void ProcessCommand(VNServerCommand command)

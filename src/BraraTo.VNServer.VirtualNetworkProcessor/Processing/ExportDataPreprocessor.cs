@@ -448,7 +448,7 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
         {
             foreach (var lockingSystem in _lockSysMgrConnector.GetLockingSystems())
             {
-                var lockingDeviceIds = new HashSet<int>(_lockSysMgrConnector
+                var credentialIds = new HashSet<int>(_lockSysMgrConnector
                     .GetDevices(lockingSystem, false)
                     .Where(d => d.Type == DeviceType.Transponder ||
                                 d.Type == DeviceType.Card)
@@ -457,7 +457,7 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
 
                 foreach (var timeConfigurationSet in timeConfigurationSets)
                 {
-                    if (lockingDeviceIds.Contains(timeConfigurationSet.CredentialId))
+                    if (credentialIds.Contains(timeConfigurationSet.CredentialId))
                         _cacheConnector.SaveCredentialTimeConfigurationSet(timeConfigurationSet);
                 }
             }

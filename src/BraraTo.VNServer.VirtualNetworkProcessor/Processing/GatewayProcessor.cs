@@ -60,19 +60,19 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
             _stackConnector = stackConnector;
             _maxNumberOfParallelTransmissions = maxNumberOfParallelTransmissions;
 
-            Dictionary<int, HashSet<int>> allGatewayPhisPerGatewayPhi = new Dictionary<int, HashSet<int>>();
+            Dictionary<int, HashSet<int>> allGatewayPhisPerGatewayId = new Dictionary<int, HashSet<int>>();
             foreach (LockingSystemDevice gateway in _cacheConnector.GetAllGateways())
             {
-                if (!allGatewayPhisPerGatewayPhi.ContainsKey(gateway.Id))
+                if (!allGatewayPhisPerGatewayId.ContainsKey(gateway.Id))
                 {
-                    allGatewayPhisPerGatewayPhi.Add(gateway.Id, new HashSet<int>());
+                    allGatewayPhisPerGatewayId.Add(gateway.Id, new HashSet<int>());
                 }
-                allGatewayPhisPerGatewayPhi[gateway.Id].Add(gateway.Phi);
+                allGatewayPhisPerGatewayId[gateway.Id].Add(gateway.Phi);
             }
 
             // add gateways with colliding phis
             Dictionary<int, HashSet<int>> gatewayPhisPerGatewayPhis = new Dictionary<int, HashSet<int>>();
-            foreach (var gatewayPhiList in allGatewayPhisPerGatewayPhi.Where(gatewayPhiList => gatewayPhiList.Value.Count > 1))
+            foreach (var gatewayPhiList in allGatewayPhisPerGatewayId.Where(gatewayPhiList => gatewayPhiList.Value.Count > 1))
             {
                 AddBelongingGatewaysToGateways(gatewayPhisPerGatewayPhis, gatewayPhiList.Value);
                 AddBelongingGatewaysToGateways(_collidingGatewayPhisPerGatewayPhi, gatewayPhiList.Value);

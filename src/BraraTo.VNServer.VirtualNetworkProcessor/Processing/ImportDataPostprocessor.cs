@@ -55,13 +55,13 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
                     if (lastMessage == null || (lastMessage.CredentialId != message.CredentialId ||
                                                 lastMessage.CredentialDataMessageId != message.CredentialDataMessageId))
                     {
-                        int gatewaySvStackId;
+                        int listObjectId;
 
                         try
                         {
                             string deviceData = BraraTo.DeviceStack.CallbackRegistry.VNServerCallbacks
                                 .GetDeviceData(message.GatewayPhi, 0, 0, 0);
-                            gatewaySvStackId = _stackConnector.GetCredentialDataListObjectId(message.GatewayPhi,
+                            listObjectId = _stackConnector.GetCredentialDataListObjectId(message.GatewayPhi,
                                 deviceData);
                         }
                         catch (Exception ex)
@@ -72,17 +72,17 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
                         }
 
                         int? credentialDataItemId = _cacheConnector.GetCredentialDataListItemId(message.GatewayPhi,
-                            gatewaySvStackId, message.CredentialId, message.CredentialDataMessageId);
+                            listObjectId, message.CredentialId, message.CredentialDataMessageId);
                         if (credentialDataItemId != null)
                         {
                             List<CredentialMessage> credentialMessages =
                                 _cacheConnector.GetCredentialMessages(credentialDataItemId.Value).ToList();
                             IEnumerable<int> changeRequestIds = credentialMessages.Where(
-                                message1 => message1.ChangeRequestId != null).Select(
-                                    message1 => message1.ChangeRequestId.Value).Distinct();
+                                credentialMessage => credentialMessage.ChangeRequestId != null).Select(
+                                    credentialMessage => credentialMessage.ChangeRequestId.Value).Distinct();
                             IEnumerable<int> timeConfigurationIds = credentialMessages.Where(
-                                message1 => message1.TimeConfigurationId != null).Select(
-                                    message1 => message1.TimeConfigurationId.Value).Distinct();
+                                credentialMessage => credentialMessage.TimeConfigurationId != null).Select(
+                                    credentialMessage => credentialMessage.TimeConfigurationId.Value).Distinct();
 
                             _cacheConnector.LogAndDeleteCredentialMessages(credentialDataItemId.Value);
 
