@@ -10,7 +10,7 @@ using BraraTo.VNServer.SVStackConnector.Connector;
 using BraraTo.VNServer.Utilities.Application;
 using BraraTo.VNServer.Utilities.Infrastructure;
 using BraraTo.VNServer.Utilities.Logging;
-using LogLevel = BraraTo.VNServer.Utilities.Logging.TraceLevel;
+using TraceLevel = BraraTo.VNServer.Utilities.Logging.TraceLevel;
 using BraraTo.VNServer.VNCacheConnector.Connector;
 
 namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
@@ -721,7 +721,7 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
         private void LogCollidingGateways()
         {
             MessageType messageType = MessageType.TraceVerbose;
-            if (Infrastructure.Configuration.LoggerSettings.TraceLevel >= LogLevel.Verbose)
+            if (Infrastructure.Configuration.LoggerSettings.TraceLevel >= TraceLevel.Verbose)
             {
                 IContextLogger logger = Infrastructure.Logger.DefaultContextLogger;
                 if (_collidingGatewayPhisPerGatewayPhi.Count > 0)
@@ -744,7 +744,7 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
         private void LogGatewaysWithoutConflictingGatewaysList(IList<int> phis)
         {
             MessageType messageType = MessageType.TraceVerbose;
-            if (Infrastructure.Configuration.LoggerSettings.TraceLevel >= LogLevel.Verbose)
+            if (Infrastructure.Configuration.LoggerSettings.TraceLevel >= TraceLevel.Verbose)
             {
                 IContextLogger logger = Infrastructure.Logger.DefaultContextLogger;
                 if (phis.Count > 0)
