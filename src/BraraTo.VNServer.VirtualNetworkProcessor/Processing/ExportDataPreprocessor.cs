@@ -97,7 +97,7 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
 
         private static DirectChangeRequest BuildDirectChangeRequest(DirectChangeRequestItem representativeItem, IEnumerable<int> lockIdsToSet, IEnumerable<int> lockIdsToReset)
         {
-            var result = new DirectChangeRequest
+            return new DirectChangeRequest
                 {
                     Id = representativeItem.Id,
                     ExportJobId = representativeItem.ExportJobId,
@@ -110,7 +110,6 @@ namespace BraraTo.VNServer.VirtualNetworkProcessor.Processing
                     LockIdsToSet = lockIdsToSet.ToArray(),
                     LockIdsToReset = lockIdsToReset.ToArray()
                 };
-            return result;
         }
 
         private void BuildCredentialMessages()
