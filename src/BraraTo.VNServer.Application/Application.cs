@@ -162,14 +162,14 @@ namespace BraraTo.VNServer.Application
             try
             {
                 // Init device stack.
-                var logfilePath2 = Path.Combine(Path.GetDirectoryName(argumentValues.LogfilePath),
+                var svStackLogfilePath = Path.Combine(Path.GetDirectoryName(argumentValues.LogfilePath),
                     Path.GetFileNameWithoutExtension(argumentValues.LogfilePath) + "_2" + Path.GetExtension(argumentValues.LogfilePath));
 
                 // Convert cache database.
                 ConvertCacheDatabase(argumentValues.VNServerCacheDatabasePath);
 
-                DefaultLogger.Write(MessageType.TraceDetailed, "SVStack.Initialize( {0}, {1} )", logfilePath2, argumentValues.IsRunningStandalone);
-                SVStack.Initialize(logfilePath2, argumentValues.IsRunningStandalone);
+                DefaultLogger.Write(MessageType.TraceDetailed, "SVStack.Initialize( {0}, {1} )", svStackLogfilePath, argumentValues.IsRunningStandalone);
+                SVStack.Initialize(svStackLogfilePath, argumentValues.IsRunningStandalone);
                 error = VNServerError.InitializationError;
                 // Init service container.
                 ObjectFactory.Initialize(argumentValues.LogfilePath, argumentValues.VNServerCacheDatabasePath,
@@ -518,20 +518,20 @@ namespace BraraTo.VNServer.Application
             using (var sourceConnection = new SQLiteConnection(string.Format(connectionFormatString, sourceDbFile)))
             {
                 sourceConnection.Open();
-                using (var targeConnection = new SQLiteConnection(string.Format(connectionFormatString, targetDbFile)))
+                using (var targetConnection = new SQLiteConnection(string.Format(connectionFormatString, targetDbFile)))
                 {
-                    targeConnection.Open();
+                    targetConnection.Open();
                     // Copy buffer log.
                     // Copy version 0.1 to 3.0.
-                    CopyCacheDatabaseTable(sourceConnection, targeConnection, "x_VN_Buffer_Log");
+                    CopyCacheDatabaseTable(sourceConnection, targetConnection, "x_VN_Buffer_Log");
 
                     // Copy TD log.
                     // Copy version 0.2 to 3.0.
-                    CopyCacheDatabaseTable(sourceConnection, targeConnection, "x_VN_TD_Messages_Log");
+                    CopyCacheDatabaseTable(sourceConnection, targetConnection, "x_VN_TD_Messages_Log");
 
                     // Copy sorted list log.
                     // Copy version 0.4. to 3.0.
-                    CopyCacheDatabaseTable(sourceConnection, targeConnection, "x_sorted_List_Log");
+                    CopyCacheDatabaseTable(sourceConnection, targetConnection, "x_sorted_List_Log");
                 }
             }
         }
