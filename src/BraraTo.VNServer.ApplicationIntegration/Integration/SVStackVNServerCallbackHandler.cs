@@ -75,20 +75,20 @@ namespace BraraTo.VNServer.ApplicationIntegration.Integration
             _lockSysMgrConnector.SetDeviceData(phi, phiExtension, device.Type, device.Dataset, data);
         }
 
-        public void TransmitDatablockStarted(int phi, int phiExtenstion, int dataset)
+        public void TransmitDatablockStarted(int phi, int phiExtension, int dataset)
         {
             var logger = Infrastructure.Logger.GetLogger();
-            logger.Write(KnownMessage.TransmitDatablockStarted, phi, phiExtenstion, dataset);
+            logger.Write(KnownMessage.TransmitDatablockStarted, phi, phiExtension, dataset);
         }
-        public void TransmitDatablockProgressed(int current, int total, int phi, int phiExtenstion, int dataset)
+        public void TransmitDatablockProgressed(int current, int total, int phi, int phiExtension, int dataset)
         {
             var logger = Infrastructure.Logger.GetLogger();
-            logger.Write(KnownMessage.TransmitDatablockProgressed, current, total, phi, phiExtenstion, dataset);
+            logger.Write(KnownMessage.TransmitDatablockProgressed, current, total, phi, phiExtension, dataset);
         }
-        public void TransmitDatablockSucceeded(int phi, int phiExtenstion, int dataset)
+        public void TransmitDatablockSucceeded(int phi, int phiExtension, int dataset)
         {
             var logger = Infrastructure.Logger.GetLogger();
-            logger.Write(KnownMessage.TransmitDatablockSucceeded, phi, phiExtenstion, dataset);
+            logger.Write(KnownMessage.TransmitDatablockSucceeded, phi, phiExtension, dataset);
         }
 
         public bool SendMessageAndCheckForAbortion(int messageTypeId, int messageId, string descriptionFormat, int nestingLevel, IEnumerable<string> argDescriptions, IEnumerable<object> args)
