@@ -206,7 +206,7 @@ namespace BraraTo.VNServer.CNServerConnector.Connector
             // Values from 0 to 255 fit the single byte; the cast keeps only the low eight bits of
             // larger values.
             data.Add((byte)writeSlowTimeoutMs); // Slow write timeout (mainly ignored)
-            data.Add((byte)0); // K (mostly outdated)
+            data.Add(0); // K (mostly outdated)
 		    // The header bytes precede the payload bytes. Together with the two leading bytes, the
 		    // whole array must fit WavenetConnector's 150-byte buffer, so header plus payload may
 		    // be at most 148 bytes.
@@ -239,7 +239,7 @@ namespace BraraTo.VNServer.CNServerConnector.Connector
         {
             // The flag is cleared before the native resources are released.
             _connectionEstablished = false;
-            ((IDisposable)_internalConnector).Dispose();
+            _internalConnector.Dispose();
         }
 
 	    protected override string DoGetEas(int phi, int dataset, string hEAS, string payload)
@@ -391,7 +391,7 @@ namespace BraraTo.VNServer.CNServerConnector.Connector
 		/// </summary>
 		protected override void DisposeInternalResources()
 		{
-            ((IDisposable)_internalConnector).Dispose();
+            _internalConnector.Dispose();
 		}
 	}
 }

@@ -180,7 +180,7 @@ namespace BraraTo.VNServer.CNServerConnector.Connector
             if (_stream != null)
                 _stream.Dispose();
             if (_tcpClient != null)
-                ((IDisposable)_tcpClient).Dispose();
+                _tcpClient.Dispose();
             _stream = null;
             _tcpClient = null;
         }
