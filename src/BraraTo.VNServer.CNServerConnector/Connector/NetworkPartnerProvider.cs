@@ -152,8 +152,7 @@ namespace BraraTo.VNServer.CNServerConnector.Connector
 					Thread.Sleep(timeout / loopCount);
 					// Polling Pending keeps AcceptTcpClient from blocking past the timeout.
 					if (!listener.Pending()) continue;
-					var client = listener.AcceptTcpClient();
-					return client;
+					return listener.AcceptTcpClient();
 				}
 				throw new TimeoutException("The partner did not connect within the expected amount of time.");
 			}
