@@ -14,9 +14,9 @@ namespace BraraTo.VNServer.CNServerConnector.Connector
 	public class NetworkPartnerProvider
 	{
 		/// <summary>
-		/// Besides its name, this value is also the server-mode wait for a partner in Start.
+		/// The server-mode wait for a partner in Start.
 		/// </summary>
-		private const int CONNECT_AS_CLIENT_TIMEOUT = 10 * 1000; // 10 sec.
+		private const int CONNECT_AS_SERVER_TIMEOUT = 10 * 1000; // 10 sec.
 		/// <summary>
 		/// With the 10-second wait this gives 10000 / 100 + 1 = 101 polls, each sleeping 10000 /
 		/// 101 = 99 ms.
@@ -49,7 +49,7 @@ namespace BraraTo.VNServer.CNServerConnector.Connector
 					// A TimeoutException from WaitForPartner is caught below, which leaves
 					// _tcpClient and _stream null so that ConnectionEstablished stays false;
 					// socket errors still propagate.
-					_tcpClient = WaitForPartner(port, CONNECT_AS_CLIENT_TIMEOUT);
+					_tcpClient = WaitForPartner(port, CONNECT_AS_SERVER_TIMEOUT);
 					logger.Write(MessageType.TraceVerbose, "A client has connected.", port);
 				}
 				else
