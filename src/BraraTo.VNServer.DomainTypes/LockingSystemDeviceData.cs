@@ -5,7 +5,7 @@ namespace BraraTo.VNServer.DomainTypes
     public class LockingSystemDeviceData
     {
         public int Version { get; set; }
-        public int ProgDem { get; set; }
+        public int ProgMem { get; set; }
         public byte[] Data { get; set; }
 
         public override bool Equals(object obj)
@@ -17,7 +17,7 @@ namespace BraraTo.VNServer.DomainTypes
 
         public bool Equals(LockingSystemDeviceData value)
         {
-            return Version == value.Version && ProgDem == value.ProgDem && ((Data == null && value.Data == null) || (Data != null && value.Data != null && Data.SequenceEqual(value.Data)));
+            return Version == value.Version && ProgMem == value.ProgMem && ((Data == null && value.Data == null) || (Data != null && value.Data != null && Data.SequenceEqual(value.Data)));
         }
 
         public override int GetHashCode()
@@ -25,7 +25,7 @@ namespace BraraTo.VNServer.DomainTypes
             unchecked
             {
                 int hashCode = Version;
-                hashCode = (hashCode * 397) ^ ProgDem;
+                hashCode = (hashCode * 397) ^ ProgMem;
                 if (Data != null)
                 {
                     hashCode = Data.Aggregate(hashCode, (current, b) => (current * 397) ^ b.GetHashCode());

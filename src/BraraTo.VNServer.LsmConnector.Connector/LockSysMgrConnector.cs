@@ -154,14 +154,14 @@ namespace BraraTo.VNServer.LsmConnector.Connector
                     WithParameters("@phi", phi, "@phiExtension", phiExtension, "@deviceType", (int)deviceType, "@dataset", dataset))
                 .Rows.Cast<DataRow>()
                 .First();
-            return new LockingSystemDeviceData { Version = ToInt(row, "Version"), ProgDem = ToInt(row, "ProgMem"), Data = (byte[])row["Data"] };
+            return new LockingSystemDeviceData { Version = ToInt(row, "Version"), ProgMem = ToInt(row, "ProgMem"), Data = (byte[])row["Data"] };
         }
 
         public void SetDeviceData(int phi, int phiExtension, DeviceType deviceType, int dataset, LockingSystemDeviceData deviceData)
         {
             ExecuteNonQuery(@"INSERT OR REPLACE INTO DeviceData (Phi, PhiExtension, DeviceType, Dataset, Version, ProgMem, Data) VALUES (@phi, @phiExtension, @deviceType, @dataset, @version, @progMem, @data)",
                 WithParameters("@phi", phi, "@phiExtension", phiExtension, "@deviceType", (int)deviceType, "@dataset", dataset,
-                               "@version", deviceData.Version, "@progMem", deviceData.ProgDem, "@data", deviceData.Data));
+                               "@version", deviceData.Version, "@progMem", deviceData.ProgMem, "@data", deviceData.Data));
         }
 
         public void SetCredentialDeactivated(LockingSystem lockingSystem, int lockId, int lockSlaveId, int deactivatedCredentialId, bool credentialIsG1, DeviceType gatewayType)

@@ -75,7 +75,7 @@ namespace VNServer.Tests
         public void GetDeviceData_ThrowsInvalidOperationExceptionWhereLsmHoldsNone()
         {
             var connector = new LockSysMgrConnector(CreateLsmDatabase(""), false, -1);
-            var data = new LockingSystemDeviceData { Version = 3, ProgDem = 4, Data = new byte[] { 0xAB, 0x01 } };
+            var data = new LockingSystemDeviceData { Version = 3, ProgMem = 4, Data = new byte[] { 0xAB, 0x01 } };
 
             Assert.Throws<InvalidOperationException>(() => connector.GetDeviceData(2001, 0, DeviceType.Lock, 0));
             connector.SetDeviceData(2001, 0, DeviceType.Lock, 0, data);

@@ -68,7 +68,7 @@ namespace BraraTo.VNServer.ApplicationIntegration.Integration
             var data = new LockingSystemDeviceData
             {
                 Version = version,
-                ProgDem = progMem,
+                ProgMem = progMem,
                 Data = BytesStringConverter.StringToBytes(dataString)
             };
 
