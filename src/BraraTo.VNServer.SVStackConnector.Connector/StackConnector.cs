@@ -316,7 +316,7 @@ namespace BraraTo.VNServer.SVStackConnector.Connector
             Infrastructure.Logger.GetLogger().Write(MessageType.TraceDetailed,
                 "SVStack.DetermineLockBatteryState( {0}, - )",
                 phi);
-            return SVStack.DetermineLockBatteryState(phi, ConvertToStackAllocations(lockBasicStateMessages));
+            return SVStack.DetermineLockBatteryState(phi, ConvertToStackLockBasicStateParts(lockBasicStateMessages));
         }
 
         private static IEnumerable <CredentialDataListItemMemoryInfo> ConvertToStackAllocations ( IEnumerable <CredentialDataListItemMemoryAllocation> allocationList )
@@ -341,9 +341,9 @@ namespace BraraTo.VNServer.SVStackConnector.Connector
             }
         }
 
-        private static IEnumerable <LockBasicStatePart> ConvertToStackAllocations ( IEnumerable <LockBasicStateMessage> allocationList )
+        private static IEnumerable <LockBasicStatePart> ConvertToStackLockBasicStateParts ( IEnumerable <LockBasicStateMessage> lockBasicStateMessages )
         {
-            return from item in allocationList
+            return from item in lockBasicStateMessages
                    select new LockBasicStatePart
                    {
                        BitValues = (byte)item.BitValues,
