@@ -65,7 +65,7 @@ namespace BraraTo.VNServer.Utilities.Infrastructure
         {
             const MessageType msgType = MessageType.TraceVerbose;
             var gatewayLockFilters = GetBelongingLocksPerGateway();
-            if ((ushort)Configuration.LoggerSettings.TraceLevel >= (ushort)TraceLevel.Verbose)
+            if (Configuration.LoggerSettings.TraceLevel >= TraceLevel.Verbose)
             {
                 IContextLogger traceLogger = Logger.DefaultContextLogger;
                 if (gatewayLockFilters.Count > 0)

@@ -17,7 +17,7 @@ namespace BraraTo.VNServer.Utilities.Logging
 
         public void Write(LogMessage message, object[] args, string contextDescription, StackTrace trace)
         {
-            if ((ushort)message.Type.GetTraceLevel() <= (ushort)_traceLevel)
+            if (message.Type.GetTraceLevel() <= _traceLevel)
             {
                 OnWrite(message, args ?? new object[0], contextDescription, trace);
             }
