@@ -1,8 +1,8 @@
 /*
  * Parses one reply of the command protocol by pulling semicolon-separated fields from an
  * IResponseReader: a type token, a LENGTH=n field and the command name. Whatever is still
- * available after these fields becomes the payload. The type RESPLS maps to CommunicationServer
- * and RESPDV maps to Device, and any other type throws. A length of zero marks an error reply,
+ * available after these fields becomes the payload. The type RESPLS maps to SendToLSM
+ * and RESPDV maps to SendToDevice, and any other type throws. A length of zero marks an error reply,
  * which is thrown as an ApplicationException carrying the payload text.
  */
 using System;
