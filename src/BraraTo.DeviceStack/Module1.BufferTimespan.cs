@@ -7,7 +7,7 @@ partial class Module1
         maxPos = maxPos;
         lastTime = lastTime;
         deviceClass = deviceClass;
-        int num6 = ((int)cdx(("0x" + cdu(BufList[pos],5,2))));
+        int num6 = ((int)myVal(("0x" + Mid(BufList[pos],5,2))));
         if (num6 >= 128)
         {
             num6 = (num6 - 128);

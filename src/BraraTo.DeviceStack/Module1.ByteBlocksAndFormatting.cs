@@ -501,14 +501,14 @@ internal partial class Module1
         unixTime = (uint)(*(int*)((nint)entry + 0));
         if ((uint)(*(int*)((nint)entry + 16)) <= 65535)
         {
-            sLine = cds((uint)(*(int*)((nint)entry + 16)));
+            sLine = myStr((uint)(*(int*)((nint)entry + 16)));
         }
         else {
             sLine = ceb(*(int*)((nint)entry + 16), 8);
         }
         if ((uint)(*(int*)((nint)entry + 20)) <= 65535)
         {
-            time = cds((uint)(*(int*)((nint)entry + 20)));
+            time = myStr((uint)(*(int*)((nint)entry + 20)));
         }
         else {
             time = ceb(*(int*)((nint)entry + 20), 8);
@@ -619,7 +619,7 @@ internal partial class Module1
                 diffTime = j - aio;
                 if (diffTime > 100)
                 {
-                    padding = cds(diffTime);
+                    padding = myStr(diffTime);
                     aio = j;
                 }
             }
@@ -643,9 +643,9 @@ internal partial class Module1
         while (i < dataStr.Length)
         {
             dumpStr = dumpStr + ("                               >>  ");
-            dumpStr = dumpStr + (cdu(dataStr, i, 16));
+            dumpStr = dumpStr + (Mid(dataStr, i, 16));
             dumpStr = dumpStr + (" ");
-            dumpStr = dumpStr + (cdu(dataStr, i + 16, 16));
+            dumpStr = dumpStr + (Mid(dataStr, i + 16, 16));
             i = i + 32;
         }
 
@@ -699,7 +699,7 @@ internal partial class Module1
         }
         else {
             s = "0x" + hexByte;
-            int value = cdx(s);
+            int value = myVal(s);
             if (value == 0)
             {
                 result = "0x00";
@@ -747,7 +747,7 @@ internal partial class Module1
             str = "";
         }
         else {
-            int seconds = cdx("0x" + SwapHexByteOrder(hexValue));
+            int seconds = myVal("0x" + SwapHexByteOrder(hexValue));
             System.DateTime value = ccv(((uint)(seconds)), 0);
             str = value.ToString(formatStr);
         }

@@ -187,7 +187,7 @@ internal partial class Module1 {
 		int i;
 		string str1 = null;
 		str = null;
-		str1 = cds(value);
+		str1 = myStr(value);
 		i = str1.Length;
 		while (i < digits)
 		{
@@ -201,15 +201,15 @@ internal partial class Module1 {
 	internal static string ccg(int value) {
 		if (value < 1000)
 		{
-			return cds(value);
+			return myStr(value);
 		}
 		else if (value < 1000000)
 		{
-			return cds(value / 1000) + " " + ccf(value % 1000, 3);
+			return myStr(value / 1000) + " " + ccf(value % 1000, 3);
 		}
 		else
 		{
-			return cds(value / 1000000) + "." + ccf(value % 1000000 / 1000, 3) + " " + ccf(value % 1000, 3);
+			return myStr(value / 1000000) + "." + ccf(value % 1000000 / 1000, 3) + " " + ccf(value % 1000, 3);
 		}
 		}
 
@@ -417,7 +417,7 @@ internal partial class Module1 {
 
 		dateTime = default(DateTime);
 		dateTime = cda((long)(cej(svTime, 2) * 900), ccu());
-		dateTime = cda(cdx("0x" + cdu(svTime, 1, 1)) * 60, dateTime);
+		dateTime = cda(myVal("0x" + Mid(svTime, 1, 1)) * 60, dateTime);
 		return dateTime;
 		}
 
@@ -453,7 +453,7 @@ internal partial class Module1 {
 		int num3;
 		
 	dateTime = default(DateTime);
-		num = ceh(svTime, 3) * 16 + cdx("0x" + cdu(svTime, 1, 1));
+		num = ceh(svTime, 3) * 16 + myVal("0x" + Mid(svTime, 1, 1));
 		DateTime dateTime3 = ccu();
 		TimeSpan timeSpan = DateTime.Now - dateTime3;
 		num3 = (int)(timeSpan.TotalHours * 4);
@@ -462,7 +462,7 @@ internal partial class Module1 {
 		num = num + num2 / num1 * num1;
 		dateTime = ccu();
 		dateTime = cda((long)(num * 900), dateTime);
-		dateTime = cda(cdx("0x" + cdu(svTime, 2, 1)) * 60, dateTime);
+		dateTime = cda(myVal("0x" + Mid(svTime, 2, 1)) * 60, dateTime);
 		return dateTime;
 		}
 
@@ -505,7 +505,7 @@ internal partial class Module1 {
 			str = cdh(ValidFrom);
 			hoursStr = "00000";
 		}
-		return cdu(str, 1, 4) + cds(cdx(cdu(hoursStr, 5, 1)) * 8) + cdu(str, 5, 1) + cdu(hoursStr, 1, 4);
+		return Mid(str, 1, 4) + myStr(myVal(Mid(hoursStr, 5, 1)) * 8) + Mid(str, 5, 1) + Mid(hoursStr, 1, 4);
 		}
 
 	internal unsafe static int cdp(byte* HexBuf, int length) {
@@ -530,15 +530,15 @@ internal partial class Module1 {
 		return str;
 		}
 
-	internal static string cds(uint value) {
+	internal static string myStr(uint value) {
 	return string.Format("{0:D}", (long)value);
 	}
 
-	internal static string cds(int value) {
+	internal static string myStr(int value) {
 	return string.Format("{0:D}", value);
 	}
 
-	internal static string cds(double value) {
+	internal static string myStr(double value) {
 	string str = null;
 	str = null;
 	str = string.Format("{0:E}", value);
@@ -556,7 +556,7 @@ internal partial class Module1 {
 	return str;
 	}
 
-	internal static string cdu(string str, int start, int len) {
+	internal static string Mid(string str, int start, int len) {
 		if (start <= 0) {
 			return "";
 		}
@@ -582,7 +582,7 @@ internal partial class Module1 {
 		return 255;
 		}
 
-	internal static int cdx(string str) {
+	internal static int myVal(string str) {
 		
 		int num;
 		int num1;
@@ -591,7 +591,7 @@ internal partial class Module1 {
 		if (str.TrimEnd(new char[]{'\0' }) == "") {
 			return 0;
 		}
-		if (cdu(str, 1, 2).ToLower() != "0x") {
+		if (Mid(str, 1, 2).ToLower() != "0x") {
 			num1 = Convert.ToInt32(Convert.ToDouble(str));
 			str = str.Replace(".", ",");
 			num = Convert.ToInt32(Convert.ToDouble(str));
@@ -663,7 +663,7 @@ internal partial class Module1 {
 					places = places + 1;
 				}
 			}
-			str = "{0:X" + cds(places) + "}";
+			str = "{0:X" + myStr(places) + "}";
 		}
 		return string.Format(str, value);
 	}
@@ -680,7 +680,7 @@ internal partial class Module1 {
 					places = places + 1;
 				}
 			}
-			str = "{0:X" + cds(places) + "}";
+			str = "{0:X" + myStr(places) + "}";
 		}
 		return string.Format(str, value);
 	}
@@ -700,7 +700,7 @@ internal partial class Module1 {
 		if (num2 <= 0) {
 			num2 = cdr(str) + 1;
 		}
-		return cdu(str, num, num2 - num).Trim();
+		return Mid(str, num, num2 - num).Trim();
 	}
 
 	internal static int cef(string str, int n) {
@@ -709,7 +709,7 @@ internal partial class Module1 {
 		if (str1 == "") {
 			return -1;
 		}
-		return cdx(str1);
+		return myVal(str1);
 	}
 
 	internal static byte ceg(string str, int pos) {
@@ -718,8 +718,8 @@ internal partial class Module1 {
 
 		string str1 = null;
 		str1 = null;
-		str1 = cdu(str, pos, 2);
-		num = cdx("0x" + str1);
+		str1 = Mid(str, pos, 2);
+		num = myVal("0x" + str1);
 		result = (byte)num;
 		return result;
 	}
@@ -729,8 +729,8 @@ internal partial class Module1 {
 		int num;
 		string str1 = null;
 		str1 = null;
-		str1 = cdu(str, pos + 2, 2) + cdu(str, pos, 2);
-		num = cdx("0x" + str1);
+		str1 = Mid(str, pos + 2, 2) + Mid(str, pos, 2);
+		num = myVal("0x" + str1);
 		if (num < 0) {
 			num = 32768 - num;
 		}
@@ -740,7 +740,7 @@ internal partial class Module1 {
 	internal static uint cei(string str) {
 		
 		if (cdr(str) <= 2) {
-			return (uint)cdx("0x" + str);
+			return (uint)myVal("0x" + str);
 		}
 		if (cdr(str) <= 4) {
 			return ceh(str, 1);
@@ -757,8 +757,8 @@ internal partial class Module1 {
 	internal static int cej(string str, int pos) {
 		string str1 = null;
 		str1 = null;
-		str1 = cdu(str, pos + 4, 2) + cdu(str, pos + 2, 2) + cdu(str, pos, 2);
-		int num = cdx("0x" + str1);
+		str1 = Mid(str, pos + 4, 2) + Mid(str, pos + 2, 2) + Mid(str, pos, 2);
+		int num = myVal("0x" + str1);
 		if (num < 0) {
 			num = 8388608 - num;
 		}
@@ -769,8 +769,8 @@ internal partial class Module1 {
 		
 		string str1 = null;
 		str1 = null;
-		str1 = cdu(str, pos + 6, 2) + cdu(str, pos + 4, 2) + cdu(str, pos + 2, 2) + cdu(str, pos, 2);
-		return cdx("0x" + str1);
+		str1 = Mid(str, pos + 6, 2) + Mid(str, pos + 4, 2) + Mid(str, pos + 2, 2) + Mid(str, pos, 2);
+		return myVal("0x" + str1);
 		}
 
 	internal static string cel(int Zahl, int Chars) {
@@ -786,15 +786,15 @@ internal partial class Module1 {
 		}
 		str = str + str1;
 		if (str.Length > Chars) {
-			str = cdu(str, str.Length + 1 - Chars, 1073741823);
+			str = Mid(str, str.Length + 1 - Chars, 1073741823);
 		}
 		num = Chars - 1;
 		while (num >= 1) {
-			result = result + cdu(str, num, 2);
+			result = result + Mid(str, num, 2);
 			num = num - 2;
 		}
 		if (Chars % 2 == 1) {
-			result = result + cdu(str, 1, 1);
+			result = result + Mid(str, 1, 1);
 		}
 		return result;
 		}
@@ -812,15 +812,15 @@ internal partial class Module1 {
 		}
 		str = str + str1;
 		if (str.Length > Chars) {
-			str = cdu(str, str.Length + 1 - Chars, 1073741823);
+			str = Mid(str, str.Length + 1 - Chars, 1073741823);
 		}
 		num = Chars - 1;
 		while (num >= 1) {
-			result = result + cdu(str, num, 2);
+			result = result + Mid(str, num, 2);
 			num = num - 2;
 		}
 		if (Chars % 2 == 1) {
-			result = result + cdu(str, 1, 1);
+			result = result + Mid(str, 1, 1);
 		}
 		return result;
 		}
@@ -872,7 +872,7 @@ internal partial class Module1 {
 		if (num < 3) {
 			num = 3;
 		}
-		return str1 + cdu(longStr,1, num) + str2;
+		return str1 + Mid(longStr,1, num) + str2;
 	}
 
 	internal static string ceq(string str1, string str2, int width) {
@@ -884,7 +884,7 @@ internal partial class Module1 {
 		if (num < 3) {
 			num = 3;
 		}
-		return str1 + cdu(longStr, 1, num) + str2;
+		return str1 + Mid(longStr, 1, num) + str2;
 	}
 
 	internal unsafe static void cfa(sbyte* Path, bool isADS, bool isADSlocal, int Inst) {
@@ -893,14 +893,14 @@ internal partial class Module1 {
 		cfa(str, isADS, isADSlocal, Inst);
 	}
 
-	internal static string cfc(string str) {
+	internal static string RemoveCtrl(string str) {
 		str = str.Replace("\r", "\\r");
 		str = str.Replace("\n", "\\n");
 		str = str.Replace("\t", "\\t");
 		return str;
 	}
 
-	internal unsafe static string cfd(string text, string seperatorStr, int* colWidths, int colum) {
+	internal unsafe static string Format0(string text, string seperatorStr, int* colWidths, int colum) {
 		if (seperatorStr != null || colWidths == null) {
 			return text + seperatorStr;
 			}

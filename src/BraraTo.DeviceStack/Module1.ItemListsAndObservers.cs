@@ -1096,7 +1096,7 @@ internal partial class Module1
 			if (current == portion)
 			{
 				*firstID = ceh(bxt((am*)((nint)observer + 4)), oldposition + 4);
-				d = cdu(bxt((am*)((nint)observer + 4)), oldposition + 12, length);
+				d = Mid(bxt((am*)((nint)observer + 4)), oldposition + 12, length);
 
 				break;
 			}
@@ -1145,7 +1145,7 @@ internal partial class Module1
 				if (position == portion)
 				{
 					*firstID = ceh(bxt((am*)((nint)observer + 8)), oldposition + 4);
-					d = cdu(bxt((am*)((nint)observer + 8)), oldposition + 12, length2);
+					d = Mid(bxt((am*)((nint)observer + 8)), oldposition + 12, length2);
 
 					break;
 				}

@@ -19,7 +19,7 @@ partial class Module1
         ((int*)((byte*)info + ((ulong)12)))[0] = ((ushort)(cik(rawData,"prog_counter",-27)));
         ((sbyte*)((byte*)info + ((ulong)16)))[0] = ((sbyte)(cik(rawData,"sequence_no",-27)));
         ((sbyte*)((byte*)info + ((ulong)17)))[0] = ((sbyte)(cik(rawData,"EE_size_and_minutes",-27) & 15));
-        s = (cdu(rawData, chy(-27, "EE_size_and_minutes") * 2 + 1,1) + cdu(rawData, chy(-27, "time_15min") * 2 + 1,6));
+        s = (Mid(rawData, chy(-27, "EE_size_and_minutes") * 2 + 1,1) + Mid(rawData, chy(-27, "time_15min") * 2 + 1,6));
         ((double*)((byte*)info + ((ulong)24)))[0] = cdi(s).ToOADate();
         ((short*)((byte*)info + ((ulong)32)))[0] = ((short)(cik(rawData,"FW_version_internal",-27)));
         ((short*)((byte*)info + ((ulong)34)))[0] = 0;
@@ -29,7 +29,7 @@ partial class Module1
         ((sbyte*)((byte*)info + ((ulong)42)))[0] = (sbyte)(cik(rawData,"Lock_LAuthErr_TRA_PwdLayers",-27));
         ((short*)((byte*)info + ((ulong)46)))[0] = ((short)(cik(rawData,"Configuration",-27)));
         ((short*)((byte*)info + ((ulong)44)))[0] = ((short)(cik(rawData,"state",-27)));
-        cur = cgm("ID", "ROM_Variablen", ("DevClassID=" + cds((int)(((ushort*)info)[0])) + " AND VarName='STd_State'"),0,0);
+        cur = cgm("ID", "ROM_Variablen", ("DevClassID=" + myStr((int)(((ushort*)info)[0])) + " AND VarName='STd_State'"),0,0);
         if (bzm(((ushort*)info)[0]))
         {
             ((short*)((byte*)info + ((ulong)34)))[0] = (short)(cik(rawData,"progState",-153));
@@ -65,7 +65,7 @@ partial class Module1
         }
         inStateStr = null;
         inStateStr = cij(rawData, "state",-27);
-        inStateStr = cdu(inStateStr,3, 1073741823);
+        inStateStr = Mid(inStateStr,3, 1073741823);
         byte bl9 = (byte)(cim(inStateStr,"door_secured",-53) ? 1 : 0);
         ((short*)((byte*)info + ((ulong)8)))[0] = ((short)((((ushort*)((byte*)info + ((ulong)8)))[0] & 65023) | (((int)(bl9)) << 9)));
         byte bl10 = (byte)(cim(inStateStr,"door_open",-53) ? 1 : 0);
@@ -77,7 +77,7 @@ partial class Module1
         ((sbyte*)((byte*)info + ((ulong)49)))[0] = 0;
         if (!bzm(((ushort*)info)[0]))
         {
-            ((sbyte*)((byte*)info + ((ulong)49)))[0] = ((sbyte)(cdx(("0x" + cdu(rawData, chy(-27, "EE_size_and_minutes") * 2 + 1,1)))));
+            ((sbyte*)((byte*)info + ((ulong)49)))[0] = ((sbyte)(myVal(("0x" + Mid(rawData, chy(-27, "EE_size_and_minutes") * 2 + 1,1)))));
         }
     }
 }

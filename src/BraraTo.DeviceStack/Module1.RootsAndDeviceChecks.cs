@@ -8,7 +8,7 @@ internal partial class Module1
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool IsNoFirmwareDevice(int DevClass)
     {
-        bool result = cgp("isNoFwDevice", "DeviceClasses", "ID=" + cds(DevClass), 0, false);
+        bool result = cgp("isNoFwDevice", "DeviceClasses", "ID=" + myStr(DevClass), 0, false);
         return result;
     }
     [System.Diagnostics.DebuggerStepThrough]
@@ -211,7 +211,7 @@ internal partial class Module1
     }
     internal static unsafe int GetEepromSize(DrvBaseLib.cDrvData* DrD)
     {
-        int size = cgm("EE_Size", "DevClassVariants", "ID=" + cds(*(int*)((nint)DrD + 12)), 0, 0);
+        int size = cgm("EE_Size", "DevClassVariants", "ID=" + myStr(*(int*)((nint)DrD + 12)), 0, 0);
         return size;
     }
     internal static unsafe void ValidateDeviceClasses(DrvBaseLib.tDrvDev* DrD)
@@ -543,7 +543,7 @@ internal partial class Module1
         {
             result = false;
         }
-        else if (cgp("released", "DevClassVariants", "ID=" + cds(I_VariantID), 0, false))
+        else if (cgp("released", "DevClassVariants", "ID=" + myStr(I_VariantID), 0, false))
         {
             result = false;
         }

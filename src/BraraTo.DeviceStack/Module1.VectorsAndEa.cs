@@ -360,7 +360,7 @@ internal partial class Module1
                 zeroCount = zeroCount + 1;
                 if (zeroCount > 4)
                 {
-                    chunk = cdu(chunk, 1, cdr(chunk) - zeroCount * 2);
+                    chunk = Mid(chunk, 1, cdr(chunk) - zeroCount * 2);
                     dbl(EA, 0, start + offset, chunk, Z);
                     chunk = "";
                     zeroCount = 0;
@@ -369,7 +369,7 @@ internal partial class Module1
         }
         if (chunk != "")
         {
-            chunk = cdu(chunk, 1, cdr(chunk) - zeroCount * 2);
+            chunk = Mid(chunk, 1, cdr(chunk) - zeroCount * 2);
             dbl(EA, 0, start + offset, chunk, Z);
         }
     }
@@ -394,7 +394,7 @@ internal partial class Module1
             }
             data = data + cel(value, 2);
         }
-        data = cdu(data, 1, usedCount * 2);
+        data = Mid(data, 1, usedCount * 2);
         dbl(EA, handle, 0, data, Z);
     }
     internal static unsafe void cza(double OADate, byte* buf)
@@ -706,7 +706,7 @@ internal partial class Module1
         string handleName = null;
         appName = null;
         handleName = cgl("Content", "Handles", "AppID=" + (byte)(handle >> 16) + " AND ID=" + ((handle >> 8) & 255), 0, "");
-        appName = cds((byte)(handle >> 16));
+        appName = myStr((byte)(handle >> 16));
         cjh(L, 10001, " EAP " + cmd + "   " + appName + " " + handleName + "  offs:" + offs + " len:" + len + "   " + addendum);
     }
     internal static unsafe void dbo(DrvBaseLib.cEA* ea, string data)
@@ -833,7 +833,7 @@ internal partial class Module1
                 zeroCount = zeroCount + 1;
                 if (zeroCount > 4)
                 {
-                    chunk = cdu(chunk, 1, cdr(chunk) - zeroCount * 2);
+                    chunk = Mid(chunk, 1, cdr(chunk) - zeroCount * 2);
                     dbj(EA, start + offset, chunk);
                     chunk = "";
                     zeroCount = 0;
@@ -842,7 +842,7 @@ internal partial class Module1
         }
         if (chunk != "")
         {
-            chunk = cdu(chunk, 1, cdr(chunk) - zeroCount * 2);
+            chunk = Mid(chunk, 1, cdr(chunk) - zeroCount * 2);
             dbj(EA, start + offset, chunk);
         }
     }
