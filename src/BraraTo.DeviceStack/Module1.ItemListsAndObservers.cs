@@ -681,7 +681,7 @@ internal partial class Module1
 
 	internal static unsafe DrvBaseLib.tOLHeaderData* bur(DrvBaseLib.tOLHeaderData* target, DrvBaseLib.tOLHeaderData* source)
 	{
-		bxu((am*)target, (am*)source);
+		AssignRootString((am*)target, (am*)source);
 		*(int*)((nint)target + 4) = *(int*)((nint)source + 4);
 		*(int*)((nint)target + 8) = *(int*)((nint)source + 8);
 		*(int*)((nint)target + 12) = *(int*)((nint)source + 12);
@@ -1047,20 +1047,20 @@ internal partial class Module1
 	internal static unsafe void bwu(DrvBaseLib.cObserver* observer, int Release, int ReleaseOld)
 	{
 		*(int*)observer = 0;
-		bxu((am*)((nint)observer + 4), "");
-		bxu((am*)((nint)observer + 8), "");
+		AssignRootString((am*)((nint)observer + 4), "");
+		AssignRootString((am*)((nint)observer + 8), "");
 		*(int*)((nint)observer + 12) = Release;
 		*(int*)((nint)observer + 16) = ReleaseOld;
 	}
 
 	internal static unsafe void bwv(DrvBaseLib.cObserver* observer, int portion, int firstID, string prof)
 	{
-		bxu((am*)((nint)observer + 4), bxt((am*)((nint)observer + 4)) + cel(portion, 4) + cel(firstID, 4) + cel(cdr(prof), 4) + prof);
+		AssignRootString((am*)((nint)observer + 4), GetRootString((am*)((nint)observer + 4)) + cel(portion, 4) + cel(firstID, 4) + cel(cdr(prof), 4) + prof);
 	}
 
 	internal static unsafe void bww(DrvBaseLib.cObserver* observer, int portion, int firstID, string prio)
 	{
-		bxu((am*)((nint)observer + 8), bxt((am*)((nint)observer + 8)) + cel(portion, 4) + cel(firstID, 4) + cel(cdr(prio), 4) + prio);
+		AssignRootString((am*)((nint)observer + 8), GetRootString((am*)((nint)observer + 8)) + cel(portion, 4) + cel(firstID, 4) + cel(cdr(prio), 4) + prio);
 	}
 
 	internal static unsafe string bwx(DrvBaseLib.cObserver* observer, int portion, ushort* firstID, [MarshalAs(UnmanagedType.U1)] bool first)
@@ -1073,7 +1073,7 @@ internal partial class Module1
 		string d;
 		while (true)
 		{
-			if (*(int*)observer > cdr(bxt((am*)((nint)observer + 4))))
+			if (*(int*)observer > cdr(GetRootString((am*)((nint)observer + 4))))
 			{
 				d = "";
 
@@ -1081,9 +1081,9 @@ internal partial class Module1
 			}
 
 			int current, length;
-			current = ceh(bxt((am*)((nint)observer + 4)), *(int*)observer);
+			current = ceh(GetRootString((am*)((nint)observer + 4)), *(int*)observer);
 			int oldposition = *(int*)observer;
-			length = ceh(bxt((am*)((nint)observer + 4)), *(int*)observer + 8);
+			length = ceh(GetRootString((am*)((nint)observer + 4)), *(int*)observer + 8);
 
 			if (current > portion)
 			{
@@ -1095,13 +1095,13 @@ internal partial class Module1
 			*(int*)observer = *(int*)observer + (length + 12);
 			if (current == portion)
 			{
-				*firstID = ceh(bxt((am*)((nint)observer + 4)), oldposition + 4);
-				d = Mid(bxt((am*)((nint)observer + 4)), oldposition + 12, length);
+				*firstID = ceh(GetRootString((am*)((nint)observer + 4)), oldposition + 4);
+				d = Mid(GetRootString((am*)((nint)observer + 4)), oldposition + 12, length);
 
 				break;
 			}
 
-			if (*(int*)observer > cdr(bxt((am*)((nint)observer + 4))))
+			if (*(int*)observer > cdr(GetRootString((am*)((nint)observer + 4))))
 			{
 				d = "";
 
@@ -1120,7 +1120,7 @@ internal partial class Module1
 		}
 
 		string d;
-		if (*(int*)observer >= cdr(bxt((am*)((nint)observer + 8))))
+		if (*(int*)observer >= cdr(GetRootString((am*)((nint)observer + 8))))
 		{
 			d = "";
 		}
@@ -1130,9 +1130,9 @@ internal partial class Module1
 			{
 				int oldposition;
 				int position2, length2;
-				int position = ceh(bxt((am*)((nint)observer + 8)), *(int*)observer);
+				int position = ceh(GetRootString((am*)((nint)observer + 8)), *(int*)observer);
 				oldposition = *(int*)observer;
-				length2 = ceh(bxt((am*)((nint)observer + 8)), *(int*)observer + 8);
+				length2 = ceh(GetRootString((am*)((nint)observer + 8)), *(int*)observer + 8);
 
 				if (position > portion)
 				{
@@ -1144,13 +1144,13 @@ internal partial class Module1
 				*(int*)observer = *(int*)observer + (length2 + 12);
 				if (position == portion)
 				{
-					*firstID = ceh(bxt((am*)((nint)observer + 8)), oldposition + 4);
-					d = Mid(bxt((am*)((nint)observer + 8)), oldposition + 12, length2);
+					*firstID = ceh(GetRootString((am*)((nint)observer + 8)), oldposition + 4);
+					d = Mid(GetRootString((am*)((nint)observer + 8)), oldposition + 12, length2);
 
 					break;
 				}
 
-				if (*(int*)observer >= cdr(bxt((am*)((nint)observer + 8))))
+				if (*(int*)observer >= cdr(GetRootString((am*)((nint)observer + 8))))
 				{
 					d = "";
 

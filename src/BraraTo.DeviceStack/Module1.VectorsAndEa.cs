@@ -605,7 +605,7 @@ internal partial class Module1
     }
     internal static unsafe void daz(DrvBaseLib.cEA* ea)
     {
-        bxu((am*)((byte*)ea + EaData), "");
+        AssignRootString((am*)((byte*)ea + EaData), "");
         *(int*)((byte*)ea + EaWrCountTotal) = 0;
         *(int*)((byte*)ea + EaWrLog) = 0;
         *(sbyte*)((byte*)ea + EaHaveManR) = 0;
@@ -693,9 +693,9 @@ internal partial class Module1
     }
     internal static unsafe void dbi(DrvBaseLib.cEA* ea)
     {
-        if (!cjm((am*)((byte*)ea + EaData)).EndsWith("#"))
+        if (!GetRootString((am*)((byte*)ea + EaData)).EndsWith("#"))
         {
-            bxu((am*)((byte*)ea + EaData), bxt((am*)((byte*)ea + EaData)) + "#");
+            AssignRootString((am*)((byte*)ea + EaData), GetRootString((am*)((byte*)ea + EaData)) + "#");
             *(int*)ea = *(int*)((byte*)ea + EaBlockSize);
         }
         *(int*)((byte*)ea + EaWrLeadInCount) = 0;
@@ -711,7 +711,7 @@ internal partial class Module1
     }
     internal static unsafe void dbo(DrvBaseLib.cEA* ea, string data)
     {
-        bxu((am*)((byte*)ea + EaData), bxt((am*)((byte*)ea + EaData)) + data);
+        AssignRootString((am*)((byte*)ea + EaData), GetRootString((am*)((byte*)ea + EaData)) + data);
     }
     internal static unsafe void dbv(DrvBaseLib.cEA* ea)
     {
@@ -779,7 +779,7 @@ internal partial class Module1
     }
     internal static unsafe void dcq(DrvBaseLib.cEA* ea, string data)
     {
-        bxu((am*)((byte*)ea + EaData), data);
+        AssignRootString((am*)((byte*)ea + EaData), data);
     }
     internal static unsafe void dcr(DrvBaseLib.cEA* ea)
     {
@@ -796,7 +796,7 @@ internal partial class Module1
     }
     internal static unsafe string dcu(DrvBaseLib.cEA* ea)
     {
-        string data = bxt((am*)((byte*)ea + EaData));
+        string data = GetRootString((am*)((byte*)ea + EaData));
         return data;
     }
     internal static unsafe void dcx(int* arr, int value, int digits, int adr)
