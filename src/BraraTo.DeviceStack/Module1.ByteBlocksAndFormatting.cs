@@ -504,17 +504,17 @@ internal partial class Module1
             sLine = myStr((uint)(*(int*)((nint)entry + 16)));
         }
         else {
-            sLine = ceb(*(int*)((nint)entry + 16), 8);
+            sLine = IntToHex(*(int*)((nint)entry + 16), 8);
         }
         if ((uint)(*(int*)((nint)entry + 20)) <= 65535)
         {
             time = myStr((uint)(*(int*)((nint)entry + 20)));
         }
         else {
-            time = ceb(*(int*)((nint)entry + 20), 8);
+            time = IntToHex(*(int*)((nint)entry + 20), 8);
         }
-        param3 = ceb(*(int*)((nint)entry + 24), 8);
-        param4 = ceb(*(int*)((nint)entry + 28), 8);
+        param3 = IntToHex(*(int*)((nint)entry + 24), 8);
+        param4 = IntToHex(*(int*)((nint)entry + 28), 8);
         param1_Loc = cck(*(u__location*)((nint)entry + 4), 31);
         value2 = cck(*(u__location*)((nint)entry + 8), 40);
         if ((*(int*)((nint)entry + 4) & -16777216) == unchecked((int)(0xFC000000)))
@@ -522,14 +522,14 @@ internal partial class Module1
             value2 = "i_" + cci((void*)((nint)entry + 8), 4) + "_";
         }
         str = null;
-        str = ccl(unixTime, 0);
-        str = str + (ccc(str.Length, str8, 20) + " (" + param2_TraceID + ")");
-        str = str + ccc(str.Length, param1_Loc, 56);
-        str = str + ccc(str.Length, value2, 103);
-        str = str + ccb(str.Length, sLine, 152);
-        str = str + ccb(str.Length, time, 162);
-        str = str + ccb(str.Length, param3, 172);
-        str = str + ccb(str.Length, param4, 182);
+        str = AxTimeToString(unixTime, 0);
+        str = str + (AlignLeftAt(str.Length, str8, 20) + " (" + param2_TraceID + ")");
+        str = str + AlignLeftAt(str.Length, param1_Loc, 56);
+        str = str + AlignLeftAt(str.Length, value2, 103);
+        str = str + AlignRightAt(str.Length, sLine, 152);
+        str = str + AlignRightAt(str.Length, time, 162);
+        str = str + AlignRightAt(str.Length, param3, 172);
+        str = str + AlignRightAt(str.Length, param4, 182);
         return str + " \r\n";
     }
 
@@ -555,12 +555,12 @@ internal partial class Module1
         string s;
         if (P2 == 0)
         {
-            s = ccb(baseStrLen, " ", 36) + "    DIV 0";
+            s = AlignRightAt(baseStrLen, " ", 36) + "    DIV 0";
         }
         else {
             double temp = (100d * (P1)) / P2;
 
-            s = ccb(baseStrLen, temp.ToString("N0"), 36) + " %  [" + P1 + "]";
+            s = AlignRightAt(baseStrLen, temp.ToString("N0"), 36) + " %  [" + P1 + "]";
         }
 
         return s;
@@ -571,7 +571,7 @@ internal partial class Module1
         string r;
         double temp1 = P2;
         double temp = P1;
-        r = ccb(baseStrLen, temp.ToString("N" + decimals), 36) + " " + unit + "  (" + temp1.ToString("N0") + ") " + unit;
+        r = AlignRightAt(baseStrLen, temp.ToString("N" + decimals), 36) + " " + unit + "  (" + temp1.ToString("N0") + ") " + unit;
         return r;
     }
 
@@ -611,7 +611,7 @@ internal partial class Module1
             unchecked
             {
                 var j = timestamp;
-                tStr = tStr + ccb(tStr.Length, ccg(j % 1000), 13);
+                tStr = tStr + AlignRightAt(tStr.Length, FormatThousands(j % 1000), 13);
                 if (j < aio)
                 {
                     aio = 0;
@@ -624,13 +624,13 @@ internal partial class Module1
                 }
             }
         }
-        dumpStr = dumpStr + ccb(0, tStr, 13);
-        dumpStr = dumpStr + ccb(dumpStr.Length, padding, 20);
-        dumpStr = dumpStr + ccc(dumpStr.Length, location, 23);
-        dumpStr = dumpStr + ccc(dumpStr.Length, type, 53);
-        dumpStr = dumpStr + ccc(dumpStr.Length, param8, 68);
-        dumpStr = dumpStr + ccb(dumpStr.Length, param16, 97);
-        dumpStr = dumpStr + ccc(dumpStr.Length, RPCSizes, 100);
+        dumpStr = dumpStr + AlignRightAt(0, tStr, 13);
+        dumpStr = dumpStr + AlignRightAt(dumpStr.Length, padding, 20);
+        dumpStr = dumpStr + AlignLeftAt(dumpStr.Length, location, 23);
+        dumpStr = dumpStr + AlignLeftAt(dumpStr.Length, type, 53);
+        dumpStr = dumpStr + AlignLeftAt(dumpStr.Length, param8, 68);
+        dumpStr = dumpStr + AlignRightAt(dumpStr.Length, param16, 97);
+        dumpStr = dumpStr + AlignLeftAt(dumpStr.Length, RPCSizes, 100);
 
         return dumpStr + " \r\n";
     }
@@ -748,7 +748,7 @@ internal partial class Module1
         }
         else {
             int seconds = myVal("0x" + SwapHexByteOrder(hexValue));
-            System.DateTime value = ccv(((uint)(seconds)), 0);
+            System.DateTime value = AxTimeToDate(((uint)(seconds)), 0);
             str = value.ToString(formatStr);
         }
         return str;

@@ -135,7 +135,7 @@ internal partial class Module1 {
 		return strMgr;
 	}
 
-	internal static string cca(int number) {
+	internal static string Spaces(int number) {
 		string str = null;
 		str = " ";
 		int i = 0;
@@ -146,14 +146,14 @@ internal partial class Module1 {
 		return str;
 	}
 
-	internal static string ccb(int baseStrLen, string addStr, int tabAt) {
-		string str = cca(tabAt - baseStrLen - addStr.Length) + addStr;
+	internal static string AlignRightAt(int baseStrLen, string addStr, int tabAt) {
+		string str = Spaces(tabAt - baseStrLen - addStr.Length) + addStr;
 		return str;
 	}
 
-	internal static string ccc(int baseStrLen, string addStr, int tabAt) {
+	internal static string AlignLeftAt(int baseStrLen, string addStr, int tabAt) {
 		string str = null;
-		str = cca(tabAt - baseStrLen) + addStr;
+		str = Spaces(tabAt - baseStrLen) + addStr;
 		return str;
 	}
 
@@ -182,7 +182,7 @@ internal partial class Module1 {
 	return str.Substring(0, maxLen);
 	}
 
-	internal static string ccf(int value, int digits) {
+	internal static string ZeroPad(int value, int digits) {
 		string str = null;
 		int i;
 		string str1 = null;
@@ -198,18 +198,18 @@ internal partial class Module1 {
 		return str;
 	}
 
-	internal static string ccg(int value) {
+	internal static string FormatThousands(int value) {
 		if (value < 1000)
 		{
 			return myStr(value);
 		}
 		else if (value < 1000000)
 		{
-			return myStr(value / 1000) + " " + ccf(value % 1000, 3);
+			return myStr(value / 1000) + " " + ZeroPad(value % 1000, 3);
 		}
 		else
 		{
-			return myStr(value / 1000000) + "." + ccf(value % 1000000 / 1000, 3) + " " + ccf(value % 1000, 3);
+			return myStr(value / 1000000) + "." + ZeroPad(value % 1000000 / 1000, 3) + " " + ZeroPad(value % 1000, 3);
 		}
 		}
 
@@ -273,13 +273,13 @@ internal partial class Module1 {
 		return str;
 	}
 
-	internal static string ccl(uint timeAX, t_AX_time timeType) {
-		DateTime dateTime = ccv(timeAX, timeType);
-		DateTime dateTime1 = ccv(timeAX, timeType);
+	internal static string AxTimeToString(uint timeAX, t_AX_time timeType) {
+		DateTime dateTime = AxTimeToDate(timeAX, timeType);
+		DateTime dateTime1 = AxTimeToDate(timeAX, timeType);
 		return dateTime1.ToShortDateString() + " " + dateTime.ToShortTimeString();
 	}
 
-	internal unsafe static bool ccm(byte* array, int Bit, int arrayBytes) {
+	internal unsafe static bool GetArrayBit(byte* array, int Bit, int arrayBytes) {
 	int num;
 
 		if (Bit / 8 >= arrayBytes)
@@ -298,7 +298,7 @@ internal partial class Module1 {
 		return num != 0;
 		}
 
-	internal unsafe static void ccn(byte* array, int Bit, bool value, int arrayBytes) {
+	internal unsafe static void SetArrayBit(byte* array, int Bit, bool value, int arrayBytes) {
 		if (Bit / 8 >= arrayBytes)
 		{
 			return;
@@ -326,23 +326,23 @@ internal partial class Module1 {
 		str = "";
 		int num = (cdr(ASCIIStr) < bufSize ? cdr(ASCIIStr) : bufSize - 1);
 		while (i < num) {
-			str = str + cel((byte)ASCIIStr[i], 2);
+			str = str + IntToHexLE((byte)ASCIIStr[i], 2);
 			i = i + 1;
 		}
 		return str + "00";
 	}
 
-	internal static DateTime cct() {
+	internal static DateTime GetAxTimeBase() {
 	DateTime dateTime = new DateTime(2015, 1, 1, 0, 0, 0);
 	return dateTime;
 	}
 
-	internal static DateTime ccu() {
+	internal static DateTime GetSvTimeBase() {
 	DateTime dateTime = new DateTime(2007, 10, 29, 0, 0, 0);
 	return dateTime;
 	}
 
-	internal static DateTime ccv(uint AX_time, t_AX_time timeType) {
+	internal static DateTime AxTimeToDate(uint AX_time, t_AX_time timeType) {
 		double num = (double)AX_time;
 		if (timeType == t_AX_time.timeStdHours)
 		{
@@ -356,23 +356,23 @@ internal partial class Module1 {
 		{
 			num = num * 60;
 		}
-		return cda(num, cct());
+		return AddSeconds(num, GetAxTimeBase());
 		}
 
-	internal static uint ccx(DateTime time) {
+	internal static uint DateToAxTime(DateTime time) {
 		
 		ulong num;
 
-		num = (ulong)Math.Round(((TimeSpan)(time - cct())).TotalSeconds);
+		num = (ulong)Math.Round(((TimeSpan)(time - GetAxTimeBase())).TotalSeconds);
 		return (uint)num;
 		}
 
-	internal static double ccy(uint AX_time, t_AX_time timeType) {
-	DateTime dateTime = ccv(AX_time, timeType);
+	internal static double AxTimeToOADate(uint AX_time, t_AX_time timeType) {
+	DateTime dateTime = AxTimeToDate(AX_time, timeType);
 	return dateTime.ToOADate();
 	}
 
-	internal static double ccz(double rawDate, double now, uint wraparoundPeriodSec) {
+	internal static double UnwrapDate(double rawDate, double now, uint wraparoundPeriodSec) {
 	double num = (double)wraparoundPeriodSec;
 	num = num / 86400;
 	while (num > 0 && rawDate - now < -num / 2) {
@@ -381,13 +381,13 @@ internal partial class Module1 {
 	return rawDate;
 	}
 
-	internal static DateTime cda(double diffSec, DateTime time0) {
+	internal static DateTime AddSeconds(double diffSec, DateTime time0) {
 	DateTime dateTime = time0.AddSeconds(diffSec);
 	return dateTime;
 	}
 
 	internal unsafe static void cdd(DateTime dateTime, int* diffMin, int* diffQHours, int* restMin, int* diffRestSec) {
-		TimeSpan timeSpan1 = (TimeSpan)(dateTime - ccu());
+		TimeSpan timeSpan1 = (TimeSpan)(dateTime - GetSvTimeBase());
 		diffMin[0] = (int)timeSpan1.TotalMinutes;
 		diffQHours[0] = cec((float)diffMin[0] / 15);
 		restMin[0] = diffMin[0] % 15;
@@ -396,28 +396,28 @@ internal partial class Module1 {
 
 	internal unsafe static string cde(DateTime dateTime, int* diffMin, int* diffQHours, int* restMin, int* diffRestSec) {
 		cdd(dateTime, diffMin, diffQHours, restMin, diffRestSec);
-		return cel(diffQHours[0], 6);
+		return IntToHexLE(diffQHours[0], 6);
 	}
 
 	internal static int cdg(DateTime tm) {
 		DateTime dateTime;
 		TimeSpan ts;
 	ts = default(TimeSpan);
-	dateTime = ccu();
+	dateTime = GetSvTimeBase();
 	ts = tm - dateTime;
 	return cec((float)ts.TotalHours);
 	}
 
 	internal static string cdh(DateTime tm) {
-		return cel(cdg(tm), 5);
+		return IntToHexLE(cdg(tm), 5);
 	}
 
-	internal static DateTime cdi(string svTime) {
+	internal static DateTime SvTimeToDate(string svTime) {
 		DateTime dateTime;
 
 		dateTime = default(DateTime);
-		dateTime = cda((long)(cej(svTime, 2) * 900), ccu());
-		dateTime = cda(myVal("0x" + Mid(svTime, 1, 1)) * 60, dateTime);
+		dateTime = AddSeconds((long)(readStrHex8(svTime, 2) * 900), GetSvTimeBase());
+		dateTime = AddSeconds(myVal("0x" + Mid(svTime, 1, 1)) * 60, dateTime);
 		return dateTime;
 		}
 
@@ -433,7 +433,7 @@ internal partial class Module1 {
 	{
 		num2 = 0;
 	}
-	dateTime = ccu();
+	dateTime = GetSvTimeBase();
 	timeSpan = DateTime.Now - dateTime;
 	num1 = (int)timeSpan.TotalDays % 256;
 	num = num1 - 33 + num2;
@@ -442,7 +442,7 @@ internal partial class Module1 {
 
 	internal static int cdk(double dueDate) {
 		DateTime dateTime = DateTime.FromOADate(dueDate);
-		return cdg(cda(-10800, dateTime));
+		return cdg(AddSeconds(-10800, dateTime));
 	}
 
 	internal static DateTime cdl(string svTime, int significantBits) {
@@ -453,31 +453,31 @@ internal partial class Module1 {
 		int num3;
 		
 	dateTime = default(DateTime);
-		num = ceh(svTime, 3) * 16 + myVal("0x" + Mid(svTime, 1, 1));
-		DateTime dateTime3 = ccu();
+		num = readStrHex32(svTime, 3) * 16 + myVal("0x" + Mid(svTime, 1, 1));
+		DateTime dateTime3 = GetSvTimeBase();
 		TimeSpan timeSpan = DateTime.Now - dateTime3;
 		num3 = (int)(timeSpan.TotalHours * 4);
 		num2 = num3 + 9600 - num;
 		num1 = (int)Math.Pow(2, (double)((significantBits - 4)));
 		num = num + num2 / num1 * num1;
-		dateTime = ccu();
-		dateTime = cda((long)(num * 900), dateTime);
-		dateTime = cda(myVal("0x" + Mid(svTime, 2, 1)) * 60, dateTime);
+		dateTime = GetSvTimeBase();
+		dateTime = AddSeconds((long)(num * 900), dateTime);
+		dateTime = AddSeconds(myVal("0x" + Mid(svTime, 2, 1)) * 60, dateTime);
 		return dateTime;
 		}
 
 	internal static double cdm(uint SVTime24Bit, int significantBits) {
-	DateTime dateTime = cdl(cel((int)SVTime24Bit, 6), significantBits);
+	DateTime dateTime = cdl(IntToHexLE((int)SVTime24Bit, 6), significantBits);
 	return dateTime.ToOADate();
 	}
 
 	internal static DateTime cdn(string svTime) {
 		int hours = (int)cei(svTime);
-		return cda(hours * 3600, ccu());
+		return AddSeconds(hours * 3600, GetSvTimeBase());
 	}
 
 	internal static DateTime cdn(uint hours) {
-		DateTime dateTime = cda(hours * 3600u, ccu());
+		DateTime dateTime = AddSeconds(hours * 3600u, GetSvTimeBase());
 		return dateTime;
 	}
 
@@ -494,12 +494,12 @@ internal partial class Module1 {
 		if (ValidFrom.Year < 2007) {
 			str = cdh(Expiry);
 			timeSpan = Expiry - DateTime.Now;
-			hoursStr = cel((int)timeSpan.TotalHours, 6);
+			hoursStr = IntToHexLE((int)timeSpan.TotalHours, 6);
 		}
 		else if (Expiry.Year >= 2007) {
 			str = cdh(Expiry);
 			timeSpan = Expiry - ValidFrom;
-			hoursStr = cel((int)timeSpan.TotalHours, 6);
+			hoursStr = IntToHexLE((int)timeSpan.TotalHours, 6);
 		}
 		else {
 			str = cdh(ValidFrom);
@@ -545,7 +545,7 @@ internal partial class Module1 {
 	return str.Replace(",", ".");
 	}
 
-	internal static string cdt(bool value) {
+	internal static string BoolToStr(bool value) {
 		string str;
 	if (value) {
 		str = "true";
@@ -569,7 +569,7 @@ internal partial class Module1 {
 		return str.Substring(start - 1, len);
 	}
 
-	internal static int cdw(string str, int index) {
+	internal static int HexDigitValue(string str, int index) {
 	sbyte chartone= (sbyte)char.ToUpper(str[index]);
 
 
@@ -651,7 +651,7 @@ internal partial class Module1 {
 	/// Return string from integer.
 	/// If places is 0 then program find needed hex digits number.
 	/// If places is -1, then the number of digits is rounded to multiple of 2.
-	internal static string cea(ulong value, int places) {
+	internal static string ULongToHex(ulong value, int places) {
 		string str = null;
 		string str1 = null;
 		str = "{0:X}";
@@ -668,7 +668,7 @@ internal partial class Module1 {
 		return string.Format(str, value);
 	}
 
-	internal static string ceb(int value, int places) {
+	internal static string IntToHex(int value, int places) {
 		string str = null;
 		string str1 = null;
 		str = "{0:X}";
@@ -685,7 +685,7 @@ internal partial class Module1 {
 		return string.Format(str, value);
 	}
 
-	internal static string cee(string str, int n, string delimiter) {
+	internal static string GetField(string str, int n, string delimiter) {
 		int num = 1;
 		int num1 = 1;
 		while (num1 < n) {
@@ -703,9 +703,9 @@ internal partial class Module1 {
 		return Mid(str, num, num2 - num).Trim();
 	}
 
-	internal static int cef(string str, int n) {
+	internal static int GetIntField(string str, int n) {
 		string str1 = null;
-		str1 = cee(str, n, ",");
+		str1 = GetField(str, n, ",");
 		if (str1 == "") {
 			return -1;
 		}
@@ -724,7 +724,7 @@ internal partial class Module1 {
 		return result;
 	}
 
-	internal static ushort ceh(string str, int pos) {
+	internal static ushort readStrHex32(string str, int pos) {
 		
 		int num;
 		string str1 = null;
@@ -743,18 +743,18 @@ internal partial class Module1 {
 			return (uint)myVal("0x" + str);
 		}
 		if (cdr(str) <= 4) {
-			return ceh(str, 1);
+			return readStrHex32(str, 1);
 		}
 		if (cdr(str) <= 6) {
-			return (uint)cej(str, 1);
+			return (uint)readStrHex8(str, 1);
 		}
 		if (cdr(str) <= 8) {
-			return (uint)cek(str, 1);
+			return (uint)readStrHex(str, 1);
 		}
 		return 0;
 		}
 
-	internal static int cej(string str, int pos) {
+	internal static int readStrHex8(string str, int pos) {
 		string str1 = null;
 		str1 = null;
 		str1 = Mid(str, pos + 4, 2) + Mid(str, pos + 2, 2) + Mid(str, pos, 2);
@@ -765,7 +765,7 @@ internal partial class Module1 {
 		return num;
 	}
 
-	internal static int cek(string str, int pos) {
+	internal static int readStrHex(string str, int pos) {
 		
 		string str1 = null;
 		str1 = null;
@@ -773,12 +773,12 @@ internal partial class Module1 {
 		return myVal("0x" + str1);
 		}
 
-	internal static string cel(int Zahl, int Chars) {
+	internal static string IntToHexLE(int Zahl, int Chars) {
 		int num;
 		string str = null;
 		string str1 = null;
 		string result = null;
-		str1 = ceb(Zahl, 0);
+		str1 = IntToHex(Zahl, 0);
 		num = Chars;
 		while (num >= str1.Length + 1) {
 			str = str + "0";
@@ -799,12 +799,12 @@ internal partial class Module1 {
 		return result;
 		}
 
-	internal static string cem(ulong Zahl, int Chars) {
+	internal static string ULongToHexLE(ulong Zahl, int Chars) {
 		int num;
 		string str = null;
 		string str1 = null;
 		string result = null;
-		str1 = cea(Zahl, 0);
+		str1 = ULongToHex(Zahl, 0);
 		num = Chars;
 		while (num >= str1.Length + 1) {
 			str = str + "0";
@@ -825,19 +825,19 @@ internal partial class Module1 {
 		return result;
 		}
 
-	internal unsafe static string cen(byte* bytes, ushort lenBytes) {
+	internal unsafe static string BytesToHex(byte* bytes, ushort lenBytes) {
 		int i;
 		string str = null;
 		str = null;
 		i = 0;
 		while (i < lenBytes) {
-			str = str + cel(bytes[i], 2);
+			str = str + IntToHexLE(bytes[i], 2);
 			i = i + 1;
 		}
 		return str;
 		}
 
-	internal unsafe static int ceo(string hexStr, byte* byteBuf, int maxBufLen) {
+	internal unsafe static int HexToBytes(string hexStr, byte* byteBuf, int maxBufLen) {
 		int i;
 	byte num;
 		if (hexStr.Length % 2 != 0 || byteBuf == null || maxBufLen < hexStr.Length / 2 ) {
@@ -846,13 +846,13 @@ internal partial class Module1 {
 		int num1 = 0;
 		i = 0;
 		while (i < hexStr.Length) {
-			num = (byte)cdw(hexStr, i);
+			num = (byte)HexDigitValue(hexStr, i);
 			i = i + 1;
 			if (num == 255) {
 				return 0;
 			}
 			byteBuf[num1] = (byte)(num << 4);
-			num = (byte)cdw(hexStr, i);
+			num = (byte)HexDigitValue(hexStr, i);
 			i = i + 1;
 			if (num == 255) {
 				return 0;

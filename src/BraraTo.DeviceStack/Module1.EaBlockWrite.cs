@@ -20,7 +20,7 @@ partial class Module1
             int i = blockStart[0];
             while (i < blockStart[0] + counter)
             {
-                text = (text + cel(value[i],2));
+                text = (text + IntToHexLE(value[i],2));
                 i++;
             }
             int numCode = cib(-2) + 1;

@@ -665,10 +665,10 @@ internal partial class Module1
 		I_PHI = (I_PHI - byte2) / 256;
 		uint byte3 = I_PHI;
 		replacement = "";
-		replacement = replacement + (cel((int)byte0, 2) + "34");
-		replacement = replacement + (cel((int)byte1, 2) + "34");
-		replacement = replacement + (cel((int)byte2, 2) + "34");
-		replacement = replacement + (cel((int)byte3, 2) + "34");
+		replacement = replacement + (IntToHexLE((int)byte0, 2) + "34");
+		replacement = replacement + (IntToHexLE((int)byte1, 2) + "34");
+		replacement = replacement + (IntToHexLE((int)byte2, 2) + "34");
+		replacement = replacement + (IntToHexLE((int)byte3, 2) + "34");
 		patched = I_patchString;
 		patched = patched.Replace(I_patternString, replacement);
 		return patched;
@@ -879,7 +879,7 @@ internal partial class Module1
 		string hex = "";
 		for (int i = 0; i < len; i++)
 		{
-			hex = hex + cel(*(byte*)((nint)block + i), 2);
+			hex = hex + IntToHexLE(*(byte*)((nint)block + i), 2);
 		}
 
 		return hex;
@@ -902,7 +902,7 @@ internal partial class Module1
 		{
 			for (int i = 0; i < len; i++)
 			{
-				hex = hex + cel(*(byte*)((nint)brm(block) + i), 2);
+				hex = hex + IntToHexLE(*(byte*)((nint)brm(block) + i), 2);
 			}
 
 			result = hex;
@@ -1055,12 +1055,12 @@ internal partial class Module1
 
 	internal static unsafe void bwv(DrvBaseLib.cObserver* observer, int portion, int firstID, string prof)
 	{
-		AssignRootString((am*)((nint)observer + 4), GetRootString((am*)((nint)observer + 4)) + cel(portion, 4) + cel(firstID, 4) + cel(cdr(prof), 4) + prof);
+		AssignRootString((am*)((nint)observer + 4), GetRootString((am*)((nint)observer + 4)) + IntToHexLE(portion, 4) + IntToHexLE(firstID, 4) + IntToHexLE(cdr(prof), 4) + prof);
 	}
 
 	internal static unsafe void bww(DrvBaseLib.cObserver* observer, int portion, int firstID, string prio)
 	{
-		AssignRootString((am*)((nint)observer + 8), GetRootString((am*)((nint)observer + 8)) + cel(portion, 4) + cel(firstID, 4) + cel(cdr(prio), 4) + prio);
+		AssignRootString((am*)((nint)observer + 8), GetRootString((am*)((nint)observer + 8)) + IntToHexLE(portion, 4) + IntToHexLE(firstID, 4) + IntToHexLE(cdr(prio), 4) + prio);
 	}
 
 	internal static unsafe string bwx(DrvBaseLib.cObserver* observer, int portion, ushort* firstID, [MarshalAs(UnmanagedType.U1)] bool first)
@@ -1081,9 +1081,9 @@ internal partial class Module1
 			}
 
 			int current, length;
-			current = ceh(GetRootString((am*)((nint)observer + 4)), *(int*)observer);
+			current = readStrHex32(GetRootString((am*)((nint)observer + 4)), *(int*)observer);
 			int oldposition = *(int*)observer;
-			length = ceh(GetRootString((am*)((nint)observer + 4)), *(int*)observer + 8);
+			length = readStrHex32(GetRootString((am*)((nint)observer + 4)), *(int*)observer + 8);
 
 			if (current > portion)
 			{
@@ -1095,7 +1095,7 @@ internal partial class Module1
 			*(int*)observer = *(int*)observer + (length + 12);
 			if (current == portion)
 			{
-				*firstID = ceh(GetRootString((am*)((nint)observer + 4)), oldposition + 4);
+				*firstID = readStrHex32(GetRootString((am*)((nint)observer + 4)), oldposition + 4);
 				d = Mid(GetRootString((am*)((nint)observer + 4)), oldposition + 12, length);
 
 				break;
@@ -1130,9 +1130,9 @@ internal partial class Module1
 			{
 				int oldposition;
 				int position2, length2;
-				int position = ceh(GetRootString((am*)((nint)observer + 8)), *(int*)observer);
+				int position = readStrHex32(GetRootString((am*)((nint)observer + 8)), *(int*)observer);
 				oldposition = *(int*)observer;
-				length2 = ceh(GetRootString((am*)((nint)observer + 8)), *(int*)observer + 8);
+				length2 = readStrHex32(GetRootString((am*)((nint)observer + 8)), *(int*)observer + 8);
 
 				if (position > portion)
 				{
@@ -1144,7 +1144,7 @@ internal partial class Module1
 				*(int*)observer = *(int*)observer + (length2 + 12);
 				if (position == portion)
 				{
-					*firstID = ceh(GetRootString((am*)((nint)observer + 8)), oldposition + 4);
+					*firstID = readStrHex32(GetRootString((am*)((nint)observer + 8)), oldposition + 4);
 					d = Mid(GetRootString((am*)((nint)observer + 8)), oldposition + 12, length2);
 
 					break;

@@ -20,7 +20,7 @@ partial class Module1
         ((sbyte*)((byte*)info + ((ulong)16)))[0] = ((sbyte)(cik(rawData,"sequence_no",-27)));
         ((sbyte*)((byte*)info + ((ulong)17)))[0] = ((sbyte)(cik(rawData,"EE_size_and_minutes",-27) & 15));
         s = (Mid(rawData, chy(-27, "EE_size_and_minutes") * 2 + 1,1) + Mid(rawData, chy(-27, "time_15min") * 2 + 1,6));
-        ((double*)((byte*)info + ((ulong)24)))[0] = cdi(s).ToOADate();
+        ((double*)((byte*)info + ((ulong)24)))[0] = SvTimeToDate(s).ToOADate();
         ((short*)((byte*)info + ((ulong)32)))[0] = ((short)(cik(rawData,"FW_version_internal",-27)));
         ((short*)((byte*)info + ((ulong)34)))[0] = 0;
         ((short*)((byte*)info + ((ulong)36)))[0] = (short)(cik(rawData,"S_ID",-27));

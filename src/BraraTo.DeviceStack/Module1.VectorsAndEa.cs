@@ -331,7 +331,7 @@ internal partial class Module1
         }
         for (int i = 0; i <= last; i++)
         {
-            result = result + cel(fileHandles[i], 2);
+            result = result + IntToHexLE(fileHandles[i], 2);
         }
         return result;
     }
@@ -351,12 +351,12 @@ internal partial class Module1
                 {
                     start = index;
                 }
-                chunk = chunk + cel(arr[index], 2);
+                chunk = chunk + IntToHexLE(arr[index], 2);
                 zeroCount = 0;
             }
             else if (chunk != "")
             {
-                chunk = chunk + cel(0, 2);
+                chunk = chunk + IntToHexLE(0, 2);
                 zeroCount = zeroCount + 1;
                 if (zeroCount > 4)
                 {
@@ -392,7 +392,7 @@ internal partial class Module1
                 value = arr[index];
                 usedCount = index + 1;
             }
-            data = data + cel(value, 2);
+            data = data + IntToHexLE(value, 2);
         }
         data = Mid(data, 1, usedCount * 2);
         dbl(EA, handle, 0, data, Z);
@@ -410,13 +410,13 @@ internal partial class Module1
     }
     internal static uint czb(double OADate)
     {
-        uint seconds = ccx(System.DateTime.FromOADate(OADate));
+        uint seconds = DateToAxTime(System.DateTime.FromOADate(OADate));
         return seconds;
     }
     internal static double czc(uint AX_timeSec)
     {
         double result;
-        System.DateTime date = ccv(AX_timeSec, t_AX_time.AX_TIME_SEC);
+        System.DateTime date = AxTimeToDate(AX_timeSec, t_AX_time.AX_TIME_SEC);
         result = date.ToOADate();
         return result;
     }
@@ -824,12 +824,12 @@ internal partial class Module1
                 {
                     start = index;
                 }
-                chunk = chunk + cel(arr[index], 2);
+                chunk = chunk + IntToHexLE(arr[index], 2);
                 zeroCount = 0;
             }
             else if (chunk != "")
             {
-                chunk = chunk + cel(0, 2);
+                chunk = chunk + IntToHexLE(0, 2);
                 zeroCount = zeroCount + 1;
                 if (zeroCount > 4)
                 {
