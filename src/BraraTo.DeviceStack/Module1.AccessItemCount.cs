@@ -1,7 +1,7 @@
 using svdidata;
 partial class Module1
 {
-    internal unsafe static uint cri(SAccessItems* A_)
+    internal unsafe static uint GetAccessItemCount(SAccessItems* A_)
     {
         uint len = ((uint)(((int*)((byte*)A_ + ((ulong)4)))[0]));
         return len;

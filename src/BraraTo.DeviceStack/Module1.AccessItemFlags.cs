@@ -1,7 +1,7 @@
 using svdidata;
 partial class Module1
 {
-    internal unsafe static uint crg(SAccessItem.SAIFlags* A_, uint that)
+    internal unsafe static uint AssignAccessItemFlags(SAccessItem.SAIFlags* A_, uint that)
     {
         *((int*)A_) = ((int)that);
         uint num = that;

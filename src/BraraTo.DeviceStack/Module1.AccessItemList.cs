@@ -1,7 +1,7 @@
 using svdidata;
 partial class Module1
 {
-    internal unsafe static SAccessItem* crh(SAccessItems* A_)
+    internal unsafe static SAccessItem* GetAccessItemList(SAccessItems* A_)
     {
         SAccessItem* itemList = ((SAccessItem*)(((int*)((byte*)A_ + ((ulong)12)))[0]));
         return itemList;

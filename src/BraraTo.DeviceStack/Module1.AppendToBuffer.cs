@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;    using System.Security;
 partial class Module1
 {
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool cqy(byte* I_source, int I_sourceBytes, byte* I_buffer, int I_maxBufferLen, int* O_bytesInBuffer)
+    internal unsafe static bool AppendToBuffer(byte* I_source, int I_sourceBytes, byte* I_buffer, int I_maxBufferLen, int* O_bytesInBuffer)
     {
         bool ret_val;
         if (O_bytesInBuffer[0] + I_sourceBytes >= I_maxBufferLen)

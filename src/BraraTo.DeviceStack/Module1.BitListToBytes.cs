@@ -1,6 +1,6 @@
 partial class Module1
 {
-    internal unsafe static void csm(bool* oldL,bool* newL,int* newM,bool* diff_in_Byte,int bits,int offsetBits)
+    internal unsafe static void BitListToBytes(bool* oldL,bool* newL,int* newM,bool* diff_in_Byte,int bits,int offsetBits)
     {
         int z = 0;
         int num2 = 0;

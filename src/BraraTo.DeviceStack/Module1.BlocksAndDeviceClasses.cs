@@ -421,7 +421,7 @@ internal partial class Module1
         {
             var buffer = ((byte*)(CoTaskMemAlloc(((uint)(*size + 1)))));
             memcpy(buffer, *data, ((uint)(*size)));
-            buffer[*size] = bpg(buffer, *size);
+            buffer[*size] = XorChecksum(buffer, *size);
             *size = *size + 1;
             CoTaskMemFree(*data);
             *data = buffer;
@@ -432,7 +432,7 @@ internal partial class Module1
     
     internal static unsafe byte BlockChecksum(ldbmisc.Block* block)
     {
-        var argl = bpg(*((byte**)(block)), *((int*)(((byte*)(block)) + 4)));
+        var argl = XorChecksum(*((byte**)(block)), *((int*)(((byte*)(block)) + 4)));
         return argl;
     }
     

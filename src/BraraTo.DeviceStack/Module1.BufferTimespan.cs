@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 partial class Module1
 {
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool csj(string[] BufList,int pos,int maxPos,int lastTime,int deviceClass,int maxTimespan)
+    internal static bool IsWithinTimespan(string[] BufList,int pos,int maxPos,int lastTime,int deviceClass,int maxTimespan)
     {
         maxPos = maxPos;
         lastTime = lastTime;

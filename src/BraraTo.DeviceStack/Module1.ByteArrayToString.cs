@@ -1,6 +1,6 @@
 partial class Module1
 {
-    internal unsafe static string cpz(byte* arr,byte count)
+    internal unsafe static string ByteArrayToString(byte* arr,byte count)
     {
         string str = null;
         str = null;

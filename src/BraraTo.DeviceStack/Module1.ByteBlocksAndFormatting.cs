@@ -444,7 +444,7 @@ internal partial class Module1
 
     internal static unsafe string GetParameter(ldbmisc.Block* Params, string token)
     {
-        var s = bwp(Params);
+        var s = BlockToString(Params);
         var ind0 = s.IndexOf(token + "=");
         string a;
         if (ind0 < 0)
@@ -670,7 +670,7 @@ internal partial class Module1
         string s = null;
         s = GetErrorCodeName(errorCode);
         bmc(errMsg, s.Length);
-        bwn(s, bkr(errMsg), s.Length);
+        StringToBuffer(s, bkr(errMsg), s.Length);
         return true;
     }
 

@@ -1,6 +1,6 @@
 partial class Module1
 {
-    internal unsafe static void cst(bool* oldP,bool* newP,int baseAddr,int offsetBits,int count,int Z)
+    internal unsafe static void MarkChangedBlocks(bool* oldP,bool* newP,int baseAddr,int offsetBits,int count,int Z)
     {
         bool blockChanged = false;
         int i = 0;

@@ -128,7 +128,7 @@ internal partial class Module1 {
 		return b;
 	}
 
-	internal static unsafe ATL.IAtlStringMgr* cby() {
+	internal static unsafe ATL.IAtlStringMgr* GetStringManager() {
 		ATL.IAtlStringMgr* strMgr;
 
 		strMgr = AfxGetStringManager();

@@ -1,7 +1,7 @@
 using DrvBaseLib;
 partial class Module1
 {
-    internal unsafe static int csn(int handle,int* value,int index,int* lastInd,int* blockStart,cEA* EA,int EEAdr,int* firstID,ref string writtenBytes,int Z)
+    internal unsafe static int WriteEaBlock(int handle,int* value,int index,int* lastInd,int* blockStart,cEA* EA,int EEAdr,int* firstID,ref string writtenBytes,int Z)
 {
     string text = null;
     text = "";

@@ -5,7 +5,7 @@ using System.Text;
 
 internal partial class Module1
 {
-	internal static unsafe svdidata.SVNDataItems* bnv(svdidata.SVNDataItems* target, svdidata.SVNDataItems* source)
+	internal static unsafe svdidata.SVNDataItems* VNDataItemsAssign(svdidata.SVNDataItems* target, svdidata.SVNDataItems* source)
 	{
 		if ((nint)source != (nint)target)
 		{
@@ -43,7 +43,7 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool bnx(svdidata.SVNDataItems* items, uint id)
+	internal static unsafe bool VNDataItemsRemove(svdidata.SVNDataItems* items, uint id)
 	{
 		bool removed;
 		if (id >= 0u && id < (uint)(*(int*)((nint)items + 4)))
@@ -60,7 +60,7 @@ internal partial class Module1
 		return removed;
 	}
 
-	internal static unsafe svdidata.SOiAccessItems* bob(svdidata.SOiAccessItems* target, svdidata.SOiAccessItems* source)
+	internal static unsafe svdidata.SOiAccessItems* OiAccessItemsAssign(svdidata.SOiAccessItems* target, svdidata.SOiAccessItems* source)
 	{
 		if ((nint)source != (nint)target)
 		{
@@ -98,7 +98,7 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool bod(svdidata.SOiAccessItems* items, uint id)
+	internal static unsafe bool OiAccessItemsRemove(svdidata.SOiAccessItems* items, uint id)
 	{
 		bool removed;
 		if (id >= 0u && id < (uint)(*(int*)((nint)items + 4)))
@@ -115,7 +115,7 @@ internal partial class Module1
 		return removed;
 	}
 
-	internal static unsafe svdidata.SIOfflineBlacklistItems* boh(svdidata.SIOfflineBlacklistItems* target, svdidata.SIOfflineBlacklistItems* source)
+	internal static unsafe svdidata.SIOfflineBlacklistItems* OfflineBlacklistItemsAssign(svdidata.SIOfflineBlacklistItems* target, svdidata.SIOfflineBlacklistItems* source)
 	{
 		if ((nint)source != (nint)target)
 		{
@@ -153,7 +153,7 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool boj(svdidata.SIOfflineBlacklistItems* items, uint id)
+	internal static unsafe bool OfflineBlacklistItemsRemove(svdidata.SIOfflineBlacklistItems* items, uint id)
 	{
 		bool removed;
 		if (id >= 0u && id < (uint)(*(int*)((nint)items + 4)))
@@ -170,7 +170,7 @@ internal partial class Module1
 		return removed;
 	}
 
-	internal static unsafe svdidata.SIOfflineAccessItems* bon(svdidata.SIOfflineAccessItems* target, svdidata.SIOfflineAccessItems* source)
+	internal static unsafe svdidata.SIOfflineAccessItems* OfflineAccessItemsAssign(svdidata.SIOfflineAccessItems* target, svdidata.SIOfflineAccessItems* source)
 	{
 		if ((nint)source != (nint)target)
 		{
@@ -208,7 +208,7 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool bop(svdidata.SIOfflineAccessItems* items, uint id)
+	internal static unsafe bool OfflineAccessItemsRemove(svdidata.SIOfflineAccessItems* items, uint id)
 	{
 		bool removed;
 		if (id >= 0u && id < (uint)(*(int*)((nint)items + 4)))
@@ -225,7 +225,7 @@ internal partial class Module1
 		return removed;
 	}
 
-	internal static unsafe svdidata.SIOfflineEventItems* bot(svdidata.SIOfflineEventItems* target, svdidata.SIOfflineEventItems* source)
+	internal static unsafe svdidata.SIOfflineEventItems* OfflineEventItemsAssign(svdidata.SIOfflineEventItems* target, svdidata.SIOfflineEventItems* source)
 	{
 		if ((nint)source != (nint)target)
 		{
@@ -263,7 +263,7 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool bov(svdidata.SIOfflineEventItems* items, uint id)
+	internal static unsafe bool OfflineEventItemsRemove(svdidata.SIOfflineEventItems* items, uint id)
 	{
 		bool removed;
 		if (id >= 0u && id < (uint)(*(int*)((nint)items + 4)))
@@ -280,7 +280,7 @@ internal partial class Module1
 		return removed;
 	}
 
-	internal static unsafe svdidata.SIOSSAccessItems* boz(svdidata.SIOSSAccessItems* target, svdidata.SIOSSAccessItems* source)
+	internal static unsafe svdidata.SIOSSAccessItems* OSSAccessItemsAssign(svdidata.SIOSSAccessItems* target, svdidata.SIOSSAccessItems* source)
 	{
 		if ((nint)source != (nint)target)
 		{
@@ -318,7 +318,7 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool bpb(svdidata.SIOSSAccessItems* items, uint id)
+	internal static unsafe bool OSSAccessItemsRemove(svdidata.SIOSSAccessItems* items, uint id)
 	{
 		bool removed;
 		if (id >= 0u && id < (uint)(*(int*)((nint)items + 4)))
@@ -347,7 +347,7 @@ internal partial class Module1
 		return result;
 	}
 
-	internal static byte bpf(byte value)
+	internal static byte AddParity(byte value)
 	{
 		byte parity = (byte)(value & 127u);
 		parity = (byte)(parity & 15u ^ (uint)(parity >> 4));
@@ -357,7 +357,7 @@ internal partial class Module1
 		return result;
 	}
 
-	internal static unsafe byte bpg(byte* p, int n)
+	internal static unsafe byte XorChecksum(byte* p, int n)
 	{
 		byte bh = 255;
 		while (true)
@@ -382,36 +382,36 @@ internal partial class Module1
 		return result;
 	}
 
-	internal static byte bpi(byte value)
+	internal static byte StripParity(byte value)
 	{
 		byte result = (byte)(value >> 1 & 127);
 		return result;
 	}
 
-	internal static byte bpj(int n)
+	internal static byte LowByte(int n)
 	{
 		byte result = (byte)(n & 255);
 		return result;
 	}
 
-	internal static byte bpk(int n)
+	internal static byte HighByte(int n)
 	{
 		byte result = (byte)(n >> 8 & 255);
 		return result;
 	}
 
-	internal static int bpl(byte bh, byte bl)
+	internal static int MakeWord(byte bh, byte bl)
 	{
 		int result = bh << 8 | bl;
 		return result;
 	}
 
-	internal static unsafe ushort bpl(ldbmisc.Block* block, int i)
+	internal static unsafe ushort MakeWord(ldbmisc.Block* block, int i)
 	{
 		ushort result;
 		if (i >= 0 && i + 1 < bkq(block))
 		{
-			result = (ushort)bpl(*blo(block, i), *blo(block, i + 1));
+			result = (ushort)MakeWord(*blo(block, i), *blo(block, i + 1));
 		}
 		else
 		{
@@ -421,22 +421,22 @@ internal partial class Module1
 		return result;
 	}
 
-	internal static byte bpm(int n)
+	internal static byte HighWithParity(int n)
 	{
 		byte high = (byte)(n >> 7 & 127);
-		return bpf(high);
+		return AddParity(high);
 	}
 
-	internal static byte bpn(int n)
+	internal static byte LowWithParity(int n)
 	{
 		byte low = (byte)(n & 127);
-		return bpf(low);
+		return AddParity(low);
 	}
 
-	internal static int bpo(byte value)
+	internal static int HasValidParity(byte value)
 	{
 		int valid;
-		if (bpf((byte)(value >> 1)) == value)
+		if (AddParity((byte)(value >> 1)) == value)
 		{
 			valid = 1;
 		}
@@ -448,7 +448,7 @@ internal partial class Module1
 		return valid;
 	}
 
-	internal static int bpp(byte bh, byte bl)
+	internal static int CombineWithoutParity(byte bh, byte bl)
 	{
 		int result = (bh & 254) << 6 | bl >> 1 & 127;
 		return result;
@@ -479,7 +479,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static uint bpv(uint l, uint r, uint mask)
+	internal static uint MergeBits(uint l, uint r, uint mask)
 	{
 		uint result = l & ~mask | r & mask;
 		return result;
@@ -487,18 +487,18 @@ internal partial class Module1
 
 	internal static int bpw(byte bh, byte bl, [MarshalAs(UnmanagedType.U1)] bool g1_ext)
 	{
-		int id = bpl(bh, bl);
+		int id = MakeWord(bh, bl);
 		if (g1_ext)
 		{
 			if ((id & 32768) == 0)
 			{
-				id = bpp(bh, bl);
-				if (bpo(bl) == 0)
+				id = CombineWithoutParity(bh, bl);
+				if (HasValidParity(bl) == 0)
 				{
 					id = id | 8192;
 				}
 
-				if (bpo(bh) == 0)
+				if (HasValidParity(bh) == 0)
 				{
 					id = id | 16384;
 				}
@@ -514,7 +514,7 @@ internal partial class Module1
 				break;
 
 				default:
-				id = bpp(bh, bl) & 8191;
+				id = CombineWithoutParity(bh, bl) & 8191;
 				break;
 			}
 		}
@@ -522,21 +522,21 @@ internal partial class Module1
 		return id;
 	}
 
-	internal static ushort bpx(ushort sidLsm)
+	internal static ushort LsmSidToG2(ushort sidLsm)
 	{
 		ushort result;
 		int combined;
 		byte low;
-		byte high = bpm(sidLsm);
-		low = bpn(sidLsm);
+		byte high = HighWithParity(sidLsm);
+		low = LowWithParity(sidLsm);
 		combined = low << 8 | high;
 		result = (ushort)combined;
 		return result;
 	}
 
-	internal static ushort bpy(ushort sidG2)
+	internal static ushort G2SidToLsm(ushort sidG2)
 	{
-		ushort result = (ushort)bpp(bpj(sidG2), bpk(sidG2));
+		ushort result = (ushort)CombineWithoutParity(LowByte(sidG2), HighByte(sidG2));
 		return result;
 	}
 
@@ -563,12 +563,12 @@ internal partial class Module1
 		return data;
 	}
 
-	internal static unsafe void bro(DrvBaseLib.cPropertiesStates* states)
+	internal static unsafe void DestroyPropertiesStates(DrvBaseLib.cPropertiesStates* states)
 	{
 		free(*(int*)((nint)states + 4));
 	}
 
-	internal static unsafe void brx(DrvBaseLib.cEA* ea)
+	internal static unsafe void DestroyEa(DrvBaseLib.cEA* ea)
 	{
 		bjc((am*)((nint)ea + 4));
 	}
@@ -626,13 +626,13 @@ internal partial class Module1
 		return previous;
 	}
 
-	internal static unsafe svdidata.SBaltechConfBlock* btf(svdidata.SBaltechConfBlock* conf)
+	internal static unsafe svdidata.SBaltechConfBlock* ConstructBaltechConfBlock(svdidata.SBaltechConfBlock* conf)
 	{
 		blp((ldbmisc.Block*)((nint)conf + 4));
 		return conf;
 	}
 
-	internal static unsafe void btg(svdidata.SBaltechConfBlock* conf)
+	internal static unsafe void DestroyBaltechConfBlock(svdidata.SBaltechConfBlock* conf)
 	{
 		blq((ldbmisc.Block*)((nint)conf + 4));
 	}
@@ -674,12 +674,12 @@ internal partial class Module1
 		return patched;
 	}
 
-	internal static unsafe void buq(DrvBaseLib.tOLHeaderData* header)
+	internal static unsafe void DestroyOLHeaderData(DrvBaseLib.tOLHeaderData* header)
 	{
 		bjc((am*)header);
 	}
 
-	internal static unsafe DrvBaseLib.tOLHeaderData* bur(DrvBaseLib.tOLHeaderData* target, DrvBaseLib.tOLHeaderData* source)
+	internal static unsafe DrvBaseLib.tOLHeaderData* AssignOLHeaderData(DrvBaseLib.tOLHeaderData* target, DrvBaseLib.tOLHeaderData* source)
 	{
 		AssignRootString((am*)target, (am*)source);
 		*(int*)((nint)target + 4) = *(int*)((nint)source + 4);
@@ -759,12 +759,12 @@ internal partial class Module1
 		return result;
 	}
 
-	internal static unsafe void bwh(DrvBaseLib.cSortedList* list)
+	internal static unsafe void DestroySortedList(DrvBaseLib.cSortedList* list)
 	{
 		bjc((am*)((nint)list + 66016));
 	}
 
-	internal static string bwk(DrvBaseLib.eProfile whichProfile)
+	internal static string GetProfileName(DrvBaseLib.eProfile whichProfile)
 	{
 		string name = null;
 		if (whichProfile == DrvBaseLib.eProfile.TRA_G1_Profile)
@@ -814,7 +814,7 @@ internal partial class Module1
 		return name;
 	}
 
-	internal static unsafe int bwl(void* data, int len, ldbmisc.Block* block)
+	internal static unsafe int BytesToBlock(void* data, int len, ldbmisc.Block* block)
 	{
 		byte* d = (byte*)data;
 		bmc(block, len);
@@ -826,7 +826,7 @@ internal partial class Module1
 		return len;
 	}
 
-	internal static unsafe int bwm(string str, byte* block, int length)
+	internal static unsafe int HexToBlock(string str, byte* block, int length)
 	{
 		int k = cdr(str) / 2;
 		int written = k;
@@ -844,7 +844,7 @@ internal partial class Module1
 		return written;
 	}
 
-	internal static unsafe int bwm(string str, ldbmisc.Block* block)
+	internal static unsafe int HexToBlock(string str, ldbmisc.Block* block)
 	{
 		int k = cdr(str) / 2;
 		bmc(block, k);
@@ -856,7 +856,7 @@ internal partial class Module1
 		return k;
 	}
 
-	internal static unsafe int bwn(string str, byte* block, int maxLen)
+	internal static unsafe int StringToBuffer(string str, byte* block, int maxLen)
 	{
 		int k = cdr(str);
 		int written = k;
@@ -874,7 +874,7 @@ internal partial class Module1
 		return written;
 	}
 
-	internal static unsafe string bwo(byte* block, int len)
+	internal static unsafe string BlockToHex(byte* block, int len)
 	{
 		string hex = "";
 		for (int i = 0; i < len; i++)
@@ -885,7 +885,7 @@ internal partial class Module1
 		return hex;
 	}
 
-	internal static unsafe string bwo(ldbmisc.Block* block, int len)
+	internal static unsafe string BlockToHex(ldbmisc.Block* block, int len)
 	{
 		string hex = "";
 		if (len > bkq(block))
@@ -911,7 +911,7 @@ internal partial class Module1
 		return result;
 	}
 
-	internal static unsafe string bwp(ldbmisc.Block* block, int len)
+	internal static unsafe string BlockToString(ldbmisc.Block* block, int len)
 	{
 		int i, j;
 		byte[] buffer = null;
@@ -958,7 +958,7 @@ internal partial class Module1
 		return d;
 	}
 
-	internal static unsafe string bwp(ldbmisc.Block* block)
+	internal static unsafe string BlockToString(ldbmisc.Block* block)
 	{
 		StringBuilder text = new StringBuilder();
 		text.Clear();
@@ -1044,7 +1044,7 @@ internal partial class Module1
 		return interfacesPresent;
 	}
 
-	internal static unsafe void bwu(DrvBaseLib.cObserver* observer, int Release, int ReleaseOld)
+	internal static unsafe void InitObserver(DrvBaseLib.cObserver* observer, int Release, int ReleaseOld)
 	{
 		*(int*)observer = 0;
 		AssignRootString((am*)((nint)observer + 4), "");
@@ -1053,17 +1053,17 @@ internal partial class Module1
 		*(int*)((nint)observer + 16) = ReleaseOld;
 	}
 
-	internal static unsafe void bwv(DrvBaseLib.cObserver* observer, int portion, int firstID, string prof)
+	internal static unsafe void AddObserverProfile(DrvBaseLib.cObserver* observer, int portion, int firstID, string prof)
 	{
 		AssignRootString((am*)((nint)observer + 4), GetRootString((am*)((nint)observer + 4)) + IntToHexLE(portion, 4) + IntToHexLE(firstID, 4) + IntToHexLE(cdr(prof), 4) + prof);
 	}
 
-	internal static unsafe void bww(DrvBaseLib.cObserver* observer, int portion, int firstID, string prio)
+	internal static unsafe void AddObserverPrio(DrvBaseLib.cObserver* observer, int portion, int firstID, string prio)
 	{
 		AssignRootString((am*)((nint)observer + 8), GetRootString((am*)((nint)observer + 8)) + IntToHexLE(portion, 4) + IntToHexLE(firstID, 4) + IntToHexLE(cdr(prio), 4) + prio);
 	}
 
-	internal static unsafe string bwx(DrvBaseLib.cObserver* observer, int portion, ushort* firstID, [MarshalAs(UnmanagedType.U1)] bool first)
+	internal static unsafe string GetObserverProfile(DrvBaseLib.cObserver* observer, int portion, ushort* firstID, [MarshalAs(UnmanagedType.U1)] bool first)
 	{
 		if (first)
 		{
@@ -1112,7 +1112,7 @@ internal partial class Module1
 		return d;
 	}
 
-	internal static unsafe string bwy(DrvBaseLib.cObserver* observer, int portion, ushort* firstID, [MarshalAs(UnmanagedType.U1)] bool first)
+	internal static unsafe string GetObserverPrio(DrvBaseLib.cObserver* observer, int portion, ushort* firstID, [MarshalAs(UnmanagedType.U1)] bool first)
 	{
 		if (first)
 		{
@@ -1162,7 +1162,7 @@ internal partial class Module1
 		return d;
 	}
 
-	internal static unsafe int bwz(DrvBaseLib.cObserver* observer)
+	internal static unsafe int GetObserverRelease(DrvBaseLib.cObserver* observer)
 	{
 		int release = *(int*)((nint)observer + 12);
 		return release;

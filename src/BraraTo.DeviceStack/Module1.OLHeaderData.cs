@@ -1,7 +1,7 @@
 using DrvBaseLib;
 partial class Module1
 {
-    internal unsafe static tOLHeaderData* csl(tOLHeaderData* A_)
+    internal unsafe static tOLHeaderData* ConstructOLHeaderData(tOLHeaderData* A_)
     {
         bjd((am*)A_);
         return A_;

@@ -1,7 +1,7 @@
 using svdidata;
 partial class Module1
 {
-    internal unsafe static void crq(string rawData, SReadPublicLockG2Info* info)
+    internal unsafe static void ParseReadPublicLockG2Info(string rawData, SReadPublicLockG2Info* info)
     {
         string s = null;
         int cur = 0;

@@ -1,6 +1,6 @@
 partial class Module1
 {
-    internal unsafe static string cqb(uint* arr,byte count)
+    internal unsafe static string UIntArrayToHexString(uint* arr,byte count)
     {
         string str = null;
         str = null;

@@ -1,6 +1,6 @@
 partial class Module1
 {
-    internal unsafe static string cqa(ushort* arr,byte count)
+    internal unsafe static string UShortArrayToString(ushort* arr,byte count)
 {
     string str = null;
     str = null;

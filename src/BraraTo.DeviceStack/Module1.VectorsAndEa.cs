@@ -320,7 +320,7 @@ internal partial class Module1
         DrvBaseLib.tDaySchedules* result = cxu(_First, _Last, _Dest);
         return result;
     }
-    internal static unsafe string cyk(int* fileHandles, int Z)
+    internal static unsafe string FileHandlesToHex(int* fileHandles, int Z)
     {
         int last;
         string result;
@@ -408,12 +408,12 @@ internal partial class Module1
             index = index + 1;
         }
     }
-    internal static uint czb(double OADate)
+    internal static uint OADateToAxTime(double OADate)
     {
         uint seconds = DateToAxTime(System.DateTime.FromOADate(OADate));
         return seconds;
     }
-    internal static double czc(uint AX_timeSec)
+    internal static double AxTimeSecToOADate(uint AX_timeSec)
     {
         double result;
         System.DateTime date = AxTimeToDate(AX_timeSec, t_AX_time.AX_TIME_SEC);
@@ -433,7 +433,7 @@ internal partial class Module1
         }
         return result;
     }
-    internal static unsafe DrvBaseLib.cPropertiesStates* dac(DrvBaseLib.cPropertiesStates* states, int maxCount, int Z)
+    internal static unsafe DrvBaseLib.cPropertiesStates* ConstructPropertiesStates(DrvBaseLib.cPropertiesStates* states, int maxCount, int Z)
     {
         if (maxCount > 1000)
         {
@@ -445,7 +445,7 @@ internal partial class Module1
         *(int*)states = Z;
         return states;
     }
-    internal static unsafe void dae(DrvBaseLib.cPropertiesStates* states, uint PSToken, byte instanceIndex, void* buf, byte len)
+    internal static unsafe void AddPropertyState(DrvBaseLib.cPropertiesStates* states, uint PSToken, byte instanceIndex, void* buf, byte len)
     {
         int count = *(int*)((byte*)states + PsCount);
         if (count >= *(int*)((byte*)states + PsMaxCount))
@@ -453,16 +453,16 @@ internal partial class Module1
         }
         else
         {
-            daq(PSToken, instanceIndex, buf, (sbyte)len, (svdidata.SPSData*)(*(int*)((byte*)states + PsBuffer) + count * PsDataSize), *(int*)states);
+            InitPSData(PSToken, instanceIndex, buf, (sbyte)len, (svdidata.SPSData*)(*(int*)((byte*)states + PsBuffer) + count * PsDataSize), *(int*)states);
             *(int*)((byte*)states + PsCount) = count + 1;
         }
     }
-    internal static unsafe void daf(DrvBaseLib.cPropertiesStates* states)
+    internal static unsafe void WritePropertyStates(DrvBaseLib.cPropertiesStates* states)
     {
         dau(svdidata.TPSAction.PSA_WRITE, *(int*)((byte*)states + PsBuffer), (int*)((byte*)states + PsCount), *(int*)states);
         dau(svdidata.TPSAction.PSA_WRITEINSTANCES, *(int*)((byte*)states + PsBuffer), (int*)((byte*)states + PsCount), *(int*)states);
     }
-    internal static unsafe void daj(DrvBaseLib.cPropertiesStates* states, uint PSToken, byte instanceIndex, void* buf, byte len)
+    internal static unsafe void AddPropertyStateWithBuffer(DrvBaseLib.cPropertiesStates* states, uint PSToken, byte instanceIndex, void* buf, byte len)
     {
         int count = *(int*)((byte*)states + PsCount);
         if (count >= *(int*)((byte*)states + PsMaxCount))
@@ -470,13 +470,13 @@ internal partial class Module1
         }
         else
         {
-            daq(PSToken, instanceIndex, buf, (sbyte)len, (svdidata.SPSData*)(*(int*)((byte*)states + PsBuffer) + count * PsDataSize), *(int*)states);
+            InitPSData(PSToken, instanceIndex, buf, (sbyte)len, (svdidata.SPSData*)(*(int*)((byte*)states + PsBuffer) + count * PsDataSize), *(int*)states);
             *(int*)((byte*)states + PsBufPointers + count * 4) = (int)buf;
             *((byte*)states + PsBufSizes + count) = len;
             *(int*)((byte*)states + PsCount) = count + 1;
         }
     }
-    internal static unsafe bool dal(uint xHandle, DrvBaseLib.t_readPortionRaw* rp, int count)
+    internal static unsafe bool ContainsReadPortion(uint xHandle, DrvBaseLib.t_readPortionRaw* rp, int count)
     {
         for (int index = 0; index < count; index = index + 1)
         {
@@ -487,7 +487,7 @@ internal partial class Module1
         }
         return false;
     }
-    internal static unsafe int dam(uint xHandle, int offset, DrvBaseLib.tReadAtom* bt, int count)
+    internal static unsafe int FindReadAtom(uint xHandle, int offset, DrvBaseLib.tReadAtom* bt, int count)
     {
         for (int index = 0; index < count; index = index + 1)
         {
@@ -499,7 +499,7 @@ internal partial class Module1
         }
         return -1;
     }
-    internal static unsafe int dan(uint xHandle, DrvBaseLib.tReadAtom* bt, int count)
+    internal static unsafe int GetMinReadAtomOffset(uint xHandle, DrvBaseLib.tReadAtom* bt, int count)
     {
         int index;
         int minOffset = int.MaxValue;
@@ -513,7 +513,7 @@ internal partial class Module1
         }
         return minOffset;
     }
-    internal static unsafe int dao(uint xHandle, DrvBaseLib.tReadAtom* bt, int count)
+    internal static unsafe int GetMaxReadAtomEnd(uint xHandle, DrvBaseLib.tReadAtom* bt, int count)
     {
         int index;
         int maxEnd = 0;
@@ -527,7 +527,7 @@ internal partial class Module1
         }
         return maxEnd;
     }
-    internal static unsafe void daq(uint PS_Token, byte instanceIndex, void* data, sbyte bytes, svdidata.SPSData* PSDef, int Z)
+    internal static unsafe void InitPSData(uint PS_Token, byte instanceIndex, void* data, sbyte bytes, svdidata.SPSData* PSDef, int Z)
     {
         bool keepLength = true;
         byte* def = (byte*)PSDef;
@@ -551,7 +551,7 @@ internal partial class Module1
             *(def + SpsLength) = (byte)bytes;
         }
     }
-    internal static unsafe void dat(svdidata.SPSData* PSDef, DrvBaseLib.Recordset* R)
+    internal static unsafe void ReadPSDataDef(svdidata.SPSData* PSDef, DrvBaseLib.Recordset* R)
     {
         byte* def = (byte*)PSDef;
         *(bool*)(def + SpsIsState) = cfv(R, "isState", false);
@@ -593,7 +593,7 @@ internal partial class Module1
         }
         *(sbyte*)(def + SpsLength) = (sbyte)((ushort)cfp(R, "FieldLen", 0) * (ushort)cfp(R, "Length", 0));
     }
-    internal static unsafe void day(DrvBaseLib.cEA* ea)
+    internal static unsafe void InitEa(DrvBaseLib.cEA* ea)
     {
         *(int*)((byte*)ea + EaWrType) = 0;
         *(int*)((byte*)ea + EaBlockSize) = 123;
@@ -601,9 +601,9 @@ internal partial class Module1
         *(int*)((byte*)ea + EaOpMode) = 0;
         *(int*)((byte*)ea + EaTransMode) = 1;
         *(int*)((byte*)ea + EaHandle) = -1;
-        daz(ea);
+        ResetEa(ea);
     }
-    internal static unsafe void daz(DrvBaseLib.cEA* ea)
+    internal static unsafe void ResetEa(DrvBaseLib.cEA* ea)
     {
         AssignRootString((am*)((byte*)ea + EaData), "");
         *(int*)((byte*)ea + EaWrCountTotal) = 0;
@@ -623,28 +623,28 @@ internal partial class Module1
             dbv(ea);
         }
     }
-    internal static unsafe void dba(DrvBaseLib.cEA* ea, DrvBaseLib.eEAProcMode WrType)
+    internal static unsafe void SetEaProcMode(DrvBaseLib.cEA* ea, DrvBaseLib.eEAProcMode WrType)
     {
         *(int*)((byte*)ea + EaWrType) = (int)WrType;
-        daz(ea);
+        ResetEa(ea);
     }
-    internal static unsafe void dbc(DrvBaseLib.cEA* ea, DrvBaseLib.eTransMode transMode)
+    internal static unsafe void SetEaTransMode(DrvBaseLib.cEA* ea, DrvBaseLib.eTransMode transMode)
     {
         *(int*)((byte*)ea + EaTransMode) = (int)transMode;
-        daz(ea);
+        ResetEa(ea);
     }
-    internal static unsafe void dbd(DrvBaseLib.cEA* ea, int size)
+    internal static unsafe void SetEaBlockSize(DrvBaseLib.cEA* ea, int size)
     {
         *(int*)((byte*)ea + EaBlockSize) = size;
-        daz(ea);
+        ResetEa(ea);
     }
-    internal static unsafe void dbe(DrvBaseLib.cEA* ea, int blockSize, int cardBufAdr)
+    internal static unsafe void SetEaPsBlock(DrvBaseLib.cEA* ea, int blockSize, int cardBufAdr)
     {
         *(int*)((byte*)ea + EaPsBlockSize) = blockSize;
         *(int*)((byte*)ea + EaOffsetInPs) = cardBufAdr;
-        daz(ea);
+        ResetEa(ea);
     }
-    internal static unsafe void dbf(DrvBaseLib.cEA* ea, int Z)
+    internal static unsafe void SetEaHandle(DrvBaseLib.cEA* ea, int Z)
     {
         *(int*)((byte*)ea + EaHandle) = Z;
     }
@@ -691,7 +691,7 @@ internal partial class Module1
         }
         *(int*)ea = *(int*)ea - SizeHeader;
     }
-    internal static unsafe void dbi(DrvBaseLib.cEA* ea)
+    internal static unsafe void AppendEaSeparator(DrvBaseLib.cEA* ea)
     {
         if (!GetRootString((am*)((byte*)ea + EaData)).EndsWith("#"))
         {
@@ -700,7 +700,7 @@ internal partial class Module1
         }
         *(int*)((byte*)ea + EaWrLeadInCount) = 0;
     }
-    internal static unsafe void dbk(DrvBaseLib.cLog* L, string cmd, int handle, int offs, int len, string addendum)
+    internal static unsafe void LogEap(DrvBaseLib.cLog* L, string cmd, int handle, int offs, int len, string addendum)
     {
         string appName;
         string handleName = null;
@@ -709,7 +709,7 @@ internal partial class Module1
         appName = myStr((byte)(handle >> 16));
         cjh(L, 10001, " EAP " + cmd + "   " + appName + " " + handleName + "  offs:" + offs + " len:" + len + "   " + addendum);
     }
-    internal static unsafe void dbo(DrvBaseLib.cEA* ea, string data)
+    internal static unsafe void AppendEaData(DrvBaseLib.cEA* ea, string data)
     {
         AssignRootString((am*)((byte*)ea + EaData), GetRootString((am*)((byte*)ea + EaData)) + data);
     }
@@ -777,7 +777,7 @@ internal partial class Module1
         }
         return index - 1;
     }
-    internal static unsafe void dcq(DrvBaseLib.cEA* ea, string data)
+    internal static unsafe void SetEaData(DrvBaseLib.cEA* ea, string data)
     {
         AssignRootString((am*)((byte*)ea + EaData), data);
     }
@@ -794,7 +794,7 @@ internal partial class Module1
         int block = cec((float)((double)(float)Adr / (double)(float)(*(int*)((byte*)ea + EaPsBlockSize))));
         return block;
     }
-    internal static unsafe string dcu(DrvBaseLib.cEA* ea)
+    internal static unsafe string GetEaData(DrvBaseLib.cEA* ea)
     {
         string data = GetRootString((am*)((byte*)ea + EaData));
         return data;
@@ -867,12 +867,12 @@ internal partial class Module1
         }
         return I_currPos;
     }
-    internal static unsafe DrvBaseLib.tOLUnsortedListHeaderData* ddo(DrvBaseLib.tOLUnsortedListHeaderData* header)
+    internal static unsafe DrvBaseLib.tOLUnsortedListHeaderData* ConstructOLUnsortedListHeaderData(DrvBaseLib.tOLUnsortedListHeaderData* header)
     {
         bjd((am*)header);
         return header;
     }
-    internal static unsafe void ddp(DrvBaseLib.tOLUnsortedListHeaderData* header)
+    internal static unsafe void DestroyOLUnsortedListHeaderData(DrvBaseLib.tOLUnsortedListHeaderData* header)
     {
         bjc((am*)header);
     }
