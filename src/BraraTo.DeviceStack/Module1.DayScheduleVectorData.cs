@@ -50,20 +50,20 @@ partial class Module1
         return A_;
     }
     internal unsafe static void cuv(gv* A_, tDaySchedules* __ignored0,tDaySchedules* __ignored1) {}
-    internal unsafe static void cuw(gv* A_)
+    internal unsafe static void Tidy(gv* A_)
     {
         cvk((hd*)A_);
         if(dko((hd*)A_)[0] != null)
         {
             cvm(A_, dko((hd*)A_)[0], dkn((hd*)A_)[0]);
-            cvp(dkq((hd*)A_), dko((hd*)A_)[0], cts(A_));
+            cvp(dkq((hd*)A_), dko((hd*)A_)[0], Capacity(A_));
             dko((hd*)A_)[0] = null;
             dkn((hd*)A_)[0] = null;
             dkm((hd*)A_)[0] = null;
         }
     }
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool cux(gv* A_, uint _Newcapacity)
+    internal unsafe static bool Buy(gv* A_, uint _Newcapacity)
     {
         dko((hd*)A_)[0] = null;
         dkn((hd*)A_)[0] = null;
@@ -87,7 +87,7 @@ partial class Module1
         return ret_val;
     }
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool cuy(gv* A_)
+    internal unsafe static bool HasUnusedCapacity(gv* A_)
     {
         int ret_val;
         if ((cup((hd*)A_)[0] != cuq((hd*)A_)[0]))

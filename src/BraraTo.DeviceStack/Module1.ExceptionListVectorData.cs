@@ -45,20 +45,20 @@ partial class Module1
         return A_;
     }
     internal unsafe static void cuj(gw* A_, tExceptionList* __ignored0,tExceptionList* __ignored1) {}
-    internal unsafe static void cuk(gw* A_)
+    internal unsafe static void Tidy(gw* A_)
     {
         cvd((gz*)A_);
         if(dkj((gz*)A_)[0] != null)
         {
             cve(A_, dkj((gz*)A_)[0], dki((gz*)A_)[0]);
-            cvf(cuh((gz*)A_), dkj((gz*)A_)[0], cth(A_));
+            cvf(cuh((gz*)A_), dkj((gz*)A_)[0], Capacity(A_));
             dkj((gz*)A_)[0] = null;
             dki((gz*)A_)[0] = null;
             dkh((gz*)A_)[0] = null;
         }
     }
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool cul(gw* A_)
+    internal unsafe static bool HasUnusedCapacity(gw* A_)
     {
         int ret_val;
         if ((cud((gz*)A_)[0] != cue((gz*)A_)[0]))

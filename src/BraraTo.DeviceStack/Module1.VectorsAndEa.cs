@@ -60,23 +60,23 @@ internal partial class Module1
         *(int*)((byte*)self + 8) = 0;
         return self;
     }
-    internal static unsafe void cwq(std.gw* vector, DrvBaseLib.tExceptionList* _Newvec, uint _Newsize, uint _Newcapacity)
+    internal static unsafe void ChangeArray(std.gw* vector, DrvBaseLib.tExceptionList* _Newvec, uint _Newsize, uint _Newcapacity)
     {
         std.gz* data = (std.gz*)vector;
         cvd(data);
         if (*(int*)dkj(data) != 0)
         {
             cve(vector, *(int*)dkj(data), *(int*)dki(data));
-            cvf(cuh(data), *(int*)dkj(data), cth(vector));
+            cvf(cuh(data), *(int*)dkj(data), Capacity(vector));
         }
         *(int*)dkj(data) = (int)_Newvec;
         *(int*)dki(data) = (int)((byte*)_Newvec + (int)_Newsize * 24);
         *(int*)dkh(data) = (int)((byte*)_Newvec + (int)_Newcapacity * 24);
     }
-    internal static unsafe uint cwr(std.gw* vector, uint _Newsize)
+    internal static unsafe uint CalculateGrowth(std.gw* vector, uint _Newsize)
     {
         uint newCapacity;
-        uint capacity = cth(vector);
+        uint capacity = Capacity(vector);
         if (capacity > cwu(vector) - capacity / 2u)
         {
             newCapacity = _Newsize;
@@ -116,23 +116,23 @@ internal partial class Module1
         *(int*)((byte*)self + 8) = 0;
         return self;
     }
-    internal static unsafe void cwy(std.gv* vector, DrvBaseLib.tDaySchedules* _Newvec, uint _Newsize, uint _Newcapacity)
+    internal static unsafe void ChangeArray(std.gv* vector, DrvBaseLib.tDaySchedules* _Newvec, uint _Newsize, uint _Newcapacity)
     {
         std.hd* data = (std.hd*)vector;
         cvk(data);
         if (*(int*)dko(data) != 0)
         {
             cvm(vector, *(int*)dko(data), *(int*)dkn(data));
-            cvp(dkq(data), *(int*)dko(data), cts(vector));
+            cvp(dkq(data), *(int*)dko(data), Capacity(vector));
         }
         *(int*)dko(data) = (int)_Newvec;
         *(int*)dkn(data) = (int)((byte*)_Newvec + (int)_Newsize * 24);
         *(int*)dkm(data) = (int)((byte*)_Newvec + (int)_Newcapacity * 24);
     }
-    internal static unsafe uint cwz(std.gv* vector, uint _Newsize)
+    internal static unsafe uint CalculateGrowth(std.gv* vector, uint _Newsize)
     {
         uint newCapacity;
-        uint capacity = cts(vector);
+        uint capacity = Capacity(vector);
         if (capacity > cvn(vector) - capacity / 2u)
         {
             newCapacity = _Newsize;
