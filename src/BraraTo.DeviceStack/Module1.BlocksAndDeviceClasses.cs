@@ -6,7 +6,7 @@ internal partial class Module1
     internal static unsafe std.aq* GetAllocator(std.an* self)
     {
         var argl = GetFirst(((std.ao*)(self)));
-        return ((std.aq*)(argl));
+        return argl;
     }
     
     internal static unsafe void OrphanAll(std.an* self)
@@ -32,7 +32,7 @@ internal partial class Module1
     internal static unsafe sbyte* Allocate(std.aq* allocator, uint _Count)
     {
         var argl = ((sbyte*)(AllocateBytes(biw(_Count))));
-        return ((sbyte*)(argl));
+        return argl;
     }
     
     internal static unsafe void Deallocate(std.aq* allocator, sbyte* _Ptr, uint _Count)
@@ -43,31 +43,31 @@ internal partial class Module1
     internal static unsafe std.ap* GetSecondConst(std.ao* self)
     {
         var argl = ((std.ap*)(self));
-        return ((std.ap*)(argl));
+        return argl;
     }
     
     internal static unsafe std.ap* GetSecond(std.ao* self)
     {
         var argl = ((std.ap*)(self));
-        return ((std.ap*)(argl));
+        return argl;
     }
     
     internal static unsafe std.aq* GetFirstConst(std.ao* self)
     {
         var argl = ((std.aq*)(self));
-        return ((std.aq*)(argl));
+        return argl;
     }
     
     internal static unsafe std.aq* GetFirst(std.ao* self)
     {
         var argl = ((std.aq*)(self));
-        return ((std.aq*)(argl));
+        return argl;
     }
     
     internal static unsafe uint MaxSize(std.aq* allocator)
     {
         var argl = uint.MaxValue;
-        return ((uint)(argl));
+        return argl;
     }
     
     internal static unsafe uint* Min(uint* _Left, uint* _Right)
@@ -88,20 +88,20 @@ internal partial class Module1
     internal static unsafe sbyte* Unfancy(sbyte* _Ptr)
     {
         var argl = _Ptr;
-        return ((sbyte*)(argl));
+        return argl;
     }
     
     internal static unsafe std.an* ConstructWithAllocator(std.an* self, std.aq* _Al)
     {
         var argl = default(std._One_then_variadic_args_t);
         ConstructPair(((std.ao*)(self)), argl, ForwardAllocator(_Al));
-        return ((std.an*)(self));
+        return self;
     }
     
     internal static unsafe sbyte** MovePointer(sbyte** _Val)
     {
         var argl = _Val;
-        return ((sbyte**)(argl));
+        return argl;
     }
     
     internal static unsafe void Destroy(std.aq* allocator, sbyte** _Ptr)
@@ -128,7 +128,7 @@ internal partial class Module1
             argl = null;
         }
         
-        return ((void*)(argl));
+        return argl;
     }
     
     internal static unsafe std.ap._Bxty* AddressOf(std.ap._Bxty* value)
@@ -139,20 +139,20 @@ internal partial class Module1
     internal static unsafe std.aq* ForwardAllocator(std.aq* _Arg)
     {
         var argl = _Arg;
-        return ((std.aq*)(argl));
+        return argl;
     }
     
     internal static unsafe std.ao* ConstructPair(std.ao* self, std._One_then_variadic_args_t tag, std.aq* _Val1)
     {
         ForwardAllocator(_Val1);
         bkh(((std.ap*)(self)));
-        return ((std.ao*)(self));
+        return self;
     }
     
     internal static unsafe sbyte** ForwardPointer(sbyte** _Arg)
     {
         var argl = _Arg;
-        return ((sbyte**)(argl));
+        return argl;
     }
     
     internal static unsafe void* AllocateManuallyAligned(uint _Bytes)
@@ -177,19 +177,19 @@ internal partial class Module1
     internal static unsafe uint CharLength(sbyte* _First)
     {
         var argl = ((uint)(strlen(_First)));
-        return ((uint)(argl));
+        return argl;
     }
     
     internal static unsafe sbyte* MoveChars(sbyte* _First1, sbyte* _First2, uint _Count)
     {
         var argl = ((sbyte*)(memmove(((void*)(_First1)), ((void*)(_First2)), _Count)));
-        return ((sbyte*)(argl));
+        return argl;
     }
 
     internal static uint ConvertSize(uint _Len)
     {
         var argl = _Len;
-        return ((uint)(argl));
+        return argl;
     }
     
     internal static unsafe int BlockSize(ldbmisc.Block* block)
@@ -260,7 +260,7 @@ internal partial class Module1
     internal static unsafe sbyte* CStr(std.al* self)
     {
         var argl = ((sbyte*)(bjl(bjn(((std.an*)(self))))));
-        return ((sbyte*)(argl));
+        return argl;
     }
     
     internal static unsafe sbyte* GetStringPointer(std.ap* self)
@@ -271,14 +271,14 @@ internal partial class Module1
             argl = ((sbyte*)(Unfancy(*(((sbyte**)(self))))));
         }
         
-        return ((sbyte*)(argl));
+        return argl;
     }
     
     internal static unsafe std.an* ConstructDefault(std.an* self)
     {
         var argl = default(std._Zero_then_variadic_args_t);
         ConstructPairDefault(((std.ao*)(self)), argl);
-        return ((std.an*)(self));
+        return self;
     }
     
     internal static unsafe std.al* Assign(std.al* self, sbyte* _Ptr)
@@ -291,7 +291,7 @@ internal partial class Module1
     {
         ConstructAllocator(((std.aq*)(self)));
         bkh(((std.ap*)(self)));
-        return ((std.ao*)(self));
+        return self;
     }
     
     internal static unsafe std.aq* ConstructAllocator(std.aq* self)
