@@ -3,13 +3,13 @@ using System.Runtime.InteropServices;
 internal partial class Module1
 {
     
-    internal static unsafe std.aq* GetAllocator(std.an* self)
+    internal static unsafe std.CharAllocator* GetAllocator(std.StringAlloc* self)
     {
-        var argl = GetFirst(((std.ao*)(self)));
+        var argl = GetFirst(((std.StringPair*)(self)));
         return argl;
     }
     
-    internal static unsafe void OrphanAll(std.an* self)
+    internal static unsafe void OrphanAll(std.StringAlloc* self)
     {
         biv(((std._Container_base0*)(dka(self))));
     }
@@ -29,42 +29,42 @@ internal partial class Module1
         return argl;
     }
     
-    internal static unsafe sbyte* Allocate(std.aq* allocator, uint _Count)
+    internal static unsafe sbyte* Allocate(std.CharAllocator* allocator, uint _Count)
     {
         var argl = ((sbyte*)(AllocateBytes(biw(_Count))));
         return argl;
     }
     
-    internal static unsafe void Deallocate(std.aq* allocator, sbyte* _Ptr, uint _Count)
+    internal static unsafe void Deallocate(std.CharAllocator* allocator, sbyte* _Ptr, uint _Count)
     {
         bkg(((void*)(_Ptr)), _Count);
     }
     
-    internal static unsafe std.ap* GetSecondConst(std.ao* self)
+    internal static unsafe std.StringVal* GetSecondConst(std.StringPair* self)
     {
-        var argl = ((std.ap*)(self));
+        var argl = ((std.StringVal*)(self));
         return argl;
     }
     
-    internal static unsafe std.ap* GetSecond(std.ao* self)
+    internal static unsafe std.StringVal* GetSecond(std.StringPair* self)
     {
-        var argl = ((std.ap*)(self));
+        var argl = ((std.StringVal*)(self));
         return argl;
     }
     
-    internal static unsafe std.aq* GetFirstConst(std.ao* self)
+    internal static unsafe std.CharAllocator* GetFirstConst(std.StringPair* self)
     {
-        var argl = ((std.aq*)(self));
+        var argl = ((std.CharAllocator*)(self));
         return argl;
     }
     
-    internal static unsafe std.aq* GetFirst(std.ao* self)
+    internal static unsafe std.CharAllocator* GetFirst(std.StringPair* self)
     {
-        var argl = ((std.aq*)(self));
+        var argl = ((std.CharAllocator*)(self));
         return argl;
     }
     
-    internal static unsafe uint MaxSize(std.aq* allocator)
+    internal static unsafe uint MaxSize(std.CharAllocator* allocator)
     {
         var argl = uint.MaxValue;
         return argl;
@@ -91,10 +91,10 @@ internal partial class Module1
         return argl;
     }
     
-    internal static unsafe std.an* ConstructWithAllocator(std.an* self, std.aq* _Al)
+    internal static unsafe std.StringAlloc* ConstructWithAllocator(std.StringAlloc* self, std.CharAllocator* _Al)
     {
         var argl = default(std._One_then_variadic_args_t);
-        ConstructPair(((std.ao*)(self)), argl, ForwardAllocator(_Al));
+        ConstructPair(((std.StringPair*)(self)), argl, ForwardAllocator(_Al));
         return self;
     }
     
@@ -104,10 +104,10 @@ internal partial class Module1
         return argl;
     }
     
-    internal static unsafe void Destroy(std.aq* allocator, sbyte** _Ptr)
+    internal static unsafe void Destroy(std.CharAllocator* allocator, sbyte** _Ptr)
     {}
     
-    internal static unsafe void Construct(std.aq* allocator, sbyte** _Ptr, sbyte** _Other)
+    internal static unsafe void Construct(std.CharAllocator* allocator, sbyte** _Ptr, sbyte** _Other)
     {
         *(((int*)(@new(4u, ((void*)(_Ptr)))))) = *(((int*)(ForwardPointer(_Other))));
     }
@@ -131,21 +131,21 @@ internal partial class Module1
         return argl;
     }
     
-    internal static unsafe std.ap._Bxty* AddressOf(std.ap._Bxty* value)
+    internal static unsafe std.StringVal._Bxty* AddressOf(std.StringVal._Bxty* value)
     {
         return value;
     }
     
-    internal static unsafe std.aq* ForwardAllocator(std.aq* _Arg)
+    internal static unsafe std.CharAllocator* ForwardAllocator(std.CharAllocator* _Arg)
     {
         var argl = _Arg;
         return argl;
     }
     
-    internal static unsafe std.ao* ConstructPair(std.ao* self, std._One_then_variadic_args_t tag, std.aq* _Val1)
+    internal static unsafe std.StringPair* ConstructPair(std.StringPair* self, std._One_then_variadic_args_t tag, std.CharAllocator* _Val1)
     {
         ForwardAllocator(_Val1);
-        bkh(((std.ap*)(self)));
+        bkh(((std.StringVal*)(self)));
         return self;
     }
     
@@ -257,13 +257,13 @@ internal partial class Module1
         *((ushort*)(((byte*)(block)) + 16)) = offset;
     }
     
-    internal static unsafe sbyte* CStr(std.al* self)
+    internal static unsafe sbyte* CStr(std.CharString* self)
     {
-        var argl = ((sbyte*)(bjl(bjn(((std.an*)(self))))));
+        var argl = ((sbyte*)(bjl(bjn(((std.StringAlloc*)(self))))));
         return argl;
     }
     
-    internal static unsafe sbyte* GetStringPointer(std.ap* self)
+    internal static unsafe sbyte* GetStringPointer(std.StringVal* self)
     {
         var argl = ((sbyte*)(self));
         if ((bjk(self)))
@@ -274,27 +274,27 @@ internal partial class Module1
         return argl;
     }
     
-    internal static unsafe std.an* ConstructDefault(std.an* self)
+    internal static unsafe std.StringAlloc* ConstructDefault(std.StringAlloc* self)
     {
         var argl = default(std._Zero_then_variadic_args_t);
-        ConstructPairDefault(((std.ao*)(self)), argl);
+        ConstructPairDefault(((std.StringPair*)(self)), argl);
         return self;
     }
     
-    internal static unsafe std.al* Assign(std.al* self, sbyte* _Ptr)
+    internal static unsafe std.CharString* Assign(std.CharString* self, sbyte* _Ptr)
     {
         var argl = blh(self, _Ptr, ConvertSize(CharLength(_Ptr)));
-        return ((std.al*)(argl));
+        return ((std.CharString*)(argl));
     }
     
-    internal static unsafe std.ao* ConstructPairDefault(std.ao* self, std._Zero_then_variadic_args_t tag)
+    internal static unsafe std.StringPair* ConstructPairDefault(std.StringPair* self, std._Zero_then_variadic_args_t tag)
     {
-        ConstructAllocator(((std.aq*)(self)));
-        bkh(((std.ap*)(self)));
+        ConstructAllocator(((std.CharAllocator*)(self)));
+        bkh(((std.StringVal*)(self)));
         return self;
     }
     
-    internal static unsafe std.aq* ConstructAllocator(std.aq* self)
+    internal static unsafe std.CharAllocator* ConstructAllocator(std.CharAllocator* self)
     {
         return self;
     }

@@ -73,7 +73,7 @@ internal partial class Module1
         *(int*)root = newPtr.ToInt32();
         return root;
     }
-    internal static unsafe void ResizeString(std.al* str, uint _Newsize, sbyte _Ch)
+    internal static unsafe void ResizeString(std.CharString* str, uint _Newsize, sbyte _Ch)
     {
         uint size = StringSize(str);
         if (_Newsize <= size)
@@ -85,88 +85,88 @@ internal partial class Module1
             byb(str, _Newsize - size, _Ch);
         }
     }
-    internal static unsafe sbyte* StringAt(std.al* str, uint _Off)
+    internal static unsafe sbyte* StringAt(std.CharString* str, uint _Off)
     {
         sbyte* result;
-        std.ap* storage = dka((std.an*)str);
+        std.StringVal* storage = dka((std.StringAlloc*)str);
         result = (sbyte*)((nint)djz(storage) + (int)_Off);
         return result;
     }
-    internal static unsafe std.al* AssignString(std.al* str, std.al* _Right)
+    internal static unsafe std.CharString* AssignString(std.CharString* str, std.CharString* _Right)
     {
         AssignStringCore(str, _Right);
-        std.al* result = str;
+        std.CharString* result = str;
         return result;
     }
-    internal static unsafe std.al* AssignCString(std.al* str, sbyte* _Ptr)
+    internal static unsafe std.CharString* AssignCString(std.CharString* str, sbyte* _Ptr)
     {
-        std.al* result = blh(str, _Ptr);
+        std.CharString* result = blh(str, _Ptr);
         return result;
     }
-    internal static unsafe void MoveAllocatorFrom(std.an* container, std.aq* _Al)
+    internal static unsafe void MoveAllocatorFrom(std.StringAlloc* container, std.CharAllocator* _Al)
     {
         MoveAllocator(dkb(container), _Al);
     }
-    internal static unsafe uint StringSize(std.al* str)
+    internal static unsafe uint StringSize(std.CharString* str)
     {
-        return (uint)(*(int*)((nint)bjn((std.an*)str) + 16));
+        return (uint)(*(int*)((nint)bjn((std.StringAlloc*)str) + 16));
     }
-    internal static unsafe std.al* AssignStringCore(std.al* str, std.al* _Right)
+    internal static unsafe std.CharString* AssignStringCore(std.CharString* str, std.CharString* _Right)
     {
         if ((nint)str != (nint)AddressOfString(_Right))
         {
-            CopyAllocatorFrom((std.an*)str, bjo((std.an*)_Right));
-            std.ap* rightStorage = bjn((std.an*)_Right);
+            CopyAllocatorFrom((std.StringAlloc*)str, bjo((std.StringAlloc*)_Right));
+            std.StringVal* rightStorage = bjn((std.StringAlloc*)_Right);
             blh(str, bjl(rightStorage), (uint)(*(int*)((nint)rightStorage + 16)));
         }
-        std.al* result;
+        std.CharString* result;
         return result = str;
     }
-    internal static unsafe void TakeStringContents(std.al* str, std.al* _Right, std.ah tag)
+    internal static unsafe void TakeStringContents(std.CharString* str, std.CharString* _Right, std.ah tag)
     {
         byte* source;
         byte* target;
-        std.ap* rightStorage = dka((std.an*)_Right);
-        target = (byte*)AddressOfStorage(dka((std.an*)str));
+        std.StringVal* rightStorage = dka((std.StringAlloc*)_Right);
+        target = (byte*)AddressOfStorage(dka((std.StringAlloc*)str));
         source = (byte*)AddressOfStorage(rightStorage);
         memcpy(target, source, 24u);
         blg(_Right);
     }
-    internal static unsafe void CopyAllocatorFrom(std.an* container, std.aq* _Al)
+    internal static unsafe void CopyAllocatorFrom(std.StringAlloc* container, std.CharAllocator* _Al)
     {
         CopyAllocator(dkb(container), _Al);
     }
-    internal static unsafe std.al* MoveString(std.al* _Val)
+    internal static unsafe std.CharString* MoveString(std.CharString* _Val)
     {
-        std.al* result;
+        std.CharString* result;
         return result = _Val;
     }
-    internal static unsafe std.al* ForwardString(std.al* _Arg)
+    internal static unsafe std.CharString* ForwardString(std.CharString* _Arg)
     {
-        std.al* result;
+        std.CharString* result;
         return result = _Arg;
     }
-    internal static unsafe std.aq* ForwardAllocator(std.aq* _Arg)
+    internal static unsafe std.CharAllocator* ForwardAllocator(std.CharAllocator* _Arg)
     {
-        std.aq* result;
+        std.CharAllocator* result;
         return result = _Arg;
     }
-    internal static unsafe void MoveAllocator(std.aq* _Left, std.aq* _Right)
+    internal static unsafe void MoveAllocator(std.CharAllocator* _Left, std.CharAllocator* _Right)
     {
         std.ah tag = default(std.ah);
         MoveAllocator(_Left, _Right, tag);
     }
-    internal static unsafe std.al* AddressOfString(std.al* _Val)
+    internal static unsafe std.CharString* AddressOfString(std.CharString* _Val)
     {
-        std.al* result;
+        std.CharString* result;
         return result = _Val;
     }
-    internal static unsafe std.ap* AddressOfStorage(std.ap* _Val)
+    internal static unsafe std.StringVal* AddressOfStorage(std.StringVal* _Val)
     {
-        std.ap* result;
+        std.StringVal* result;
         return result = _Val;
     }
-    internal static unsafe void CopyAllocator(std.aq* _Left, std.aq* _Right)
+    internal static unsafe void CopyAllocator(std.CharAllocator* _Left, std.CharAllocator* _Right)
     {
         std.ak tag = default(std.ak);
         CopyAllocator(_Left, _Right, tag);
@@ -179,11 +179,11 @@ internal partial class Module1
         target = handle.Target;
         return target;
     }
-    internal static unsafe void MoveAllocator(std.aq* _Left, std.aq* _Right, std.ah tag)
+    internal static unsafe void MoveAllocator(std.CharAllocator* _Left, std.CharAllocator* _Right, std.ah tag)
     {
         ForwardAllocator(_Right);
     }
-    internal static unsafe void CopyAllocator(std.aq* left, std.aq* right, std.ak tag)
+    internal static unsafe void CopyAllocator(std.CharAllocator* left, std.CharAllocator* right, std.ak tag)
     {
     }
     internal static unsafe int BlockHasData(ldbmisc.Block* block)
