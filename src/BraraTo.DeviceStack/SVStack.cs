@@ -115,14 +115,12 @@ namespace BraraTo.DeviceStack
             upstreamMessageContent.Opcode = 0;
             upstreamMessageContent.Prio = 0;
             upstreamMessageContent.BattWarn = 0;
-            UpstreamMessageContent result = upstreamMessageContent;
-            return result;
+            return upstreamMessageContent;
         }
 
         public static int SendCredentialProgDataToGateway(int credentialId, int messageId, string messageString, int gatewayPhi)
         {
-            int result = 0;
-            return result;
+            return 0;
         }
 
         /// <summary>
