@@ -539,7 +539,7 @@ internal partial class Module1
         {
             keepLength = false;
         }
-        memset(PSDef, 0, 232u);
+        memset(PSDef, 0, (uint)PsDataSize);
         *(int*)def = (int)PS_Token;
         *(int*)(def + SpsInstance) = *(int*)(def + SpsInstance) & -65281 | (instanceIndex & 255) << 8;
         dap(PSDef, Z);
