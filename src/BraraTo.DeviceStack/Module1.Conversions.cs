@@ -7,14 +7,14 @@ internal partial class Module1 {
 	#region Methods
 
 	internal static unsafe bool cbi(int Z) {
-	int deviceGroup = bsd(Z)->deviceGroup;
+	int deviceGroup = GetDrvDev(Z)->deviceGroup;
 	
 		deviceGroup = deviceGroup - 1;
 		switch (deviceGroup)
 		{case 0:
 			return true;
 		case 1:
-			if (bsd(Z)->revisionNo >= 1507338)
+			if (GetDrvDev(Z)->revisionNo >= 1507338)
 			{
 				return false;
 			}
@@ -160,7 +160,7 @@ internal partial class Module1 {
 	internal static unsafe void ccd(string str, sbyte* buf, int maxBuf) {
 		
 		int i;
-	int num = cdr(str);
+	int num = Len(str);
 		
 		if (num > maxBuf - 1) {
 			num = maxBuf - 1;
@@ -324,7 +324,7 @@ internal partial class Module1 {
 		int i = 0;
 		string str = null;
 		str = "";
-		int num = (cdr(ASCIIStr) < bufSize ? cdr(ASCIIStr) : bufSize - 1);
+		int num = (Len(ASCIIStr) < bufSize ? Len(ASCIIStr) : bufSize - 1);
 		while (i < num) {
 			str = str + IntToHexLE((byte)ASCIIStr[i], 2);
 			i = i + 1;
@@ -603,7 +603,7 @@ internal partial class Module1 {
 				return num1;
 			}
 		}
-		if (cdr(str) > 2) {
+		if (Len(str) > 2) {
 			num2 = Convert.ToInt32(str, 16);
 		}
 		return num2;
@@ -698,7 +698,7 @@ internal partial class Module1 {
 		}
 		int num2 = cdv(num, str, delimiter);
 		if (num2 <= 0) {
-			num2 = cdr(str) + 1;
+			num2 = Len(str) + 1;
 		}
 		return Mid(str, num, num2 - num).Trim();
 	}
@@ -739,16 +739,16 @@ internal partial class Module1 {
 
 	internal static uint cei(string str) {
 		
-		if (cdr(str) <= 2) {
+		if (Len(str) <= 2) {
 			return (uint)myVal("0x" + str);
 		}
-		if (cdr(str) <= 4) {
+		if (Len(str) <= 4) {
 			return readStrHex32(str, 1);
 		}
-		if (cdr(str) <= 6) {
+		if (Len(str) <= 6) {
 			return (uint)readStrHex8(str, 1);
 		}
-		if (cdr(str) <= 8) {
+		if (Len(str) <= 8) {
 			return (uint)readStrHex(str, 1);
 		}
 		return 0;
@@ -868,7 +868,7 @@ internal partial class Module1 {
 		string longStr = null;
 		longStr = null;
 		longStr = "                                                                            ";
-		num = width - cdr(str1) - cdr(str2);
+		num = width - Len(str1) - Len(str2);
 		if (num < 3) {
 			num = 3;
 		}
@@ -880,7 +880,7 @@ internal partial class Module1 {
 		string longStr = null;
 		longStr = null;
 		longStr = "                                                                            ";
-		num = width - cdr(str1);
+		num = width - Len(str1);
 		if (num < 3) {
 			num = 3;
 		}

@@ -828,7 +828,7 @@ internal partial class Module1
 
 	internal static unsafe int HexToBlock(string str, byte* block, int length)
 	{
-		int k = cdr(str) / 2;
+		int k = Len(str) / 2;
 		int written = k;
 		for (int i = 0; i < k; i++)
 		{
@@ -846,7 +846,7 @@ internal partial class Module1
 
 	internal static unsafe int HexToBlock(string str, ldbmisc.Block* block)
 	{
-		int k = cdr(str) / 2;
+		int k = Len(str) / 2;
 		bmc(block, k);
 		for (int i = 0; i < k; i++)
 		{
@@ -858,7 +858,7 @@ internal partial class Module1
 
 	internal static unsafe int StringToBuffer(string str, byte* block, int maxLen)
 	{
-		int k = cdr(str);
+		int k = Len(str);
 		int written = k;
 		for (int i = 0; i < k; i++)
 		{
@@ -1055,12 +1055,12 @@ internal partial class Module1
 
 	internal static unsafe void AddObserverProfile(DrvBaseLib.cObserver* observer, int portion, int firstID, string prof)
 	{
-		AssignRootString((am*)((nint)observer + 4), GetRootString((am*)((nint)observer + 4)) + IntToHexLE(portion, 4) + IntToHexLE(firstID, 4) + IntToHexLE(cdr(prof), 4) + prof);
+		AssignRootString((am*)((nint)observer + 4), GetRootString((am*)((nint)observer + 4)) + IntToHexLE(portion, 4) + IntToHexLE(firstID, 4) + IntToHexLE(Len(prof), 4) + prof);
 	}
 
 	internal static unsafe void AddObserverPrio(DrvBaseLib.cObserver* observer, int portion, int firstID, string prio)
 	{
-		AssignRootString((am*)((nint)observer + 8), GetRootString((am*)((nint)observer + 8)) + IntToHexLE(portion, 4) + IntToHexLE(firstID, 4) + IntToHexLE(cdr(prio), 4) + prio);
+		AssignRootString((am*)((nint)observer + 8), GetRootString((am*)((nint)observer + 8)) + IntToHexLE(portion, 4) + IntToHexLE(firstID, 4) + IntToHexLE(Len(prio), 4) + prio);
 	}
 
 	internal static unsafe string GetObserverProfile(DrvBaseLib.cObserver* observer, int portion, ushort* firstID, [MarshalAs(UnmanagedType.U1)] bool first)
@@ -1073,7 +1073,7 @@ internal partial class Module1
 		string d;
 		while (true)
 		{
-			if (*(int*)observer > cdr(GetRootString((am*)((nint)observer + 4))))
+			if (*(int*)observer > Len(GetRootString((am*)((nint)observer + 4))))
 			{
 				d = "";
 
@@ -1101,7 +1101,7 @@ internal partial class Module1
 				break;
 			}
 
-			if (*(int*)observer > cdr(GetRootString((am*)((nint)observer + 4))))
+			if (*(int*)observer > Len(GetRootString((am*)((nint)observer + 4))))
 			{
 				d = "";
 
@@ -1120,7 +1120,7 @@ internal partial class Module1
 		}
 
 		string d;
-		if (*(int*)observer >= cdr(GetRootString((am*)((nint)observer + 8))))
+		if (*(int*)observer >= Len(GetRootString((am*)((nint)observer + 8))))
 		{
 			d = "";
 		}
@@ -1150,7 +1150,7 @@ internal partial class Module1
 					break;
 				}
 
-				if (*(int*)observer >= cdr(GetRootString((am*)((nint)observer + 8))))
+				if (*(int*)observer >= Len(GetRootString((am*)((nint)observer + 8))))
 				{
 					d = "";
 

@@ -227,7 +227,7 @@ internal partial class Module1
     }
     internal static unsafe void SetBytesFromHex(DrvBaseLib.cDrvData* data, string str)
     {
-        for (int index = 0; index < cdr(str) / 2; index++)
+        for (int index = 0; index < Len(str) / 2; index++)
         {
             *(byte*)((nint)data + index) = ceg(str, index * 2 + 1);
         }
@@ -284,7 +284,7 @@ internal partial class Module1
     internal static unsafe bool IsLegacyDevice(int Z)
     {
         bool result;
-        if (*(ushort*)((nint)bsd(Z) + 84) < 108)
+        if (*(ushort*)((nint)GetDrvDev(Z) + 84) < 108)
         {
             result = true;
         }
@@ -298,7 +298,7 @@ internal partial class Module1
     internal static unsafe bool IsApplication(int appID, int Z)
     {
         bool result;
-        if (*(byte*)((nint)bsd(Z) + 137) == appID)
+        if (*(byte*)((nint)GetDrvDev(Z) + 137) == appID)
         {
             result = true;
         }
@@ -313,11 +313,11 @@ internal partial class Module1
         int result;
         if ((byte)(fileHandle >> 16) == 0)
         {
-            result = *(int*)((nint)bsd(Z) + 8);
+            result = *(int*)((nint)GetDrvDev(Z) + 8);
         }
         else
         {
-            result = *(ushort*)((nint)bsd(Z) + 88);
+            result = *(ushort*)((nint)GetDrvDev(Z) + 88);
         }
         return result;
     }
@@ -1001,7 +1001,7 @@ internal partial class Module1
     internal static unsafe bool IsOldClass15Firmware(int Z)
     {
         bool result;
-        if (*(int*)((nint)bsd(Z) + 8) == 15 && *(int*)((nint)bsd(Z) + 16) < 1966095)
+        if (*(int*)((nint)GetDrvDev(Z) + 8) == 15 && *(int*)((nint)GetDrvDev(Z) + 16) < 1966095)
         {
             result = true;
         }
@@ -1015,7 +1015,7 @@ internal partial class Module1
     internal static unsafe bool IsClass18FirmwareSufficient(int Z)
     {
         bool result;
-        if (IsDeviceClass18(*(int*)((nint)bsd(Z) + 8)) && *(int*)((nint)bsd(Z) + 16) < 2162689)
+        if (IsDeviceClass18(*(int*)((nint)GetDrvDev(Z) + 8)) && *(int*)((nint)GetDrvDev(Z) + 16) < 2162689)
         {
             result = false;
         }

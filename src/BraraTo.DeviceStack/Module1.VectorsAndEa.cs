@@ -360,7 +360,7 @@ internal partial class Module1
                 zeroCount = zeroCount + 1;
                 if (zeroCount > 4)
                 {
-                    chunk = Mid(chunk, 1, cdr(chunk) - zeroCount * 2);
+                    chunk = Mid(chunk, 1, Len(chunk) - zeroCount * 2);
                     dbl(EA, 0, start + offset, chunk, Z);
                     chunk = "";
                     zeroCount = 0;
@@ -369,7 +369,7 @@ internal partial class Module1
         }
         if (chunk != "")
         {
-            chunk = Mid(chunk, 1, cdr(chunk) - zeroCount * 2);
+            chunk = Mid(chunk, 1, Len(chunk) - zeroCount * 2);
             dbl(EA, 0, start + offset, chunk, Z);
         }
     }
@@ -833,7 +833,7 @@ internal partial class Module1
                 zeroCount = zeroCount + 1;
                 if (zeroCount > 4)
                 {
-                    chunk = Mid(chunk, 1, cdr(chunk) - zeroCount * 2);
+                    chunk = Mid(chunk, 1, Len(chunk) - zeroCount * 2);
                     dbj(EA, start + offset, chunk);
                     chunk = "";
                     zeroCount = 0;
@@ -842,7 +842,7 @@ internal partial class Module1
         }
         if (chunk != "")
         {
-            chunk = Mid(chunk, 1, cdr(chunk) - zeroCount * 2);
+            chunk = Mid(chunk, 1, Len(chunk) - zeroCount * 2);
             dbj(EA, start + offset, chunk);
         }
     }
