@@ -7,13 +7,13 @@ partial class Module1
         maxPos = maxPos;
         lastTime = lastTime;
         deviceClass = deviceClass;
-        int num6 = ((int)myVal(("0x" + Mid(BufList[pos],5,2))));
-        if (num6 >= 128)
+        int timespan = ((int)myVal(("0x" + Mid(BufList[pos],5,2))));
+        if (timespan >= 128)
         {
-            num6 = (num6 - 128);
+            timespan = (timespan - 128);
         }
         bool ret;
-        if (num6 <= maxTimespan)
+        if (timespan <= maxTimespan)
         {
             ret = true;
         }

@@ -281,16 +281,16 @@ unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     unsafe internal static bool atEOF(Recordset* b)
     {
-        int asdfh;
+        int eof;
         if (*((byte*)b + 16) == 0)
         {
-            asdfh = 1;
+            eof = 1;
         }
         else
         {
-            asdfh = 0;
+            eof = 0;
         }
-        bool result = asdfh != 0;
+        bool result = eof != 0;
         return result;
     }
 	
