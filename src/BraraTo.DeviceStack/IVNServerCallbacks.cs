@@ -28,14 +28,14 @@ namespace BraraTo.DeviceStack
 
         int GetMasterPhi(int phi);
 
-        void TransmitDatablockStarted(int phi, int phiExtenstion, int dataset);
+        void TransmitDatablockStarted(int phi, int phiExtension, int dataset);
 
         /// <summary>
         /// Reports progress as current out of total for the given device and dataset.
         /// </summary>
-        void TransmitDatablockProgressed(int current, int total, int phi, int phiExtenstion, int dataset);
+        void TransmitDatablockProgressed(int current, int total, int phi, int phiExtension, int dataset);
 
-        void TransmitDatablockSucceeded(int phi, int phiExtenstion, int dataset);
+        void TransmitDatablockSucceeded(int phi, int phiExtension, int dataset);
 
         /// <summary>
         /// Marshals the result as a one-byte boolean for native callers.

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the native core of the device stack SVStack (src/BraraTo.DeviceStack/Module1*.cs, decompiled
+ * Stand-in for the native core of the device stack SVStack (src/BraraTo.DeviceStack/Module1*.cs, native
  * C++, not rebuilt): the members of the partial class SVStack that the managed face and the server
  * call. It opens the device database (SQLite), builds credential data and gateway messages from its
  * inputs, and reaches the gateways only through CallbackRegistry.VNServerCallbacks (Write, Read).

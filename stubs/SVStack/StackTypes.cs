@@ -1,5 +1,5 @@
 /*
- * Stand-in for the types of the device stack's native core (src/BraraTo.DeviceStack/Module1*.cs, decompiled
+ * Stand-in for the types of the device stack's native core (src/BraraTo.DeviceStack/Module1*.cs, native
  * C++, not rebuilt): the records SVStack hands out and takes in, and the exception for a failed
  * gateway access.
  */

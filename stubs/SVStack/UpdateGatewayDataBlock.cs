@@ -1,6 +1,6 @@
 /*
  * Stand-in for the gateway data block of the device stack's native core (src/BraraTo.DeviceStack/Module1*.cs,
- * decompiled C++, not rebuilt). The block collects commands for a gateway's credential data list as
+ * native C++, not rebuilt). The block collects commands for a gateway's credential data list as
  * hex data and Execute writes them to the gateway in packets through CallbackRegistry.VNServerCallbacks.
  * Each gateway has one credential data list of CredentialDataListMemorySize bytes; its id comes from
  * the gateway phi (SVStack.GetCredentialDataListObjectId).

@@ -39,9 +39,9 @@ namespace VNServer.Tests
                 return false;
             }
 
-            public void TransmitDatablockStarted(int phi, int phiExtenstion, int dataset) { }
-            public void TransmitDatablockProgressed(int current, int total, int phi, int phiExtenstion, int dataset) { }
-            public void TransmitDatablockSucceeded(int phi, int phiExtenstion, int dataset) { Succeeded = true; }
+            public void TransmitDatablockStarted(int phi, int phiExtension, int dataset) { }
+            public void TransmitDatablockProgressed(int current, int total, int phi, int phiExtension, int dataset) { }
+            public void TransmitDatablockSucceeded(int phi, int phiExtension, int dataset) { Succeeded = true; }
             public string ReadPublic(int phi, int page) { throw new NotSupportedException(); }
             public string GetEas(int phi, int dataset, string hEAS, string payload) { throw new NotSupportedException(); }
             public string WriteRead(int phi, string payload, int Timeout_ms) { throw new NotSupportedException(); }
